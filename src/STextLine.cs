@@ -1,0 +1,10 @@
+namespace Scriptorium
+{
+    /// <summary>
+    /// Text is null in a default-constructed STextLine.
+    /// </summary>
+    struct STextLine
+    {
+        internal string Text;
+    }
+}
