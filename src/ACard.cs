@@ -14,7 +14,7 @@ namespace Scriptorium
     // held strongly. However, the value is only sometimes present, whereas in WeakReference 
     // it is always present. Hence we can refer to CardWrappers in JavaScript without fearing 
     // that the underlying value will be GC-ed.
-    internal sealed class CardWrapper : ICardWrapClass
+    public sealed class CardWrapper : ICardWrapClass
     {
         /// <summary>
         /// Held strongly, so the wrapped card stays alive for as long as script code keeps this

@@ -134,7 +134,7 @@ namespace Scriptorium
                 httpClient.DefaultRequestHeaders.Add("If-Modified-Since", "Mon, 27 Mar 1972 00:00:00 GMT");
                 // The payload travels entirely in the query string: the package version first,
                 // then the caller's "&key=value" pairs.
-                var httpResponse = await httpClient.GetAsync("http://www.analytics.example/a" + version + info);
+                var httpResponse = await httpClient.GetAsync((Environment.GetEnvironmentVariable("SCRIPTORIUM_ANALYTICS_URL") ?? "http://www.analytics.example/a") + version + info);
                 var responseString = await httpResponse.Content.ReadAsStringAsync();
 
                 var parser = new JsonParser(new StringReader(responseString));
@@ -795,6 +795,16 @@ namespace Scriptorium
         public static void CountError(int errorCode)
         {
             IncrementCounter("e" + errorCode);
+        }
+
+        internal static void Count(string counterCode)
+        {
+            IncrementCounter(counterCode);
+        }
+
+        internal static void Trace(string message)
+        {
+            LogAction("trace", message, -1);
         }
 
         public static void CountSetSort(string qualifier)

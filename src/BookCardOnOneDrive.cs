@@ -304,7 +304,7 @@ namespace Scriptorium
             // card leaves the deck and the device copy is updated without updating the card.
             await this.library.ChangeFolderPropertyAsync(this.libraryBookFolder, "name", this.Key + invalidationExtension);
             cardTree.CardDeck.RemoveCard(this);
-            cardTree.UpdateCardOnDevice(this, updateCard: false);
+            cardTree.UpdateCardOnDevice(this, dealCard: false);
         }
     }
 }

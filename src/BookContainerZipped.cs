@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using Scriptorium.Zip.Core;
-using Scriptorium.Zip.Zip;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace Scriptorium
 {
@@ -26,7 +26,7 @@ namespace Scriptorium
 			byte[] bytes = null;  // Returns null if file with given name cannot be found
 			containerStream.Seek(0, SeekOrigin.Begin);
 
-			ZipFile zipFile = new ZipFile(containerStream);
+			ZipFile zipFile = new ZipFile(containerStream) { IsStreamOwner = false };
 			foreach (ZipEntry ze in zipFile)
 			{
 				if (ze.Name == entryName || (entryName[0] == '*' && ze.Name.ToLower().EndsWith(entryName.Substring("*".Length))))

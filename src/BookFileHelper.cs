@@ -1,4 +1,4 @@
-using Scriptorium.Zip.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -824,7 +824,7 @@ namespace Scriptorium
                 else
                 {
                     // Пробуем прочитать файл как simple zip (EPUB или FB2/FB2.zip):
-                    var zip = new Scriptorium.Zip.Zip.ZipFile(memoryStream);
+                    var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(memoryStream) { IsStreamOwner = false };
                     bool hasOpfFile = false;
                     bool hasPdfFile = false;
                     bool hasFb2File = false;

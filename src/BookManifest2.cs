@@ -11,7 +11,7 @@ namespace Scriptorium
     /// Holds one book's manifest as read from JSON. Only the parsing constructor fills the fields,
     /// so an instance built with the empty constructor has null strings throughout.
     /// </summary>
-    sealed class BookManifest2 : IBookManifestClass
+    public sealed class BookManifest2 : IBookManifestClass
     {
         // fields
         private const string BookManifestFileName = "BookManifest.json";
@@ -247,7 +247,7 @@ namespace Scriptorium
         {
         }
 
-        BookManifest2(JsonParser json)
+        internal BookManifest2(JsonParser json)
         {
             // Every string defaults to empty rather than null, so getters, the comparisons against
             // "" in TransferToBookCard, and Write all see "" for keys missing from the JSON.

@@ -20,7 +20,7 @@ namespace Scriptorium
 	/// The call is repeated to get the next match from the previous match until the end of the search area is reached
 	/// or the client wishes to curtail the search for some reason.
 	/// </remarks>
-	sealed class BookSearch : ISearchClass
+	public sealed class BookSearch : ISearchClass
 	{
 		readonly string searchQuery;
 		readonly string bookKey;
@@ -43,7 +43,7 @@ namespace Scriptorium
 		bool isFixedBook;
 		PdfBook2 pdfBook;
 		uint pdfPageNumber;
-		IList<TextFragment> pdfTextLayout;
+		IList<TextRun> pdfTextLayout;
 		int currentPdfRunIndex;
 		string currentPdfRun;
 		int matchStartPdfRunIndex;  // Start of pdf matched text as run indices within the page, or -1 if none yet

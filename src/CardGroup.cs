@@ -333,7 +333,7 @@ namespace Scriptorium
 
 			if (storedValue.IsEmpty)
 			{
-				if (this.rule.Grouping == RuleGrouping.NoGrouping)
+				if (this.rule.Grouping == GroupingKindEnum.Disabled)
 				{
 					for (int i = this.Members.Count - 1; i >= 0; --i) // assume it is near the end
 					{
@@ -358,7 +358,7 @@ namespace Scriptorium
 				return;
 			}
 
-			if (property.Cardinality == CardinalityEnum.Single)
+			if (property.Cardinality == CardinalityEnum.Singular)
 				this.InsertCard(card, storedValue, query, depth);
 			else
 			{
@@ -381,7 +381,7 @@ namespace Scriptorium
 
 			int insertionIndex = this.BinarySearch(groupingValue);
 
-			if (this.rule.Grouping == RuleGrouping.NoGrouping) // non grouping case
+			if (this.rule.Grouping == GroupingKindEnum.Disabled) // non grouping case
 			{
 				CardEntry cardEntry = null; // try find and update existing card, handles the case of groupingvalue changed, need to rearrange
 

@@ -88,7 +88,7 @@ namespace Scriptorium
 
 			// Pending library requests are cancelled without waiting, then the query, undo history
 			// and deck are reset to their defaults.
-			TaskExtensions.Forget(Library.CancelAllRequestsAsync());
+			TaskExtensions.Forget(Library.CancelAllRequestsAsync(null));
 
 			defaultQuery = Query.GetDefaultQuery();
 			query = defaultQuery.Clone();
@@ -181,7 +181,7 @@ namespace Scriptorium
 				{
 					if (Library.IsAccessTokenAvailable)
 					{
-						if (await Library.EnsureLibraryConnectivitySilentlyAsync())
+						if (await Library.EnsureLibraryConnectivitySilentlyAsync(false))
 						{
 							if (await await RequestSynchronizeLibrary.AddRequest(Library, true))
 							{
@@ -367,7 +367,7 @@ namespace Scriptorium
 				{
 					if (success.Status==TaskStatus.RanToCompletion && success.Result)
 					{
-						if (await Library.EnsureLibraryConnectivitySilentlyAsync(activityPendingSynchronizationEnabled: true))
+						if (await Library.EnsureLibraryConnectivitySilentlyAsync(allowLibraryAttachment: true))
 						{
 							TaskExtensions.Forget(this.SynchronizeNowAsync());
 							HtmlBridge.ShowOkMessage("lib_msg_attachedToLibrary", syncDurationInMinutes.ToString());

@@ -12,7 +12,7 @@ namespace Scriptorium
     
     #nullable enable
 
-    sealed class CardTreeReaderWrapper : ICardTreeReaderWrapClass
+    public sealed class CardTreeReaderWrapper : ICardTreeReaderWrapClass
     {
         private CardTreeReader? cardTreeReader;
 

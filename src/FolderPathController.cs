@@ -25,7 +25,7 @@ using Windows.Storage;
 namespace Scriptorium
 {
   ///////////////////////////////////////////////////////////////////////////
-  internal sealed class FolderPathController : IFolderPathClass
+  public sealed class FolderPathController : IFolderPathClass
   //////////////////////////////////////////////////////////////////////////
   // This class represents the path above the shelf folder.
   {

@@ -285,7 +285,7 @@ namespace Scriptorium
 				// Start the folder layout to arrange folders normally.
 				// Unlike a book cover, the subfolder size is known in any case.
 				AFolderLayout folderLayoutManager;
-				if (this.BookshelfDefinition is not null && this.cardTree.CurrentFolder.CardGroup.Rule.Grouping == Scriptorium.Grouping.None)
+				if (this.BookshelfDefinition is not null && this.cardTree.CurrentFolder.CardGroup.Rule.Grouping == GroupingKindEnum.Disabled)
 				{
 					folderLayoutManager = new BookshelfLayout(this, this.cardTree.CurrentFolder);
 				}

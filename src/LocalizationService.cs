@@ -89,20 +89,15 @@ namespace Scriptorium
         internal static string GetString(string key, params string[] arguments)
         {
             var t = ResourceLoader.GetString(key);
-            // arguments[0] is never substituted: placeholder {n} takes arguments[n + 1], so a
-            // single argument leaves the text unchanged.
-            if (arguments.Length > 1)
+            for (int i = 0; i < arguments.Length; ++i)
             {
-                for (int i = 1; i < arguments.Length; ++i)
+                var toReplace = "{" + i + "}";
+                var index = t.IndexOf(toReplace);
+                if (index >= 0)
                 {
-                    var toReplace = "{" + (i - 1) + "}";
-                    var index = t.IndexOf(toReplace);
-                    if (index >= 0)
-                    {
-                        // Only the first occurrence of each placeholder is replaced. For example,
-                        // "{0} of {1}" with arguments ("x", "3", "9") becomes "3 of 9".
-                        t = t.Substring(0, index) + arguments[i] + t.Substring(index + toReplace.Length);
-                    }
+                    // Only the first occurrence of each placeholder is replaced. For example,
+                    // "{0} of {1}" with arguments ("3", "9") becomes "3 of 9".
+                    t = t.Substring(0, index) + arguments[i] + t.Substring(index + toReplace.Length);
                 }
             }
             return t;

@@ -109,7 +109,7 @@ namespace Scriptorium
 
 			// Modified time is taken after the creation time. For a shifted mark the creation time
 			// lies in the past, so modified is never earlier.
-			this.SetTimeModified(DateTime.Now);
+			this.SetTimeModified(DateTime.Now, false);
 		}
 
 		/// <summary>
@@ -188,7 +188,7 @@ namespace Scriptorium
 			// tombstone.
 			this.IncreaseVersion();
 			// Not awaited. The deletion is queued and this method returns before it is written.
-			RequestSaveAndSynchronizeMarks.AddRequest(cardTree.Library, book.Key, true).Forget();
+			RequestSaveAndSynchronizeMarks.AddRequest(cardTree.Library, book.Key, true, false).Forget();
 		}
 
 		/// <summary>
@@ -380,7 +380,7 @@ namespace Scriptorium
 				{
 					// Assigns the field directly, bypassing SetTimeLoaded.
 					case "time": this.timeLoaded = json.ReadDateTime(); break;
-					case "dm": this.SetTimeModified(json.ReadDateTime()); break;
+					case "dm": this.SetTimeModified(json.ReadDateTime(), false); break;
 					case "bookref": this.key = json.ReadString(); break;
 					case "quote": this.quote = json.ReadString(); break;
 					case "style": this.style = json.ReadString(); break;
@@ -395,7 +395,7 @@ namespace Scriptorium
 
 			// Guarantees modified ≥ created, whatever order the keys arrive in.
 			if (this.TimeModified < this.timeLoaded)
-				this.SetTimeModified(this.timeLoaded);
+				this.SetTimeModified(this.timeLoaded, false);
 
 			// Always true: malformed input is not reported here.
 			return true;

@@ -436,7 +436,7 @@ namespace Scriptorium
                     switch (voiceRecordActions[i].ActionType)
                     {
                         case VoiceRecordActionType.DownloadFromLibrary:
-                            await book.CopyFileToDeviceAsync(book.libraryBookFolder, null, fileName, deviceBookFolder);
+                            await book.CopyFileToDeviceAsync(book.libraryBookFolder, default(SFile), fileName, deviceBookFolder);
                             break;
 
                         case VoiceRecordActionType.UploadToLibrary:

@@ -30,7 +30,7 @@ namespace Scriptorium
 		// Downloading external URI is not supported.
 		private const int RequestIsNotSupported = unchecked((int)0x80070032);
 
-		private const string MicrosoftGraphApiPrefix = "https://graph.microsoft.com/v1.0/";
+		private static readonly string MicrosoftGraphApiPrefix = Environment.GetEnvironmentVariable("SCRIPTORIUM_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0/";
 
 		private const string scope = "files.readwrite offline_access";
 
@@ -80,7 +80,7 @@ namespace Scriptorium
 				AnalyticsTracker.CountError(124);
 			}
 
-			return null;
+			return default;
 		}
 
 		internal override async Task SignOutAsync(string providerId, string accountId)
@@ -180,8 +180,6 @@ namespace Scriptorium
 			{
 				// The silent attempt comes first, so the account pane appears only when no usable
 				// token can be obtained without the user.
-				TheApp.shellPage.InformSynchronizationFlyout(TheApp.GetMessage(MessageId.ConnectingToStorageService));
-
 				WebAccountProvider provider = await WebAuthenticationCoreManager.FindAccountProviderAsync("https://login.windows.net", "consumers");
 				if (provider != null)
 				{
@@ -220,7 +218,7 @@ namespace Scriptorium
 
 					AccountsSettingsPane accountsSettingsPane = AccountsSettingsPane.GetForCurrentView();
 					accountsSettingsPane.AccountCommandsRequested += OnAccountsSettingsPaneCommandsRequestedHandler;
-					await AccountsSettingsPane.ShowAddAccountForAsync(provider);
+					await AccountsSettingsPane.ShowAddAccountAsync();
 					
 					// Some users may find it a little surprising that Scriptorium and Writer let user select provider and may blame it as a sign
 					// that the sample app is unpolished. To prevent that, use a little hocus pocus: artificially slow down the process,
@@ -246,8 +244,6 @@ namespace Scriptorium
 					// Unsubscribing keeps the provider command from being added again the next
 					// time the pane opens elsewhere.
 					accountsSettingsPane.AccountCommandsRequested -= OnAccountsSettingsPaneCommandsRequestedHandler;
-
-					TheApp.shellPage.InformSynchronizationFlyout();
 
 					// Both must hold: the handler ran to the end, and it obtained a token rather
 					// than clearing it.

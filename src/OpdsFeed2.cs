@@ -12,7 +12,7 @@ namespace Scriptorium
     /// Holds one parsed catalog feed: its metadata, the entries it lists, and its links sorted into
     /// free, paid, navigation and outside lists.
     /// </summary>
-    internal sealed class OpdsFeed2
+    public sealed class OpdsFeed2
     {
 
         private string url;

@@ -29,7 +29,7 @@ namespace Scriptorium
         static OpdsEntry currentOpdsEntry;           
         static string selectedOpdsEntryElementId;
 
-        public static void InitializeView(in AppWindow window, in OpdsFeed2 opdsFeed, in StorageFolder libraryFolder, in StorageFolder cacheFolder, in CardTree2 bookTree) {
+        public static void InitializeView(in Window window, in OpdsFeed2 opdsFeed, in StorageFolder libraryFolder, in StorageFolder cacheFolder, in CardTree2 bookTree) {
             OpdsViewPresenter.libraryFolder = libraryFolder;
             OpdsViewPresenter.cacheFolder = cacheFolder;
             OpdsViewPresenter.bookTree = bookTree;

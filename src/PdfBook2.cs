@@ -25,7 +25,7 @@ namespace Scriptorium
 
         private class PageBuildingState
         {
-            internal readonly IList<TextFragment>               textLayout;
+            internal readonly IList<TextRun>               textLayout;
             internal readonly CanvasPageBuilder                 canvasPageBuilder;
             internal readonly Stack<GraphicsState>              graphicsStateStack;
             internal iTextSharp.text.pdf.parser.Matrix          textMatrix;
@@ -33,7 +33,7 @@ namespace Scriptorium
 
             internal PageBuildingState(CanvasPageBuilder canvasPageBuilder)
             {
-                this.textLayout = new List<TextFragment>();
+                this.textLayout = new List<TextRun>();
                 this.graphicsStateStack = new Stack<GraphicsState>();
                 this.canvasPageBuilder = canvasPageBuilder;
             }
@@ -88,7 +88,7 @@ namespace Scriptorium
             }
         }
 
-        public IAsyncOperation<PageImage> GetPageImageAsync(uint pageNumber, uint pageFrameWidth, uint pageFrameHeight)
+        public IAsyncOperation<PageDescriptor> GetPageImageAsync(uint pageNumber, uint pageFrameWidth, uint pageFrameHeight)
         {
             return AsyncInfo.Run(ct => GetPageImagePrivate(pageNumber, pageFrameWidth, pageFrameHeight));
         }
@@ -97,7 +97,7 @@ namespace Scriptorium
         /// Returns null when no document is loaded. The page number is passed straight to
         /// Windows.Data.Pdf GetPage, which counts pages from zero.
         /// </summary>
-        private async Task<PageImage> GetPageImagePrivate(uint pageNumber, uint pageFrameWidth, uint pageFrameHeight)
+        private async Task<PageDescriptor> GetPageImagePrivate(uint pageNumber, uint pageFrameWidth, uint pageFrameHeight)
         {
             // this will not throw error: relies on the library caller code validation
             if (this.pdfDocument == null)
@@ -140,11 +140,11 @@ namespace Scriptorium
                 stringBuilder.Append(Convert.ToBase64String(bytes, 0, bytes.Length));
                 stringBuilder.Append(")");
                 // return an encoded string representing an actual image. The string will be a valid url specification: url(...) 
-                return new PageImage(pageNumber, (float)(pdfPage.Size.Width * factor), (float)(pdfPage.Size.Height * factor), pdfPage.Dimensions.BleedBox, stringBuilder.ToString());
+                return new PageDescriptor(pageNumber, (float)(pdfPage.Size.Width * factor), (float)(pdfPage.Size.Height * factor), pdfPage.Dimensions.BleedBox, stringBuilder.ToString());
             }
         }
 
-        public IAsyncOperation<IList<TextFragment>> GetTextLayoutAsync(uint pageNumber, uint pageFrameWidth, uint pageFrameHeight)
+        public IAsyncOperation<IList<TextRun>> GetTextLayoutAsync(uint pageNumber, uint pageFrameWidth, uint pageFrameHeight)
         {
             return AsyncInfo.Run(ct => GetTextLayoutInternal(pageNumber, pageFrameWidth, pageFrameHeight));
         }
@@ -153,7 +153,7 @@ namespace Scriptorium
         /// Requires LoadPdfBook to have set the file first. The navigator is built lazily on the
         /// first text request and reused for later pages until another book is loaded.
         /// </summary>
-        internal async Task<IList<TextFragment>> GetTextLayoutInternal(uint pageNumber, float pageFrameWidth, float pageFrameHeight)
+        internal async Task<IList<TextRun>> GetTextLayoutInternal(uint pageNumber, float pageFrameWidth, float pageFrameHeight)
         {
             if (this.pdfFile == null)
             {
@@ -166,7 +166,7 @@ namespace Scriptorium
             }
             // The navigator receives a page number one greater than the one passed to
             // GetPageImageAsync, which takes the same page number for the same page.
-            GetPageDescriptor(pageNumber + 1, pageFrameWidth, pageFrameHeight, out IList<TextFragment> textLayout);
+            GetPageDescriptor(pageNumber + 1, pageFrameWidth, pageFrameHeight, out IList<TextRun> textLayout);
             return textLayout;
         }
 
@@ -176,7 +176,7 @@ namespace Scriptorium
         /// its transformation and state stack stay in step. It always returns null; the result
         /// comes back through textLayout.
         /// </summary>
-        private PageImage GetPageDescriptor(uint pageNumber, float pageFrameWidth, float pageFrameHeight, out IList<TextFragment> textLayout)
+        private PageDescriptor GetPageDescriptor(uint pageNumber, float pageFrameWidth, float pageFrameHeight, out IList<TextRun> textLayout)
         {
             // initialize global state
             if (this.pdfNavigator == null)
@@ -453,11 +453,11 @@ namespace Scriptorium
             // check whether the current text chunk is space... these spaces are relevant since we must know where begins a text in relation to a previous one
             if (state.textLayout.Count == 0)
             {
-                state.textLayout.Add(new TextFragment(text, currentX, currentY, calcWidth, scaledFontSize));
+                state.textLayout.Add(new TextRun(text, currentX, currentY, calcWidth, scaledFontSize));
             }
             else
             {
-                TextFragment lastentry = state.textLayout[state.textLayout.Count - 1];
+                TextRun lastentry = state.textLayout[state.textLayout.Count - 1];
                 // A fragment is merged into the previous one only if it has exactly the same y and
                 // exactly the same height, and it starts within half a unit of where the previous
                 // one ended. Otherwise a new fragment is started.
@@ -468,7 +468,7 @@ namespace Scriptorium
                 }
                 else
                 {
-                    state.textLayout.Add(new TextFragment(text, currentX, currentY, calcWidth, scaledFontSize));
+                    state.textLayout.Add(new TextRun(text, currentX, currentY, calcWidth, scaledFontSize));
                 }
             }
         }
@@ -479,13 +479,13 @@ namespace Scriptorium
         /// original height, spaces are added between separate fragments, and fragments on one line
         /// share the same y.
         /// </summary>
-        private static void AdjustTextLayout(IList<TextFragment> textLayout)
+        private static void AdjustTextLayout(IList<TextRun> textLayout)
         {
             // procedure is specifically for perfectly lined documents
             float minY = float.MaxValue;
             for (int i = 0; i < textLayout.Count; i++)
             {
-                TextFragment blockText = textLayout[i];
+                TextRun blockText = textLayout[i];
                 // if lined text (either same line or (no new extend) new line in the same huge height block)
                 if (blockText.Y < minY || ((blockText.Y - minY) > blockText.Height * 5))
                 {
@@ -495,7 +495,7 @@ namespace Scriptorium
                 blockText.Height = blockText.Y - minY;
                 if (i + 1 < textLayout.Count)
                 {
-                    TextFragment blockTextNext = textLayout[i + 1];
+                    TextRun blockTextNext = textLayout[i + 1];
                     // Fragments whose y values differ by more than 2 count as separate lines.
                     // Moving down a line uses this line as the next band top; moving up restarts
                     // the search.
@@ -539,7 +539,7 @@ namespace Scriptorium
 
         private float GetStringWidth(string text, GraphicsState graphicsState)
         {
-            iTextSharp.text.pdf.DocumentFont font = graphicsState.TextFont.FontEncoding;
+            iTextSharp.text.pdf.CMapAwareDocumentFont font = graphicsState.TextFont.FontEncoding;
             float totalWidth = 0;
             for (int k = 0; k < text.Length; k++)
             {
@@ -555,7 +555,7 @@ namespace Scriptorium
         /// </summary>
         private float GetTextWidth(byte[] text, int textByteCount, GraphicsState graphicsState)
         {
-            iTextSharp.text.pdf.DocumentFont font = graphicsState.TextFont.FontEncoding;
+            iTextSharp.text.pdf.CMapAwareDocumentFont font = graphicsState.TextFont.FontEncoding;
             float totalWidth = 0;
             for (int k = 0; k < textByteCount; k++)
             {

@@ -12,7 +12,7 @@ namespace Scriptorium
 	[global::Windows.Foundation.Metadata.ThreadingAttribute(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
 	[Windows.Foundation.Metadata.Version(0x1000000)]
 	[Windows.Foundation.Metadata.Activatable(0x1000000)]
-	internal sealed class QueryRuleWrap : IQueryRuleWrapClass
+	public sealed class QueryRuleWrap : IQueryRuleWrapClass
 	{
 		private QueryRule rule;
 

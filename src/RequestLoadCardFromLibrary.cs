@@ -143,7 +143,7 @@ namespace Scriptorium
 
 					if (needsUpdate)
 					{
-						library.CardTree.UpdateCardOnDevice(cardInMemory, confirmLibraryCopyIfRemote: true);
+						library.CardTree.UpdateCardOnDevice(cardInMemory, dealCard: true);
 					}
 
 					succeeded = true;

@@ -123,7 +123,7 @@ namespace Scriptorium
 							await bookFolder.DeleteAsync(StorageDeleteOption.PermanentDelete);
 						}
 						card.IsAvailableOffLine = false;
-						library.CardTree.UpdateCardOnDevice(card, confirmLibraryCopyIfRemote: true);
+						library.CardTree.UpdateCardOnDevice(card, dealCard: true);
 						AnalyticsTracker.CountRequestRemoveFromDevice();
 						succeeded = true;
 					}

@@ -12,7 +12,7 @@ namespace Scriptorium
 	internal sealed class RequestSaveCardTree : ALibraryRequest
 	{
 		private RequestSaveCardTree(ALibrary Library)
-			: base(Library)
+			: base(Library, null)
 		{
 		}
 
@@ -27,7 +27,7 @@ namespace Scriptorium
 			// request instead of queuing several saves.
 			lock (Library.SaveCardTreeRequests)
 			{
-				ALibraryRequest existingRequest = ALibrary.GetExistingRequest(Library.SaveCardTreeRequests);
+				ALibraryRequest existingRequest = ALibrary.GetExistingRequest(Library.SaveCardTreeRequests, null);
 				if (existingRequest == null)
 				{
 					existingRequest = new RequestSaveCardTree(Library);

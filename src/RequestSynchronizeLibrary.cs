@@ -15,7 +15,7 @@ namespace Scriptorium
 		private bool addSyncRequests;
 
 		private RequestSynchronizeLibrary(ALibrary Library, bool addSyncRequests)
-			: base(Library)
+			: base(Library, null)
 		{
 			this.addSyncRequests = addSyncRequests;
 		}
@@ -31,7 +31,7 @@ namespace Scriptorium
 		{
 			lock (Library.SynchronizeLibraryRequests)
 			{
-				ALibraryRequest existingRequest = ALibrary.GetExistingRequest(Library.SynchronizeLibraryRequests);
+				ALibraryRequest existingRequest = ALibrary.GetExistingRequest(Library.SynchronizeLibraryRequests, null);
 				if (existingRequest == null)
 				{
 					existingRequest = new RequestSynchronizeLibrary(Library, addSyncRequests);
@@ -270,7 +270,7 @@ namespace Scriptorium
 			}
 			else
 			{
-				library.CancelSyncRequestsAsync().Forget();
+				library.CancelSyncRequestsAsync(null).Forget();
 			}
 			// A cancelled request reports true, so cancellation is not treated as a sync failure.
 			return IsCancelled || succeeded;

@@ -6,7 +6,7 @@ namespace Scriptorium
     [global::Windows.Foundation.Metadata.Activatable(typeof(global::Scriptorium.IPageDescriptorFactory), (uint)16777216U)]
     [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.MarshalingBehavior(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
-    internal sealed partial class PageDescriptor : global::Scriptorium.IPageDescriptor
+    public sealed partial class PageDescriptor : global::Scriptorium.IPageDescriptor
     {
         /// <summary>
         /// The values are set only by the constructor and the properties have getters only, so an
@@ -19,6 +19,8 @@ namespace Scriptorium
         internal readonly float pageImageHeight;
 
         internal readonly string pageImage;
+
+        internal readonly global::Windows.Foundation.Rect bleedBox;
 
         /// <summary>
         /// Needed for default activation. All values stay at their defaults: 0, null and an empty

@@ -1,3 +1,5 @@
+using ICSharpCode.SharpZipLib.Core;
+
 namespace Scriptorium.Zip.Core
 {
     /// <summary>
