@@ -65,9 +65,9 @@ namespace Scriptorium
 			matchEndCharIndex = -1;
 			// Fixed (PDF) books are recognised only by this prefix on the starting reference; all
 			// later dispatch depends on it.
-			isFixedBook = startingTextMark.bookref.StartsWith("bbr://PDF@/");
+			isFixedBook = startingTextMark.bookref != null && startingTextMark.bookref.StartsWith("bbr://PDF@/");
 			this.pdfBook = pdfBook;
-			pdfPageNumber = (uint)startingTextMark.indices[0];
+			pdfPageNumber = startingTextMark.indices != null ? (uint)startingTextMark.indices[0] : 0;
 			currentPdfRun = null;
 			pdfTextLayout = null;
 			matchStartPdfRunIndex = -1;
@@ -76,10 +76,9 @@ namespace Scriptorium
 			elementCounters.Push(0);
 		}
 
-		[SpecialName]
-		public bool get_EndOfSearchReached()
+		public bool EndOfSearchReached
 		{
-			return endOfSearchReached;
+			get { return endOfSearchReached; }
 		}
 
 		public IAsyncOperation<string> MoveToNextEntryAsync()
@@ -132,7 +131,7 @@ namespace Scriptorium
 				}
 				// An empty reference leaves the section index at 0; a name not in the list leaves
 				// it equal to the section count.
-				if (startingTextMark.bookref != "")
+				if (startingTextMark.bookref != null)
 				{
 					currentSectionIndex = 0;
 					while (currentSectionIndex < sectionNames.Length &&
@@ -323,9 +322,9 @@ namespace Scriptorium
 						// Special handling for non-self-closing <style> element
 						if (!isSelfClosingTag)
 						{
-							// Five characters are taken after the tag start to test for STYLE;
-							// style content is then skipped whole so its text is never matched.
-							string elementTag = currentSectionText.Substring(i, "STYLE".Length);
+							// The five characters of the tag name are tested for STYLE; style
+							// content is then skipped whole so its text is never matched.
+							string elementTag = currentSectionText.Substring(i - 1, "STYLE".Length);
 							if (elementTag.ToUpper() == "STYLE")
 							{
 								i = currentSectionText.IndexOf("</" + elementTag, i);

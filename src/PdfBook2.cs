@@ -130,6 +130,7 @@ namespace Scriptorium
             {
                 await pdfPage.RenderToStreamAsync(randomAccessStream, options);
                 byte[] bytes = new byte[randomAccessStream.Size];
+                randomAccessStream.Seek(0);
                 randomAccessStream.AsStreamForRead().Read(bytes, 0, bytes.Length);
                 StringBuilder stringBuilder = new StringBuilder();
                 // The result is a CSS-style url(data:...;base64,...) string, so the caller can use
