@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime's media devices: the speech synthesizer, the microphone (Windows.Media.Capture) and
 // the XAML MediaElement player. None makes or takes sound: the synthesizer gives a short silent WAV, the microphone
-// writes silent MP3 frames as long as the recording ran unpaused, and the player only goes through its states.
+// writes silent MP3 frames as long as the recording ran unpaused, and the player only goes through its states, printing
+// "play <type> <size> bytes" to standard output for what it would play.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -266,6 +267,7 @@ namespace Windows.UI.Xaml.Controls
 	public sealed class MediaElement
 	{
 		IRandomAccessStream source;
+		string sourceType;
 
 		public bool AutoPlay { get; set; } = true;
 		public MediaElementState CurrentState { get; private set; } = MediaElementState.Closed;
@@ -274,12 +276,14 @@ namespace Windows.UI.Xaml.Controls
 		public void SetSource (IRandomAccessStream stream, string mimeType)
 		{
 			source = stream;
+			sourceType = mimeType;
 			ChangeState(stream != null ? MediaElementState.Stopped : MediaElementState.Closed, false);
 		}
 
 		public void Play ()
 		{
 			if (source == null) return;
+			Console.WriteLine("play " + sourceType + " " + source.Size + " bytes");
 			ChangeState(MediaElementState.Playing, true);
 			ChangeState(MediaElementState.Stopped, true);
 		}
