@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace Scriptorium.Tests
+{
+	// Reading a book: search, marks, voice notes, speech, clipboard, PDF pages, table of contents, book layout.
+	public class ReadingTests
+	{
+		const string styledSection = "<html><head><style>p { color: red } /* needle */</style></head><body><p>Alpha beta</p><p>Gamma &amp; <b>needle</b> one</p></body></html>";
+		const string secondSection = "<html><body><div><p>Second Needle here</p></div></body></html>";
+
+		// The answer the host printed for each command of the script ("= value" or "! error"; null for none), in order.
+		static List<string> Answers(string output)
+		{
+			var answers = new List<string>();
+			foreach (string line in output.Split('\n'))
+			{
+				if (line.StartsWith("> ")) answers.Add(null);
+				else if (answers.Count > 0 && answers[^1] == null && (line.StartsWith("= ") || line.StartsWith("! "))) answers[^1] = line.Substring(2);
+			}
+			return answers;
+		}
+
+		// A converted book folder as the converters leave it: the manifest's section list and the files.
+		static void WriteBook(HostRun run, string key, string[] sections, params (string name, byte[] content)[] files)
+		{
+			string folder = Path.Combine(run.Library, key);
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "BookManifest.json"), "{\n    \"title\":\"" + key + "\",\n    \"sections\":[\n        \"" + string.Join("\",\n        \"", sections) + "\"\n    ]\n}\n");
+			foreach (var file in files)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file.name)));
+				File.WriteAllBytes(Path.Combine(folder, file.name), file.content);
+			}
+		}
+
+		static float Number(string answer) => float.Parse(answer, System.Globalization.CultureInfo.InvariantCulture);
+
+		static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);
+
+		// An EPUB of one chapter, for importing through the host.
+		static string WriteEpub(HostRun run)
+		{
+			var epub = new MemoryStream();
+			using (var zip = new ZipArchive(epub, ZipArchiveMode.Create))
+			{
+				void Add(string name, string text)
+				{
+					using var writer = new StreamWriter(zip.CreateEntry(name, CompressionLevel.NoCompression).Open());
+					writer.Write(text);
+				}
+				Add("mimetype", "application/epub+zip");
+				Add("META-INF/container.xml", "<container version=\"1.0\" xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\" media-type=\"application/oebps-package+xml\"/></rootfiles></container>");
+				Add("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"2.0\" unique-identifier=\"id\"><metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>Needle Book</dc:title><dc:creator>Ann Author</dc:creator><dc:identifier id=\"id\">urn:x:1</dc:identifier></metadata>"
+					+ "<manifest><item id=\"c1\" href=\"c1.xhtml\" media-type=\"application/xhtml+xml\"/></manifest><spine><itemref idref=\"c1\"/></spine></package>");
+				Add("c1.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>One</title></head><body><h1>Chapter One</h1><p>Alpha beta</p><p>Gamma needle one</p></body></html>");
+			}
+			return run.Write("tiny.epub", epub.ToArray());
+		}
+
+		// Two A5 pages of text in Helvetica, the second with the word "needle".
+		static byte[] MakePdf()
+		{
+			var pdf = new MemoryStream();
+			var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A5);
+			iTextSharp.text.pdf.PdfWriter.GetInstance(document, pdf);
+			document.Open();
+			document.Add(new iTextSharp.text.Paragraph("Hello reading world.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 12)));
+			document.Add(new iTextSharp.text.Paragraph("Second line here.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 12)));
+			document.NewPage();
+			document.Add(new iTextSharp.text.Paragraph("Page two has the needle word.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 11)));
+			document.Close();
+			return pdf.ToArray();
+		}
+
+		[Fact]
+		public void Search_FlowingBook_FindsAcrossSectionsInOrder_WrapsFromTheMiddle_HonoursCase_AndEnds()
+		{
+			var run = new HostRun();
+			WriteBook(run, "hand", new[] { "Section0.xhtml", "Section1.xhtml" }, ("Section0.xhtml", Utf8(styledSection)), ("Section1.xhtml", Utf8(secondSection)));
+			run.Run("$s = new BookSearch null \"needle\" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 20", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync", "$s.EndOfSearchReached",
+				"$s = new BookSearch null \"needle\" \"hand\" \"bbr://Section1.xhtml@/0/1/0/0/0.0\" false false", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync",
+				"$s = new BookSearch null \"Needle\" \"hand\" \"\" true false", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync",
+				"$s = new BookSearch null \"zebra\" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.EndOfSearchReached");
+			const string first = "\"bbr://Section0.xhtml@/0/1/0/1/1/0.0-/0/1/0/1/1/0.6\"", second = "\"bbr://Section1.xhtml@/0/1/0/0/0/0.7-/0/1/0/0/0/0.13\"";
+			Assert.Equal(new[] { "BookSearch", first, "\"Gamma & <bold>needle</bold> one\"", second, "\"\"", "true",
+				"BookSearch", second, first, "\"\"",
+				"BookSearch", second, "\"\"",
+				"BookSearch", "\"\"", "true" }, Answers(run.Output).Take(16));
+		}
+
+		[Fact]
+		public void Search_AQueryOfOneSpace_FindsTheBlanksBetweenWords()
+		{
+			var run = new HostRun();
+			WriteBook(run, "hand", new[] { "Section0.xhtml" }, ("Section0.xhtml", Utf8(styledSection)));
+			run.Run("$s = new BookSearch null \" \" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 3");
+			Assert.Equal(new[] { "BookSearch", "\"bbr://Section0.xhtml@/0/1/0/1/0.5-/0/1/0/1/0.6\"", "\"<bold> </bold>be\"" }, Answers(run.Output).Take(3));
+		}
+
+		[Fact]
+		public void Search_PdfBook_FindsOnALaterPage_QuotesItsRun_AndWraps()
+		{
+			var run = new HostRun();
+			WriteBook(run, "pdfbook", new[] { "PDF" }, ("Tiny.pdf", MakePdf()));
+			run.Run("$s = new BookSearch null \"NEEDLE\" \"pdfbook\" \"bbr://PDF@/0/0.0\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 20", "$s.MoveToNextEntryAsync",
+				"$s = new BookSearch null \"e\" \"pdfbook\" \"bbr://PDF@/1/0.20\" false false", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync");
+			Assert.Equal(new[] { "BookSearch", "\"bbr://PDF@/1/0.17-/1/0.23\"", "\"Page two has the needle word.\"", "\"\"",
+				"BookSearch", "\"bbr://PDF@/1/0.22-/1/0.23\"", "\"bbr://PDF@/0/0.1-/0/0.2\"" }, Answers(run.Output).Take(7));
+		}
+
+		[Fact]
+		public void Marks_AreCreatedInBookOrder_Changed_Deleted_Exported_AndSaved()
+		{
+			var run = new HostRun();
+			run.Run("$key = CardTree2.DownloadBookAsync null file:" + WriteEpub(run) + " null $tree $lib $cache", "$book = $tree.GetDataItemFromKey $key",
+				"$book.EnsureMarksLoadedAsync $tree [\"Section0.xhtml\"]", "$book.MarkCount",
+				"$late = $book.CreateMark $tree \"bbr://Section0.xhtml@/0/1/0/3/2.6-/0/1/0/3/2.12\" \"1\" \"needle\" null",
+				"$early = $book.CreateMark $tree \"bbr://Section0.xhtml@/0/1/0/2/1.0-/0/1/0/2/1.5\" \"2\" \"Alpha\" \"first note\"",
+				"$mark = $book.CreateMark $tree \"bbr://Section0.xhtml@/0/1/0/1/1.0\" null \"Chapter One\" null",
+				"$first = $book.GetMarkByIndex 0", "$first.Quote", "$last = $book.GetMarkByIndex 2", "$last.Quote",
+				"$late.SetNote \"later note\" $book $tree", "$early.SetStyle \"3\" $book $tree", "$book.DeleteMarkAsync $tree $mark", "$mark.Quote",
+				"$book.GetMarksPlainText", "$book.GetMarksHtml", "wait 1000");
+			List<string> answers = Answers(run.Output);
+			Assert.Equal("0", answers[3]);
+			Assert.Equal(new[] { "card(bbr://Section0.xhtml@/0/1/0/1/1.0)", "\"Chapter One\"", "card(bbr://Section0.xhtml@/0/1/0/3/2.6-/0/1/0/3/2.12)", "\"needle\"" }, answers.GetRange(7, 4));
+			Assert.Equal("\"?DELETED?\"", answers[14]);
+			Assert.Matches(@"^""Book: Needle Book\\n.*\\nAlpha\\n>>> Note:\\nfirst note\\n.*\\nneedle\\n>>> Note:\\nlater note\\n.*""$", answers[15]);
+			Assert.DoesNotContain("Chapter One", answers[15]);
+			Assert.Contains("<blockquote><div class=\\\"p\\\">Alpha</div></blockquote>", answers[16]);
+			string saved = File.ReadAllText(Path.Combine(run.Library, answers[0].Trim('"'), "Marks.json"));
+			Assert.Matches("^\\{\"marksFormatVersion\":\"1.0\",\"marks\":\\[\\{[^}]*\"bookref\":\"bbr://Section0.xhtml@/0/1/0/1/1.0\",\"quote\":\"\\?DELETED\\?\"\\},"
+				+ "\\{[^}]*\"quote\":\"Alpha\",\"style\":\"3\",\"note\":\"first note\"\\},\\{[^}]*\"quote\":\"needle\",\"style\":\"1\",\"note\":\"later note\"\\}\\]\\}$", saved);
+		}
+
+		[Fact]
+		public void VoiceNote_RecordsWithPause_Exists_Plays_AndARecordingWithoutItsMarkIsRecovered()
+		{
+			var run = new HostRun();
+			const string bookref = "bbr://Section0.xhtml@/0/1/0/2/1.0-/0/1/0/2/1.5";
+			run.Run("$key = CardTree2.DownloadBookAsync null file:" + WriteEpub(run) + " null $tree $lib $cache", "$book = $tree.GetDataItemFromKey $key",
+				"$book.EnsureMarksLoadedAsync $tree [\"Section0.xhtml\"]", "$mark = $book.CreateMark $tree \"" + bookref + "\" \"1\" \"Alpha\" null",
+				"VoiceNoteService.StartVoiceRecording $lib $key $mark $book $tree", "wait 500", "VoiceNoteService.IsVoiceRecording",
+				"VoiceNoteService.PauseVoiceRecording", "VoiceNoteService.IsVoiceRecordingPaused", "wait 300", "VoiceNoteService.ResumeVoiceRecording", "VoiceNoteService.IsVoiceRecordingPaused",
+				"VoiceNoteService.StopVoiceRecording", "wait 500", "VoiceNoteService.IsVoiceRecording", "$mark.Note",
+				"VoiceNoteService.VoiceRecordExistsAsync $lib $key \"" + bookref + "\"", "VoiceNoteService.VoiceRecordExistsAsync $lib $key \"bbr://Section0.xhtml@/0/1/0/9.0\"",
+				"VoiceNoteService.PlayVoiceRecordAsync $lib $key \"" + bookref + "\"", "wait 1000");
+			List<string> answers = Answers(run.Output);
+			Assert.Equal(new[] { "true", "null", "true", null, "null", "false", "null", null, "false", "\"…\"", "true", "false" }, answers.GetRange(6, 12));
+			string key = answers[0].Trim('"');
+			string recording = Path.Combine(run.Library, key, "Section0.xhtml$_0_1_0_2_1.0-_0_1_0_2_1.5.mp3");
+			Assert.Contains("play .mp3 " + new FileInfo(recording).Length + " bytes", run.Output);
+
+			File.Copy(recording, Path.Combine(run.Library, key, "Section0.xhtml$_0_1_0_1_1.0.mp3"));
+			run.Run("$book = $tree.GetDataItemFromKey \"" + key + "\"", "$book.EnsureMarksLoadedAsync $tree [\"Section0.xhtml\"]", "$tree.UpdateVoiceNotesAsync $book",
+				"$book.MarkCount", "$recovered = $book.GetMarkByIndex 0", "$recovered.Bookref", "$recovered.Quote", "$recovered.Note");
+			Assert.Equal(new[] { "2", "card(bbr://Section0.xhtml@/0/1/0/1/1.0)", "\"bbr://Section0.xhtml@/0/1/0/1/1.0\"", "\"Voice Record Recovered\"", "\"…\"" }, Answers(run.Output).GetRange(3, 5));
+		}
+
+		[Fact]
+		public void Speak_PlaysWhatTheSynthesizerMade_AndAFailedSynthesisPlaysNothing()
+		{
+			var run = new HostRun();
+			run.Run("$speech = new VoiceNoteService", "$speech.Speak \"Hello reader\"", "$player = $speech.media", "$player.CurrentState", "$speech.Speak null");
+			Assert.Equal("Stopped", Answers(run.Output)[3]);
+			Assert.Single(run.Output.Split('\n'), line => line.StartsWith("play audio/wav "));
+		}
+
+		[Fact]
+		public void Clipboard_TakesTextWithWindowsLineBreaks_AndTheHtmlAsFragment()
+		{
+			var run = new HostRun();
+			run.Run("ClipboardHelper.CopyToClipboard \"line one\\nline two\" \"<b>quote</b>\"");
+			Assert.Contains("clipboard text line one\\r\\nline two\n", run.Output);
+			Assert.Matches(@"clipboard html Version:0\.9\\r\\n.*<!--StartFragment--><b>quote</b><!--EndFragment-->", run.Output);
+			Assert.DoesNotContain("showOkMessage", run.Output);
+		}
+
+		[Fact]
+		public void Clipboard_AFailedCopyShowsTheCopyErrorWithTheReason()
+		{
+			var shown = new List<ShowOkMessageEvent>();
+			HtmlBridge.Declare("showOkMessage", (sender, e) => shown.Add((ShowOkMessageEvent)e));
+			Windows.ApplicationModel.DataTransfer.Clipboard.SetStandInFailure(new UnauthorizedAccessException("held by another program"));
+			try
+			{
+				ClipboardHelper.CopyToClipboard("text", "<b>html</b>");
+			}
+			finally
+			{
+				Windows.ApplicationModel.DataTransfer.Clipboard.SetStandInFailure(null);
+			}
+			Assert.Equal(("application_copyError", "held by another program"), (shown.Single().MessageResourceId, shown.Single().MessageArg1));
+		}
+
+		[Fact]
+		public void PdfBook_LoadsPages_DrawsAPageFittedToTheFrame_AndLaysOutItsTextRuns()
+		{
+			var run = new HostRun();
+			WriteBook(run, "pdfbook", new[] { "PDF" }, ("Tiny.pdf", MakePdf()));
+			run.Run("$pdf = new PdfBook2", "$pdf.LoadPdfBookAsync $lib \"pdfbook\"", "$pdf.PageImageCount",
+				"$page = $pdf.GetPageImageAsync 0 300 400", "$page.PageImageWidth", "$page.PageImageHeight", "$page.PageImage",
+				"$runs = $pdf.GetTextLayoutAsync 0 1000 1000", "$first = $runs.get_Item 0", "$first.Text", "$first.X", "$first.Y",
+				"$second = $runs.get_Item 1", "$second.Text", "$second.Y");
+			List<string> answers = Answers(run.Output);
+			Assert.Equal(new[] { "true", "2" }, answers.GetRange(1, 2));
+			Assert.Equal(400 * 420 / 595, (int)Number(answers[4]));
+			Assert.Equal("400", answers[5]);
+			Assert.StartsWith("\"url(data:jpg;base64,", answers[6]);
+			byte[] jpeg = Convert.FromBase64String(answers[6].Substring("\"url(data:jpg;base64,".Length).TrimEnd('"', ')'));
+			var picture = StbImageSharp.ImageResult.FromMemory(jpeg, StbImageSharp.ColorComponents.Grey);
+			Assert.Equal((282, 400), (picture.Width, picture.Height));
+			Assert.Contains(picture.Data, pixel => pixel < 100);
+			Assert.Equal(new[] { "[TextRun, TextRun]", "TextRun", "\"Hello reading world. \"" }, answers.GetRange(7, 3));
+			Assert.InRange(Number(answers[10]), 50f, 70f);
+			Assert.Equal("\"Second line here.\"", answers[13]);
+			Assert.True(Number(answers[14]) > Number(answers[11]));
+		}
+
+		[Fact]
+		public void TableOfContents_IsNestedHtml_FromAnNcxInASubfolder_AndEmptyWhenMissing()
+		{
+			var run = new HostRun();
+			WriteBook(run, "hand", new[] { "Section0.xhtml" }, ("sub/toc.ncx", Utf8("<ncx xmlns=\"http://www.daisy.org/z3986/2005/ncx/\"><navMap><navPoint><navLabel><text>Chapter 1 &amp; 2</text></navLabel><content src=\"Section0.xhtml\"/>"
+				+ "<navPoint><navLabel><text>Part A</text></navLabel><content src=\"Section0.xhtml#a\"/></navPoint></navPoint><navPoint><navLabel><text>End</text></navLabel></navPoint></navMap></ncx>")));
+			run.Run("NcxReader.LoadNcxAsync $lib \"hand\" \"sub/toc.ncx\"", "NcxReader.LoadNcxAsync $lib \"hand\" \"Missing.ncx\"");
+			Assert.Equal(new[] { "\"<div class='navpoint'><div class='navpoint-link' title='Section0.xhtml'>Chapter 1 &amp; 2</div><div class='navpoint-sublist'>"
+				+ "<div class='navpoint'><div class='navpoint-link' title='Section0.xhtml#a'>Part A</div></div></div></div><div class='navpoint'><div class='navpoint-link' title=''>End</div></div>\"", "\"\"" },
+				Answers(run.Output).Take(2));
+		}
+
+		[Fact]
+		public void BookLayout_ReadsTheCharacterCountsAConverterWrote_AndIsNullWithoutTheFile()
+		{
+			var run = new HostRun();
+			run.Run("$key = CardTree2.DownloadBookAsync null file:" + WriteEpub(run) + " null $tree $lib $cache", "$folder = $lib.GetFolderAsync $key",
+				"$layout = BookLayout.LoadAsync $folder", "$layout.characterCounts", "BookLayout.LoadAsync $cache");
+			List<string> answers = Answers(run.Output);
+			string written = File.ReadAllText(Path.Combine(run.Library, answers[0].Trim('"'), "BookLayout.json"));
+			Assert.Equal("[" + System.Text.RegularExpressions.Regex.Match(written, @"""characterCounts"": \[ *(\d+)\]").Groups[1].Value + "]", answers[3]);
+			Assert.Equal("null", answers[4]);
+		}
+	}
+}
