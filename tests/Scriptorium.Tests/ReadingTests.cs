@@ -245,5 +245,37 @@ namespace Scriptorium.Tests
 			Assert.Equal("[" + System.Text.RegularExpressions.Regex.Match(written, @"""characterCounts"": \[ *(\d+)\]").Groups[1].Value + "]", answers[3]);
 			Assert.Equal("null", answers[4]);
 		}
+
+		[Fact]
+		public void MarkEdges_OrderBySectionThenPath_AndAnAncestorByWhereItsOffsetCounts()
+		{
+			int Compare(string bookref1, string bookref2) => Math.Sign(MarkEdge.GetStartEdge(bookref1).Compare(MarkEdge.GetStartEdge(bookref2), new[] { "intro.xhtml", "notes.xhtml" }));
+			Assert.Equal(-1, Compare("bbr://Section2.xhtml@/0/1/9.0", "bbr://Section10.xhtml@/0/1/0.0"));
+			Assert.Equal(1, Compare("bbr://notes.xhtml@/0/1/0.0", "bbr://intro.xhtml@/0/1/9.0"));
+			Assert.Equal(-1, Compare("bbr://Section0.xhtml@/0/1/2.7", "bbr://Section0.xhtml@/0/1/2:0"));
+			Assert.Equal(-1, Compare("bbr://Section0.xhtml@/0/1/2.3", "bbr://Section0.xhtml@/0/1/2/4.0"));
+			Assert.Equal(1, Compare("bbr://Section0.xhtml@/0/1/2:0", "bbr://Section0.xhtml@/0/1/2/4.0"));
+			Assert.Equal(-1, Compare("bbr://Section0.xhtml@/0/1/2/4.9", "bbr://Section0.xhtml@/0/1/3.0"));
+		}
+
+		[Fact]
+		public void MergedMarks_KeepBothSidesInOrder_ANewerTombstoneWins_AndTheListSurvivesWritingAndReading()
+		{
+			List<MarkCard> Read(string marks) => MarkCollection.ReadMarkList(new JsonParser(new StringReader("{\"marksFormatVersion\":\"1.0\",\"marks\":[" + marks + "]}")));
+			const string a = "{\"time\":1000,\"dm\":1000,\"bookref\":\"bbr://Section0.xhtml@/0/1/0.0\",\"quote\":\"A\",\"style\":\"1\"}";
+			const string b = "{\"time\":2000,\"dm\":2000,\"bookref\":\"bbr://Section0.xhtml@/0/1/1.0\",\"quote\":\"B\"}";
+			List<MarkCard> library = Read(a + ",{\"time\":3000,\"dm\":5000,\"bookref\":\"bbr://Section1.xhtml@/0/1/0.0\",\"quote\":\"?DELETED?\"}");
+			List<MarkCard> device = Read(b + ",{\"time\":3000,\"dm\":4000,\"bookref\":\"bbr://Section1.xhtml@/0/1/0.0\",\"quote\":\"C\",\"style\":\"1\",\"note\":\"n\"}");
+
+			MarkCollection.MergeMarks(library, device, new[] { "Section0.xhtml", "Section1.xhtml" }, out bool libraryNeedsUpdate, out bool deviceNeedsUpdate, out var voiceActions);
+			Assert.Equal(new[] { "A", "B", "?DELETED?" }, device.Select(mark => mark.Quote));
+			Assert.True(libraryNeedsUpdate && deviceNeedsUpdate);
+			Assert.Equal((MarkCollection.VoiceRecordActionType.DeleteFromDevice, "bbr://Section1.xhtml@/0/1/0.0"), (voiceActions.Single().ActionType, voiceActions.Single().Bookref));
+
+			var written = new StringWriter();
+			MarkCollection.WriteMarkList(new JsonWriter(written), device);
+			Assert.Equal(new[] { "A|1|", "B||", "?DELETED?||" }, MarkCollection.ReadMarkList(new JsonParser(new StringReader(written.ToString()))).Select(mark => mark.Quote + "|" + mark.Style + "|" + mark.Note));
+			Assert.StartsWith("{\"marksFormatVersion\":\"1.0\",\"marks\":[" + a + "," + b + ",", written.ToString());
+		}
 	}
 }
