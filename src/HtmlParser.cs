@@ -38,6 +38,9 @@ namespace Scriptorium
             // Keeps "idx:entry" as a prefixed name instead of "_idx3a_entry"; the prefixes get
             // declared below.
             document.OptionPreserveXmlNamespaces = true;
+            // The syntax check only fills ParseErrors, which nobody reads, and makes the parse of a
+            // page full of unclosed <p> quadratic: minutes for a large MOBI instead of seconds.
+            document.OptionCheckSyntax = false;
             document.LoadHtml(RemoveNonXmlCharacters(html));
 
             HtmlNode root = EnsureHtmlAndBody(document);
@@ -247,6 +250,10 @@ namespace Scriptorium
         {
             foreach (XCData data in xdoc.DescendantNodes().OfType<XCData>().ToList())
             {
+                if (data.Parent == null)
+                {
+                    continue;
+                }
                 string text = data.Value;
                 if (text.StartsWith("\n"))
                 {
