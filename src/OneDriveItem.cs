@@ -50,8 +50,8 @@ namespace Scriptorium
 						{
 						do switch (json.ReadKeyName()) { case "path": path = json.ReadString(); break; default: json.ReadValue(); break; }
 						while (json.ReadComma());
-						json.ReadObjectEnd();
 						}
+					json.ReadObjectEnd();
 					break;
 
 				// The presence of the "folder" or "file" key decides the kind; exactly one of them
@@ -61,8 +61,8 @@ namespace Scriptorium
 						{
 						do switch (json.ReadKeyName()) { case "childCount": json.ReadInt(); break; default: json.ReadValue(); break; }
 						while (json.ReadComma());
-						json.ReadObjectEnd();
 						}
+					json.ReadObjectEnd();
 					break;
 
 				case "file": isFile = true; json.ReadValue(); break;
@@ -79,8 +79,8 @@ namespace Scriptorium
 							default: json.ReadValue(); break;
 							}
 						while (json.ReadComma());
-						json.ReadObjectEnd();
 						}
+					json.ReadObjectEnd();
 					break;
 
 				case "@odata.nextLink": json.ReadValue(); break;

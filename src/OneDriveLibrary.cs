@@ -321,8 +321,8 @@ namespace Scriptorium
 												default: parser.ReadValue(); break;
 											}
 										} while (parser.ReadComma());
-										parser.ReadObjectEnd();
 									}
+									parser.ReadObjectEnd();
 									break;
 								case "error":
 									AnalyticsTracker.CountError(135);

@@ -14,7 +14,6 @@
 //                                                               (no auth): 202 {"nextExpectedRanges"}, last chunk 201/200 item
 // {p} is the base URL, http://127.0.0.1:PORT/v1.0/ (the /v1.0 part is optional), to be given as SCRIPTORIUM_GRAPH_URL.
 // Every call but the upload URL needs "Authorization: Bearer <token>": any non-empty token is taken except RefusedToken.
-// Item JSON never holds an empty object for folder, parentReference or fileSystemInfo: OneDriveItem.Read can't skip one.
 // A folder's lastModifiedDateTime moves only when it is created or PATCHed, not when its children change: sync
 // compares it with the card's time. Ids are kept in memory (stable across rename); a path first seen gets an id
 // derived from it, so unrenamed items keep their ids across restarts of the server.
