@@ -456,7 +456,7 @@ namespace Scriptorium
 
 				using (HttpClient httpClient = new HttpClient())
 				{
-					string url = await BuildUrlAsync(folder.OneDriveFolderPath + ":/" + fileName + ":/createUploadSession", httpClient);
+					string url = await BuildUrlAsync(folder.GetOneDriveFolderItemPath(fileName) + ":/createUploadSession", httpClient);
 					// With conflictBehavior 'rename', an existing file of the same name is kept
 					// and the new one is stored under a different name, unlike the small-file path
 					// which PUTs straight to the content path.
