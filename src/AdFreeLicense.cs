@@ -85,7 +85,7 @@ namespace Scriptorium
                     AnalyticsTracker.CountPurchaseErrorMsExpirationDifferent();
 
                 if (productLicense.ExpirationDate > licenseExpirationLocal)
-                    AppSettings.Application_setLicenseExpiration(productId, productLicense.ExpirationDate.DateTime);
+                    AppSettings.Application_setLicenseExpiration(productId, productLicense.ExpirationDate.LocalDateTime);
                 else if (productLicense.ExpirationDate == licenseExpirationLocal)
                     {
                     if (DateTime.Now > licenseExpirationLocal
