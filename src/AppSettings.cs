@@ -50,8 +50,8 @@ namespace Scriptorium
                             // "2020.03.07:09:05/…". Because the timestamp comes first, a plain
                             // string comparison orders ids by creation minute.
                             String now = FormatDateString(DateTime.Now);
-                            userIdRoaming = Guid.NewGuid().ToString();
-                            SetStringValueRoaming(userSetting, now + "/" + userIdRoaming);
+                            userIdRoaming = now + "/" + Guid.NewGuid().ToString();
+                            SetStringValueRoaming(userSetting, userIdRoaming);
                         }
 
                         userIdLocal = userIdRoaming;
