@@ -1,6 +1,8 @@
 // Stand-in for the Windows Runtime's Windows.Security namespaces and Windows.System.Profile: hashing and hex on
 // System.Security.Cryptography, the hardware token from /etc/machine-id, and a plain sign-in stand-in (the web
-// account manager and the accounts pane) that always finds the provider, an account and a token for the local user.
+// account manager and the accounts pane) that always finds the provider, an account and a token for the local user,
+// and records a sign-out (printed; the account is then found again only after an interactive sign-in); without a
+// network (SCRIPTORIUM_NETWORK offline) no token is given.
 // The token is "local-token-" + the user name; the local cloud server accepts any bearer token.
 using System;
 using System.Collections.Generic;
@@ -119,8 +121,12 @@ namespace Windows.Security.Credentials
 		public string UserName { get; private set; }
 		public WebAccountProvider WebAccountProvider { get; private set; }
 
+		// Signs the account out of this process: it is not found again until the next interactive sign-in. The
+		// sign-out is printed, as the launcher prints what it opens.
 		public IAsyncAction SignOutAsync ()
 		{
+			WebAuthenticationCoreManager.signedOut.Add(Id);
+			Console.WriteLine("sign-out " + Id);
 			return new TaskAsyncInfo<bool>(Task.FromResult(true));
 		}
 	}
@@ -167,8 +173,11 @@ namespace Windows.Security.Authentication.Web.Core
 	}
 
 	// The local user is the only account; every provider id is found, and a token is given silently and on request.
+	// An account signed out is not found until it signs in again through RequestTokenAsync.
 	public static class WebAuthenticationCoreManager
 	{
+		internal static readonly HashSet<string> signedOut = new HashSet<string>();
+
 		internal static string LocalUser
 		{
 			get { return string.IsNullOrEmpty(Environment.UserName) ? "user" : Environment.UserName; }
@@ -198,18 +207,29 @@ namespace Windows.Security.Authentication.Web.Core
 		// Null for an id other than the local user's, as for an account that is gone from the system.
 		public static IAsyncOperation<WebAccount> FindAccountAsync (WebAccountProvider provider, string webAccountId)
 		{
-			return Done(provider != null && webAccountId == LocalUser ? new WebAccount(provider, LocalUser) : null);
+			return Done(provider != null && webAccountId == LocalUser && !signedOut.Contains(webAccountId) ? new WebAccount(provider, LocalUser) : null);
+		}
+
+		// Without a network (the network stand-in reports no profile) the provider can't be reached: ProviderError.
+		static bool Offline
+		{
+			get { return Windows.Networking.Connectivity.NetworkInformation.GetInternetConnectionProfile() == null; }
 		}
 
 		public static IAsyncOperation<WebTokenRequestResult> GetTokenSilentlyAsync (WebTokenRequest request, WebAccount webAccount)
 		{
 			if (webAccount == null)
 				return Done(new WebTokenRequestResult(WebTokenRequestStatus.UserInteractionRequired, null));
+			if (Offline)
+				return Done(new WebTokenRequestResult(WebTokenRequestStatus.ProviderError, null));
 			return Done(Success(webAccount.WebAccountProvider ?? request.WebAccountProvider));
 		}
 
 		public static IAsyncOperation<WebTokenRequestResult> RequestTokenAsync (WebTokenRequest request)
 		{
+			if (Offline)
+				return Done(new WebTokenRequestResult(WebTokenRequestStatus.ProviderError, null));
+			signedOut.Remove(LocalUser);
 			return Done(Success(request.WebAccountProvider));
 		}
 	}
