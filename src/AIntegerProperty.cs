@@ -39,7 +39,7 @@ namespace Scriptorium
 		protected override string FormatValue(SValue storedValue, CombineKind combine)
 		{
 			if (CombineKind.Level1 <= combine && combine <= CombineKind.Level3)
-				return GetGroupingValue(storedValue, combine).AsString;
+				return string.Format("{0:D}", GetGroupingValue(storedValue, combine).AsInt);
 			if (!storedValue.IsEmpty)
 				return string.Format("{0:D}", storedValue.AsInt);
 			return "";
