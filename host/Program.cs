@@ -198,7 +198,7 @@ namespace Scriptorium.Host
 				case string text: return "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r") + "\"";
 				case bool flag: return flag ? "true" : "false";
 				case IFormattable number when value.GetType().IsPrimitive: return number.ToString(null, CultureInfo.InvariantCulture);
-				case CardTreeNodeWrap2 node: return node.IsFolder ? "folder(" + Describe(node.FormattedGroupingValue) + " #" + node.HtmlElementId + ")" : "book(" + node.DataItem.Key + " #" + node.HtmlElementId + ")";
+				case CardTreeNodeWrap2 node: return node.IsFolder ? "folder(" + (node.ParentFolder == null ? "root" : Describe(node.FormattedGroupingValue)) + " #" + node.HtmlElementId + ")" : "book(" + node.DataItem.Key + " #" + node.HtmlElementId + ")";
 				case CardWrapper card: return "card(" + card.Key + ")";
 				case IStorageItem item: return item.GetType().Name + "(" + item.Path + ")";
 				case IEnumerable list: return "[" + string.Join(", ", list.Cast<object>().Select(Describe)) + "]";
