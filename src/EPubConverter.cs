@@ -673,7 +673,8 @@ namespace Scriptorium
         /// <param name="element"></param>
         private void TranslateElementId(XElement element)
         {
-            if (element.Name.NamespaceName != "http://www.w3.org/2000/svg")
+            // The body keeps the "i<index>" id it was given, which hrefMap holds for the whole item.
+            if (element.Name.NamespaceName != "http://www.w3.org/2000/svg" && element != this.currentItemBody)
             {
                 if (element.Attribute("id") != null)
                 {
