@@ -263,7 +263,8 @@ namespace Scriptorium
 
         private void AddNavLabel(string labelText)
         {
-            labelText = labelText.Trim();
+            // A title comes as HTML (a span per paragraph); the label is its text, tags read as spaces.
+            labelText = System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(labelText, "<[^>]*>", " "), "\\s+", " ")).Trim();
             XElement navLabel = new XElement(XName.Get("navLabel", ncxNs));
             this.currentNavPoint.Add(navLabel);
             XElement navLabelText = new XElement(XName.Get("text", ncxNs));
@@ -395,7 +396,8 @@ namespace Scriptorium
             this._htmlText.Append(' ');
             this._htmlText.Append(attributeName);
             this._htmlText.Append("=\"");
-            this._htmlText.Append(this.Entititize(attributeValue, true));
+            string entitizedValue = this.Entititize(attributeValue, true);
+            this._htmlText.Append(entitizedValue);
             this._htmlText.Append('"');
             if (attributeName == "id")
             {
@@ -406,11 +408,10 @@ namespace Scriptorium
             else if (attributeName == "href")
             {
                 HyperlinkLocation hl = new HyperlinkLocation();
-                // The recorded start assumes the closing quote has just been appended and that
-                // Entititize left the value unchanged; a value containing &, <, > or " is longer
-                // once escaped, so the stored offset would point before the real value.
-                hl.StartIndex = this._htmlText.Length - "'".Length - attributeValue.Length;
-                hl.Length = attributeValue.Length;
+                // The recorded start assumes the closing quote has just been appended; the value
+                // is measured as written, since &, <, > and " are longer once escaped.
+                hl.StartIndex = this._htmlText.Length - "'".Length - entitizedValue.Length;
+                hl.Length = entitizedValue.Length;
                 this._hyperlinkLocations.Add(hl);
             }
         }
@@ -1098,12 +1099,12 @@ namespace Scriptorium
 			{
 				this._rejectTextNode(fbElement, text);
 			});
-            // The name falls back from last name to first name, nickname, home page and email,
-            // taking the first one that is not an empty string.
-            author.Name = BookFileHelper.Sanitize(author.LastName != "" ? author.LastName : author.FirstName != "" ? author.FirstName : author.NickName != "" ? author.NickName : author.HomePage != "" ? author.HomePage : author.Email);
-			// Sanitize's result decides inclusion; an author whose name comes out null is not
-			// added.
-			if (author.Name != null)
+            // The name is "Last, First", else the nickname, home page or email (absent parts are
+            // null, not empty).
+            author.EnsureName();
+            author.Name = BookFileHelper.Sanitize(author.Name);
+			// An author whose name comes out empty is not added.
+			if (author.Name != "")
 			{
 				this.book.Authors.Add(author);
 			}
