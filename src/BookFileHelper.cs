@@ -157,10 +157,9 @@ namespace Scriptorium
             if (value != null)
             {
                 value = value.Replace("\t", " ");
-                // Backslashes and quotes are escaped and newlines turned into spaces before the
-                // control-character strip. Doing it in this order keeps the text usable inside a
-                // double-quoted string.
-                value = value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ");
+                // Newlines are turned into spaces before the control-character strip. Backslashes
+                // and quotes stay: BookManifestBuilder escapes them when it writes the JSON.
+                value = value.Replace("\n", " ");
                 value = Regex.Replace(value, "[\x00-\x1F]", "");
             }
             return value;
@@ -218,7 +217,7 @@ namespace Scriptorium
                 case ".ncx": currentMimetype = mimeNcx; break;
                 case ".png": currentMimetype = mimePng; break;
                 case ".svg": currentMimetype = mimeSvg; break;
-                case ".pdf": currentMimetype = mimePdf; break;
+                case ".pdf": currentMimetype = isZip ? mimePdfZip : mimePdf; break;
                 case ".xml": currentMimetype = mimeXml; break;
                 case ".xhtml": currentMimetype = isZip ? mimeXhtmlZip : mimeXhtml; break;
                 case ".htm":
@@ -687,8 +686,8 @@ namespace Scriptorium
                     bookKey = existingBookKey;
                 }
                 // A folder already named by this key means the same content was imported before.
-                // It is reused only if both its manifest and its layout load, otherwise it is
-                // deleted and the book is converted again.
+                // It is reused only if both its manifest and its layout load (a PDF has no
+                // layout), otherwise it is deleted and the book is converted again.
                 var tryFolder = await targetFolder.TryGetItemAsync(bookKey) as StorageFolder;
                 if (tryFolder != null)
                 {
@@ -696,7 +695,7 @@ namespace Scriptorium
                     AnalyticsTracker.CountAddBookDuplicate();
                     var bookManifest = await BookManifest2.LoadFromDeviceAsync(tryFolder);
                     var bookLayout = await BookLayout.LoadAsync(tryFolder);
-                    if (bookManifest == null || bookLayout == null)
+                    if (bookManifest == null || bookLayout == null && bookManifest.Sections[0] != PdfConverter.fixedSectionName)
                     {
                         AnalyticsTracker.CountError(113);
                         await tryFolder.DeleteAsync(StorageDeleteOption.PermanentDelete);
@@ -705,6 +704,8 @@ namespace Scriptorium
                 }
                 if (tryFolder != null)
                 {
+                    // The working folder holds only the source copy made above.
+                    await bookFolder.DeleteAsync(StorageDeleteOption.PermanentDelete);
                     bookFolder = tryFolder;
                 }
                 else
