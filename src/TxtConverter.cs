@@ -7,7 +7,9 @@ using Windows.UI.Xaml.Documents;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Imaging;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text;
 
 using System.Xml.Linq;
 
@@ -54,6 +56,7 @@ namespace Scriptorium
 				await BookFileHelper.CreateFileByPathAsync(bookFolder, fileName, content);
 				// Book size counts text characters, not the bytes of the written XHTML.
 				book.Size += sectionLength;
+				characterCounts.Add(sectionLength);
 			}
 		}
 
@@ -91,7 +94,7 @@ namespace Scriptorium
 			await book.StoreBookManifest(bookFolder);
 
 			// Store the book layout.
-			StoreBookLayout();
+			await StoreBookLayout();
 		}
 
 		/// <summary>
@@ -144,8 +147,26 @@ namespace Scriptorium
 			}
 		}
 
-		private void StoreBookLayout()
+		/// <summary>
+		/// Writes BookLayout.json with the character count of each section, as the other
+		/// converters do.
+		/// </summary>
+		private async Task StoreBookLayout()
 		{
+			StringBuilder sb = new StringBuilder();
+			sb.AppendLine("{ \"layoutFormatVersion\": \"1.0\",");
+			sb.AppendLine("    \"sectionMeasures\": {");
+			sb.Append("        \"characterCounts\": [");
+			for (int i = 0; i < characterCounts.Count; ++i)
+			{
+				if (i > 0)
+					sb.Append(",");
+				sb.AppendFormat(" {0}", characterCounts[i]);
+			}
+			sb.AppendLine("]");
+			sb.AppendLine("    }");
+			sb.AppendLine("}");
+			await BookFileHelper.CreateFileByPathAsync(bookFolder, "BookLayout.json", sb.ToString());
 		}
 
 		private BookManifestBuilder book;
@@ -154,5 +175,6 @@ namespace Scriptorium
 		private bool loadingFromCloud;
 		private System.IO.TextReader inputText;
 		private STextLine line;
+		private List<long> characterCounts = new List<long>();
 	}
 }
