@@ -173,6 +173,12 @@ namespace Scriptorium
 						AnalyticsTracker.CountError(106);
 					}
 				}
+				else if (System.Text.Unicode.Utf8.IsValid(bytes))
+				{
+					// Text that reads as strict UTF-8 (plain ASCII among it) is UTF-8; the letter
+					// pair statistics below would take its Cyrillic for a foreign code page.
+					encoding = Encoding.UTF8;
+				}
 				else
 				{
 					// Non-XML text is classified by letter pair statistics over the whole buffer,
