@@ -112,7 +112,9 @@ namespace Scriptorium {
             version = Utilities.UnpackInt(header, 0x24);
 
             try {
-                encoding = codepage == 65000 ? Encoding.GetEncoding("ascii") : new UTF8Encoding();
+                // Code page 1252 is the other one MOBI text comes in; it needs the code pages provider.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                encoding = codepage == 65000 ? Encoding.GetEncoding("ascii") : codepage == 1252 ? Encoding.GetEncoding(1252) : new UTF8Encoding();
                 codec = codepage == 65000 ? "ascii" : codepage == 65001 ? "utf-8" : encoding.WebName;
             } catch {
                 encoding = Encoding.UTF8;
