@@ -46,10 +46,9 @@ namespace Scriptorium
                 // "Бизнес/Маркетинг".
                 if (genreNameToToken.TryGetValue(SimplifyName(genreNameOrToken), out token))
                 {
-                    // This reads the label with the indexer, not TryGetValue. Any token stored by
-                    // AddGenreMapping needs a matching AddGenre entry, or this line throws
-                    // KeyNotFoundException.
-                    resGenre = genreTokenToName[token];
+                    // A token stored by AddGenreMapping without an AddGenre entry (foreign_action,
+                    // foreign_other) finds no label, and the name is passed on as given.
+                    genreTokenToName.TryGetValue(token, out resGenre);
                 }
             }
             
@@ -646,7 +645,7 @@ AddGenreMapping("Экономика","economics",449);
 
 AddGenreMapping("Зарубежная деловая литература","foreign_business",6075);
 // "foreign_action" and "foreign_other" are registered only as mapping targets here, and no
-// AddGenre call above registers either token.
+// AddGenre call above registers either token; GetUnifiedGenre passes such names on as given.
 AddGenreMapping("Зарубежные боевики","foreign_action",6293);
 AddGenreMapping("Зарубежные детские книги","foreign_children",6235);
 AddGenreMapping("Современная зарубежная литература","foreign_contemporary",6286);
