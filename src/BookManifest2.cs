@@ -516,7 +516,9 @@ namespace Scriptorium
 
                 if (this.DatePublished != "")
                 {
-                    DateTime datePublished = bookCard.DatePublished;
+                    // A card without a published date (MinValue) takes the manifest's.
+                    if (bookCard.DatePublished == DateTime.MinValue)
+                        bookCard.DatePublished = ConvertTimeFromBBZ(this.DatePublished);
                 }
             }
 
