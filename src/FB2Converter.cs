@@ -867,7 +867,7 @@ namespace Scriptorium
 				case "image":
 					this._parseImageType(fbChildElement, false);
 					break;
-				case "anotation":
+				case "annotation":
 					this._parseAnnotationType(fbChildElement);
 					break;
 				case "section":
