@@ -287,10 +287,10 @@ namespace Scriptorium
 							string entityName = ReadEntityName();
 							if (CurrentChar == ';')
 							{
-								ReadChar();
 								string entityCode;
 								if (HtmlSchema.entities.TryGetValue(entityName, out entityCode))
 								{
+									ReadChar();
 									WriteString("&#", buffer, ref index);
 									WriteString(entityCode, buffer, ref index);
 									WriteString(";", buffer, ref index);
