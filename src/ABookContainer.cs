@@ -173,6 +173,12 @@ namespace Scriptorium
 						AnalyticsTracker.CountError(106);
 					}
 				}
+				else if (System.Text.Unicode.Utf8.IsValid(bytes))
+				{
+					// Text that reads as strict UTF-8 (plain ASCII among it) is UTF-8; the letter
+					// pair statistics below would take its Cyrillic for a foreign code page.
+					encoding = Encoding.UTF8;
+				}
 				else
 				{
 					// Non-XML text is classified by letter pair statistics over the whole buffer,
@@ -281,10 +287,10 @@ namespace Scriptorium
 							string entityName = ReadEntityName();
 							if (CurrentChar == ';')
 							{
-								ReadChar();
 								string entityCode;
 								if (HtmlSchema.entities.TryGetValue(entityName, out entityCode))
 								{
+									ReadChar();
 									WriteString("&#", buffer, ref index);
 									WriteString(entityCode, buffer, ref index);
 									WriteString(";", buffer, ref index);
