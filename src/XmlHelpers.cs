@@ -85,7 +85,7 @@ namespace Scriptorium
 
 		internal static string Entititize(this string value)
 		{
-			return value.Replace("\"", "&quot;").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+			return value.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("<", "&lt;").Replace(">", "&gt;");
 		}
 
 		/// <summary>
