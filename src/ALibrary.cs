@@ -455,7 +455,7 @@ namespace Scriptorium
 		/// success the result is the new book key. On failure it is a message key chosen by
 		/// exception type; more specific catches must stay above the general Exception catch.
 		/// </summary>
-		internal static async Task<string> DownloadBookAsync(string sourceUrl, StorageFile sourceFile, string externalCoverUrl, CardTree2 cardTree, StorageFolder libraryFolder, StorageFolder cacheFolder)
+		internal static async Task<string> DownloadBookAsync(string sourceUrl, StorageFile sourceFile, string externalCoverUrl, CardTree2 cardTree, StorageFolder libraryFolder, StorageFolder cacheFolder, System.Threading.CancellationToken ct = default)
 		{
 			HtmlBridge.InStr(ref sourceUrl, ref externalCoverUrl);
 			string result;
@@ -469,7 +469,7 @@ namespace Scriptorium
 					source = new LocalSource(null, sourceFile, mimeType);
 				}
 				else
-					source = await BookFileHelper.DownloadFileAsync(sourceUrl, null, cacheFolder);
+					source = await BookFileHelper.DownloadFileAsync(sourceUrl, null, cacheFolder, ct);
 
 				// A null cardTree only unpacks the book into the folder and does not register a
 				// card.

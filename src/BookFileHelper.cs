@@ -550,7 +550,7 @@ namespace Scriptorium
             return s1;
         }
 
-        internal static async Task<HttpResponseMessage> XhrNoCacheAsync(string url)
+        internal static async Task<HttpResponseMessage> XhrNoCacheAsync(string url, System.Threading.CancellationToken ct = default)
         {
             using (var client = new HttpClient())
             {
@@ -559,14 +559,14 @@ namespace Scriptorium
                 // Sending a very old If-Modified-Since together with no-cache makes servers and
                 // proxies return the full body instead of a cached copy or a 304.
                 request.Headers.Add("If-Modified-Since", "Mon, 27 Mar 1972 00:00:00 GMT");
-                var response = await client.SendAsync(request);
+                var response = await client.SendAsync(request, ct);
                 return response;
             }
         }
 
-        internal static async Task<LocalSource> DownloadFileAsync(string sourceUrl, string targetFileNameForImage, StorageFolder targetFolder)
+        internal static async Task<LocalSource> DownloadFileAsync(string sourceUrl, string targetFileNameForImage, StorageFolder targetFolder, System.Threading.CancellationToken ct = default)
         {
-            var response = await XhrNoCacheAsync(sourceUrl);
+            var response = await XhrNoCacheAsync(sourceUrl, ct);
 
             using (var stream = await response.Content.ReadAsStreamAsync())
             {

@@ -465,7 +465,7 @@ namespace Scriptorium
 
 			return AsyncInfo.Run(async (ct) =>
 			{
-				return await ALibrary.DownloadBookAsync(sourceUrl, sourceFile, externalCoverUrl, cardTree, libraryFolder, cacheFolder);
+				return await ALibrary.DownloadBookAsync(sourceUrl, sourceFile, externalCoverUrl, cardTree, libraryFolder, cacheFolder, ct);
 			});
 
 		}
