@@ -152,8 +152,8 @@ namespace Scriptorium
                                 }
                                 else
                                 {
-                                    abort = true;
-                                    jsonParser.ReadNull();
+                                    // An empty list, as saved after the last source is deleted.
+                                    jsonParser.ReadArrayEnd();
                                 }
                                 break;
                             // A single unknown key rejects the whole file. Its value is still
