@@ -10,7 +10,7 @@ using Windows.Storage;
 /// Controller of the catalog registry view: lists the registered OPDS sources
 /// and lets the user select, add, edit, delete and reorder them
 /// </summary>
-internal sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
+public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
 {
     /// <summary>
     /// Index into OpdsRegistry.CurrentRegistry.OpdsSources of the highlighted catalog, or -1 for

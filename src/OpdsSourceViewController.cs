@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 /// Controller of the view that adds a new OPDS source to the catalog registry
 /// or edits an existing one
 /// </summary>
-internal sealed class OpdsSourceViewController : IOpdsSourceViewClass
+public sealed class OpdsSourceViewController : IOpdsSourceViewClass
 {
     internal const string jsonCreateNewSource = @"createNewSource";
     internal const string jsonCurrentIndex = @"currentIndex";

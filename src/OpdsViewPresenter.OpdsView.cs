@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Windows.Storage;
 using Windows.Foundation;
 using Windows.System;
-using Windows.Web.Http;
-using Windows.Web.Http.Headers;
 
 namespace Scriptorium
 {
