@@ -126,11 +126,13 @@ namespace Scriptorium.Host
 		void Settle()
 		{
 			var view = (FolderView2)variables["view"];
-			string[] pending = { "updateFolderViewPromise", "updateInProgress", "updatePostponed" };
+			object treeView = typeof(FolderView2).GetField("treeView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+			string[] pending = { "updateFolderViewPromise", "updateInProgress", "updatePostponed", "treeView.refreshPromise", "treeView.refreshIsRunning", "treeView.confirmingUpdatePromise" };
 			DateTime end = DateTime.Now.AddSeconds(10);
 			while (DateTime.Now < end && pending.Any(name =>
 			{
-				object value = typeof(FolderView2).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+				object target = name.StartsWith("treeView.") ? treeView : view;
+				object value = target?.GetType().GetField(name.Substring(name.IndexOf('.') + 1), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 				return value != null && !false.Equals(value);
 			}))
 			{
@@ -198,7 +200,7 @@ namespace Scriptorium.Host
 				case string text: return "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r") + "\"";
 				case bool flag: return flag ? "true" : "false";
 				case IFormattable number when value.GetType().IsPrimitive: return number.ToString(null, CultureInfo.InvariantCulture);
-				case CardTreeNodeWrap2 node: return node.IsFolder ? "folder(" + Describe(node.FormattedGroupingValue) + " #" + node.HtmlElementId + ")" : "book(" + node.DataItem.Key + " #" + node.HtmlElementId + ")";
+				case CardTreeNodeWrap2 node: return node.IsFolder ? "folder(" + (node.ParentFolder == null ? "root" : Describe(node.FormattedGroupingValue)) + " #" + node.HtmlElementId + ")" : "book(" + node.DataItem.Key + " #" + node.HtmlElementId + ")";
 				case CardWrapper card: return "card(" + card.Key + ")";
 				case IStorageItem item: return item.GetType().Name + "(" + item.Path + ")";
 				case IEnumerable list: return "[" + string.Join(", ", list.Cast<object>().Select(Describe)) + "]";
