@@ -1133,7 +1133,7 @@ namespace Scriptorium
         public void OnRemoveFromFolder(CardTreeNodeWrap2 targetParentFolder)
         {
             AnalyticsTracker.CountDragToRemoveFromFolder();
-            DoCommand(false, targetParentFolder, null, LocalizationService.GetString("lib_actionRemove"));
+            DoCommand(false, targetParentFolder, null, "lib_actionRemove");
         }
 
 
