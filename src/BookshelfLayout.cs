@@ -27,7 +27,7 @@ namespace Scriptorium
     /// </summary>
     internal class BookshelfLayout : AFolderLayout
     {
-        private static string imageLocation = "ms-appdata:///local/bookshelves/";
+        private static string imageLocation = "ms-appdata:///local/Bookshelves/";
     
         private FolderView2 folderView;
         private CardGroup folder;
