@@ -103,6 +103,7 @@ namespace Scriptorium
 			// In horizontal mode the breadth is the height, because the grid grows sideways and is
 			// bounded vertically.
 			this.mainCanvasBreadth = this.horizontal ? mainCanvasHeight : mainCanvasWidth;
+			this.lastRequestedCanvasBreadth = this.mainCanvasBreadth;
 
 			// Initialize state for A-Tree Layout
 			this.html = new StringBuilder();
@@ -438,7 +439,7 @@ namespace Scriptorium
 				folderLayoutManager.SetFolderSize(null);
 
 				// Change the current number of rows of the main grid
-				HtmlBridge.ReplaceClass("FolderView", "row-count-1 row-count-2 row-count-3 row-count-4 row-count-5", "row-count-" + this.rowCount);
+				HtmlBridge.ReplaceClass("FolderView", "row-count-1 row-count-2 row-count-3 row-count-4 row-count-5 row-count-6", "row-count-" + this.rowCount);
 
 				// IMPORTANT: If the UI was disposed or if the layout type has changed, we can no longer update it.
 				// Failing to add this test may result in TreeView.GetClassForTreeFolder() being called after this.treeView has been set to null.
@@ -472,6 +473,7 @@ namespace Scriptorium
 			catch (Exception)
 			{
 				AnalyticsTracker.CountError(162);
+				HtmlBridge.ClearEvents();
 			}
 			this.updateInProgress = false;
 		}
