@@ -1024,10 +1024,9 @@ namespace Scriptorium
 			}
 			else
 			{
-				// This mirrors the descending branch of NotifyScroll, but it subtracts from Count
-				// rather than from Count - 1. With 10 members and a stored value of 3, this gives
-				// 7, and the clamp below keeps the result inside 0..Count-1.
-				firstVisible = this.currentFolder.CardGroup.Members.Count - this.cardTree.FirstVisible;
+				// This mirrors the descending branch of NotifyScroll: with 10 members and a stored
+				// value of 3, this gives 9 - 3 = 6.
+				firstVisible = (this.currentFolder.CardGroup.Members.Count - 1) - this.cardTree.FirstVisible;
 			}
 			// The value is clamped so GetMember is never asked for an index past the end. With an
 			// empty folder, Count - 1 is -1 and Math.Max brings the result back to 0.
