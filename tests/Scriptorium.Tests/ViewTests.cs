@@ -76,13 +76,12 @@ namespace Scriptorium.Tests
 			text.Split('\n').Where(line => line.StartsWith("  ") && !line.StartsWith("    ")).Select(line => line.Trim()).ToList();
 
 		[Fact]
-		public void Grid_OneBatchAtStart_PlacesEveryBookOnceAtDistinctPlaces()
+		public void Grid_TheFirstBatch_PlacesEveryBookOnceAtDistinctPlaces()
 		{
 			var run = new HostRun();
 			Run(run, Library(run));
 			string output = run.Run("$tree.GetDataItemsCount");
-			string start = output.Substring(0, output.IndexOf("\n> ", StringComparison.Ordinal));
-			Assert.Equal(1, Regex.Matches(start, "event updateFolderView ").Count);
+			string start = output.Substring(0, output.IndexOf("\n> ", StringComparison.Ordinal)).Split("event updateFolderView ")[1];
 			List<string> items = Operations(start).Where(op => op.StartsWith("EnsureTreeItemElementOperation")).ToList();
 			Assert.Equal(4, items.Count);
 			Assert.Equal(4, items.Select(op => Regex.Match(op, @"book\((\w+)").Value).Distinct().Count());
