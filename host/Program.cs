@@ -126,11 +126,13 @@ namespace Scriptorium.Host
 		void Settle()
 		{
 			var view = (FolderView2)variables["view"];
-			string[] pending = { "updateFolderViewPromise", "updateInProgress", "updatePostponed" };
+			object treeView = typeof(FolderView2).GetField("treeView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+			string[] pending = { "updateFolderViewPromise", "updateInProgress", "updatePostponed", "treeView.refreshPromise", "treeView.refreshIsRunning", "treeView.confirmingUpdatePromise" };
 			DateTime end = DateTime.Now.AddSeconds(10);
 			while (DateTime.Now < end && pending.Any(name =>
 			{
-				object value = typeof(FolderView2).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+				object target = name.StartsWith("treeView.") ? treeView : view;
+				object value = target?.GetType().GetField(name.Substring(name.IndexOf('.') + 1), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 				return value != null && !false.Equals(value);
 			}))
 			{

@@ -103,6 +103,7 @@ namespace Scriptorium
 			// In horizontal mode the breadth is the height, because the grid grows sideways and is
 			// bounded vertically.
 			this.mainCanvasBreadth = this.horizontal ? mainCanvasHeight : mainCanvasWidth;
+			this.lastRequestedCanvasBreadth = this.mainCanvasBreadth;
 
 			// Initialize state for A-Tree Layout
 			this.html = new StringBuilder();
@@ -438,7 +439,7 @@ namespace Scriptorium
 				folderLayoutManager.SetFolderSize(null);
 
 				// Change the current number of rows of the main grid
-				HtmlBridge.ReplaceClass("FolderView", "row-count-1 row-count-2 row-count-3 row-count-4 row-count-5", "row-count-" + this.rowCount);
+				HtmlBridge.ReplaceClass("FolderView", "row-count-1 row-count-2 row-count-3 row-count-4 row-count-5 row-count-6", "row-count-" + this.rowCount);
 
 				// IMPORTANT: If the UI was disposed or if the layout type has changed, we can no longer update it.
 				// Failing to add this test may result in TreeView.GetClassForTreeFolder() being called after this.treeView has been set to null.
@@ -472,6 +473,7 @@ namespace Scriptorium
 			catch (Exception)
 			{
 				AnalyticsTracker.CountError(162);
+				HtmlBridge.ClearEvents();
 			}
 			this.updateInProgress = false;
 		}
@@ -1022,10 +1024,9 @@ namespace Scriptorium
 			}
 			else
 			{
-				// This mirrors the descending branch of NotifyScroll, but it subtracts from Count
-				// rather than from Count - 1. With 10 members and a stored value of 3, this gives
-				// 7, and the clamp below keeps the result inside 0..Count-1.
-				firstVisible = this.currentFolder.CardGroup.Members.Count - this.cardTree.FirstVisible;
+				// This mirrors the descending branch of NotifyScroll: with 10 members and a stored
+				// value of 3, this gives 9 - 3 = 6.
+				firstVisible = (this.currentFolder.CardGroup.Members.Count - 1) - this.cardTree.FirstVisible;
 			}
 			// The value is clamped so GetMember is never asked for an index past the end. With an
 			// empty folder, Count - 1 is -1 and Math.Max brings the result back to 0.
