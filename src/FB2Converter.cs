@@ -1099,12 +1099,12 @@ namespace Scriptorium
 			{
 				this._rejectTextNode(fbElement, text);
 			});
-            // The name is "Last, First", else the nickname, home page or email (absent parts are
-            // null, not empty).
-            author.EnsureName();
-            author.Name = BookFileHelper.Sanitize(author.Name);
-			// An author whose name comes out empty is not added.
-			if (author.Name != "")
+            // The name falls back from last name to first name, nickname, home page and email,
+            // taking the first one that is given (an absent part is null).
+            author.Name = BookFileHelper.Sanitize(!string.IsNullOrEmpty(author.LastName) ? author.LastName : !string.IsNullOrEmpty(author.FirstName) ? author.FirstName : !string.IsNullOrEmpty(author.NickName) ? author.NickName : !string.IsNullOrEmpty(author.HomePage) ? author.HomePage : author.Email);
+			// Sanitize's result decides inclusion; an author whose name comes out null is not
+			// added.
+			if (author.Name != null)
 			{
 				this.book.Authors.Add(author);
 			}

@@ -275,7 +275,7 @@ namespace Scriptorium.Tests
 				Assert.Equal("ru", manifest.GetProperty("language").GetString());
 				Assert.Equal("Серия", manifest.GetProperty("series").GetString());
 				Assert.Equal("2", manifest.GetProperty("seriesNumber").GetString());
-				Assert.Equal(new[] { "Петров, Иван", "Anon" }, manifest.GetProperty("authors").EnumerateArray().Select(author => author.GetProperty("name").GetString()));
+				Assert.Equal(new[] { "Петров", "Anon" }, manifest.GetProperty("authors").EnumerateArray().Select(author => author.GetProperty("name").GetString()));
 				Assert.Equal("<center class=\"annotation\"><div class=\"p\">Про \"кавычки\" и \\ слэш.</div></center>", manifest.GetProperty("description").GetString());
 				Assert.Equal(Convert.FromBase64String(Books.Png1x1), File.ReadAllBytes(Path.Combine(folder, "images", "cover.png")));
 				var card = Json(Path.Combine(folder, "BookMetadata.json"));
