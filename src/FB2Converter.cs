@@ -263,8 +263,8 @@ namespace Scriptorium
 
         private void AddNavLabel(string labelText)
         {
-            // A title comes as HTML (a span per paragraph); the label is its text, tags read as spaces.
-            labelText = System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(labelText, "<[^>]*>", " "), "\\s+", " ")).Trim();
+            // A title comes as HTML (a span per paragraph); the label is its text.
+            labelText = PlainText(labelText);
             XElement navLabel = new XElement(XName.Get("navLabel", ncxNs));
             this.currentNavPoint.Add(navLabel);
             XElement navLabelText = new XElement(XName.Get("text", ncxNs));
@@ -1126,8 +1126,8 @@ namespace Scriptorium
         
         private string _parseTextFieldTypeForMetadata(XElement fbElement)
 		{
-            // The title is written into the HTML as a book heading, and the same text is returned
-            // for the manifest.
+            // The title is written into the HTML as a book heading, and its text is returned for
+            // the manifest.
             this._createElement("h1", "title book-title");
             this._completeOpeningTag(false);
             int tc = this._htmlTexts.Count;
@@ -1137,7 +1137,13 @@ namespace Scriptorium
             // zero if a split shrank the builder meanwhile.
             string st = this._htmlText.ToString(tx, Math.Max(this._htmlText.Length - tx,0));
             this._closeElement("h1");
-            return BookFileHelper.Sanitize(st.Trim());
+            return BookFileHelper.Sanitize(PlainText(st));
+        }
+
+        // The text of an HTML fragment written by this converter: tags read as spaces, entities decoded.
+        private static string PlainText(string html)
+        {
+            return System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, "<[^>]*>", " "), "\\s+", " ")).Trim();
         }
         
         private void _parseDateType(XElement fbElement, bool isBookDate)

@@ -70,7 +70,7 @@ namespace Scriptorium.Tests
 			{
 				string text = "<?xml version=\"1.0\" encoding=\"" + encoding + "\"?>\n<FictionBook xmlns=\"http://www.gribuser.ru/xml/fictionbook/2.0\" xmlns:l=\"http://www.w3.org/1999/xlink\">"
 					+ "<description><title-info><genre>" + genre + "</genre><author><first-name>Иван</first-name><last-name>Петров</last-name></author><author><nickname>Anon</nickname></author>"
-					+ "<book-title>Маленькая книга</book-title><annotation><p>Про \"кавычки\" и \\ слэш.</p></annotation><coverpage><image l:href=\"#cover.png\"/></coverpage>"
+					+ "<book-title>Маленькая &lt;книга&gt;</book-title><annotation><p>Про \"кавычки\" и \\ слэш.</p></annotation><coverpage><image l:href=\"#cover.png\"/></coverpage>"
 					+ "<date value=\"2001-02-03\">2001</date><lang>ru</lang><sequence name=\"Серия\" number=\"2\"/></title-info></description>"
 					+ "<body><title><p>Маленькая книга</p></title><section id=\"s1\"><title><p>Глава 1</p></title>"
 					+ "<p>Текст<a l:href=\"#n1\" type=\"note\">1</a> и <a l:href=\"http://example.com/?a=1&amp;b=2\">ссылка</a>.</p></section>"
@@ -271,7 +271,7 @@ namespace Scriptorium.Tests
 			{
 				string folder = Path.Combine(run.Library, key);
 				var manifest = Json(Path.Combine(folder, "BookManifest.json"));
-				Assert.Equal("Маленькая книга", manifest.GetProperty("title").GetString());
+				Assert.Equal("Маленькая <книга>", manifest.GetProperty("title").GetString());
 				Assert.Equal("ru", manifest.GetProperty("language").GetString());
 				Assert.Equal("Серия", manifest.GetProperty("series").GetString());
 				Assert.Equal("2", manifest.GetProperty("seriesNumber").GetString());
