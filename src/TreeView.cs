@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -410,7 +411,7 @@ namespace Scriptorium
                     "id", treeFolder.HtmlElementId.ToString(),
                     "class", this.GetClassForTreeFolder(treeFolder),
                     "icon", GetIconForProperty(treeFolder.CardGroup.GroupingProperty),
-                    "title", treeFolder.CardGroup.GroupingProperty == null ? LocalizationService.GetString("lib_btn_gotolibraryview") : treeFolder.FormattedGroupingValue
+                    "title", WebUtility.HtmlEncode(treeFolder.CardGroup.GroupingProperty == null ? LocalizationService.GetString("lib_btn_gotolibraryview") : treeFolder.FormattedGroupingValue)
                 );
 
             return html.ToString();
@@ -488,8 +489,8 @@ namespace Scriptorium
                     "id", treeItem.HtmlElementId.ToString(),
                     "class", this.GetClassForTreeItem(treeItem),
                     "style", this.GetStyleForTreeItem(treeItem),
-                    "author", book.FirstAuthor,
-                    "title", book.Title
+                    "author", WebUtility.HtmlEncode(book.FirstAuthor),
+                    "title", WebUtility.HtmlEncode(book.Title)
                 );
 
             return html.ToString();

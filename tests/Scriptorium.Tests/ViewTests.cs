@@ -112,8 +112,9 @@ namespace Scriptorium.Tests
 		public void Tree_StartsAndEndsTheBatch_AndAFolderOpensAndCloses()
 		{
 			var run = new HostRun();
-			var script = Library(run).Concat(ByAuthor).Concat(new[] { "$view.LayoutType = \"TreeView\"" })
-				.Concat(Tap("treefolder-opener", "$adams", 10, 10)).Concat(Tap("treefolder-opener", "$adams", 10, 10));
+			var script = Library(run, "Adams", "Apple &amp; &lt;Pie&gt;", "Adams", "Birch", "Brown", "Cedar").Concat(ByAuthor).Concat(new[] { "$view.LayoutType = \"TreeView\"" })
+				.Concat(Tap("treefolder-opener", "$adams", 10, 10)).Concat(Tap("treefolder-opener", "$adams", 10, 10))
+				.Concat(new[] { "$apple = $adams.GetMember 1", "$view.GetHtmlForTreeItem $apple false" });
 			string output = Run(run, script);
 			List<string> first = Operations(After(output, "$view.LayoutType = \"TreeView\""));
 			Assert.StartsWith("StartTreeViewOperation Op=101", first[0]);
@@ -128,6 +129,7 @@ namespace Scriptorium.Tests
 			Assert.Matches("class=\"treefolder folderopened\"><DIV class=\"treefolder-header\">.*Adams", opened);
 			string closed = After(output, Pointer("Up", "treefolder-opener", "$adams", 10, 10), 1);
 			Assert.DoesNotContain(Operations(closed), op => op.StartsWith("EnsureTreeItemOperation"));
+			Assert.Contains("<DIV class=\\\"treeitem-title\\\">Apple &amp; &lt;Pie&gt;</DIV>", run.Results.Last(line => line.Contains("treeitem-title")));
 		}
 
 		[Fact]
