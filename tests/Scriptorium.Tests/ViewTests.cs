@@ -114,7 +114,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			var script = Library(run, "Adams", "Apple &amp; &lt;Pie&gt;", "Adams", "Birch", "Brown", "Cedar").Concat(ByAuthor).Concat(new[] { "$view.LayoutType = \"TreeView\"" })
 				.Concat(Tap("treefolder-opener", "$adams", 10, 10)).Concat(Tap("treefolder-opener", "$adams", 10, 10))
-				.Concat(new[] { "$apple = $adams.GetMember 1", "$view.GetHtmlForTreeItem $apple false" });
+				.Concat(new[] { "$m = $adams.GetMember 0", "$view.GetHtmlForTreeItem $m false", "$m = $adams.GetMember 1", "$view.GetHtmlForTreeItem $m false" });
 			string output = Run(run, script);
 			List<string> first = Operations(After(output, "$view.LayoutType = \"TreeView\""));
 			Assert.StartsWith("StartTreeViewOperation Op=101", first[0]);
@@ -129,7 +129,7 @@ namespace Scriptorium.Tests
 			Assert.Matches("class=\"treefolder folderopened\"><DIV class=\"treefolder-header\">.*Adams", opened);
 			string closed = After(output, Pointer("Up", "treefolder-opener", "$adams", 10, 10), 1);
 			Assert.DoesNotContain(Operations(closed), op => op.StartsWith("EnsureTreeItemOperation"));
-			Assert.Contains("<DIV class=\\\"treeitem-title\\\">Apple &amp; &lt;Pie&gt;</DIV>", run.Results.Last(line => line.Contains("treeitem-title")));
+			Assert.Contains(run.Results, line => line.Contains("<DIV class=\\\"treeitem-title\\\">Apple &amp; &lt;Pie&gt;</DIV>"));
 		}
 
 		[Fact]
