@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 
 namespace Scriptorium.Tests
@@ -38,6 +39,26 @@ namespace Scriptorium.Tests
 
 		// The lines the host printed for the result of each command, in order.
 		public List<string> Results => Output.Split('\n').Where(line => line.StartsWith("= ")).Select(line => line.Substring(2)).ToList();
+
+		// An EPUB of one chapter with the given title, author and body markup.
+		public static byte[] Epub(string title, string author, string body)
+		{
+			var epub = new MemoryStream();
+			using (var zip = new ZipArchive(epub, ZipArchiveMode.Create))
+			{
+				void Add(string name, string text)
+				{
+					using var writer = new StreamWriter(zip.CreateEntry(name, CompressionLevel.NoCompression).Open());
+					writer.Write(text);
+				}
+				Add("mimetype", "application/epub+zip");
+				Add("META-INF/container.xml", "<container version=\"1.0\" xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\" media-type=\"application/oebps-package+xml\"/></rootfiles></container>");
+				Add("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"2.0\" unique-identifier=\"id\"><metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>" + title + "</dc:title><dc:creator>" + author + "</dc:creator><dc:identifier id=\"id\">urn:x:" + title + "</dc:identifier></metadata>"
+					+ "<manifest><item id=\"c1\" href=\"c1.xhtml\" media-type=\"application/xhtml+xml\"/></manifest><spine><itemref idref=\"c1\"/></spine></package>");
+				Add("c1.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>One</title></head><body>" + body + "</body></html>");
+			}
+			return epub.ToArray();
+		}
 
 		public string Write(string name, byte[] content)
 		{

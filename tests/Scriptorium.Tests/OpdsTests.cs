@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -125,24 +124,7 @@ namespace Scriptorium.Tests
 		}
 
 		// An EPUB of one chapter.
-		static byte[] MakeEpub()
-		{
-			var epub = new MemoryStream();
-			using (var zip = new ZipArchive(epub, ZipArchiveMode.Create))
-			{
-				void Add(string name, string text)
-				{
-					using var writer = new StreamWriter(zip.CreateEntry(name, CompressionLevel.NoCompression).Open());
-					writer.Write(text);
-				}
-				Add("mimetype", "application/epub+zip");
-				Add("META-INF/container.xml", "<container version=\"1.0\" xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\" media-type=\"application/oebps-package+xml\"/></rootfiles></container>");
-				Add("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"2.0\" unique-identifier=\"id\"><metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>Alice</dc:title><dc:creator>Lewis Carroll</dc:creator><dc:identifier id=\"id\">urn:t:alice</dc:identifier></metadata>"
-					+ "<manifest><item id=\"c1\" href=\"c1.xhtml\" media-type=\"application/xhtml+xml\"/></manifest><spine><itemref idref=\"c1\"/></spine></package>");
-				Add("c1.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>One</title></head><body><h1>Down the Rabbit-Hole</h1><p>Alice was beginning to get very tired.</p></body></html>");
-			}
-			return epub.ToArray();
-		}
+		static byte[] MakeEpub() => HostRun.Epub("Alice", "Lewis Carroll", "<h1>Down the Rabbit-Hole</h1><p>Alice was beginning to get very tired.</p>");
 
 		// A user's registry file with these sources; both promotable built-in catalogs count as already promoted.
 		static void WriteRegistry(HostRun run, params (string title, string href)[] sources)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Xunit;
@@ -44,24 +43,8 @@ namespace Scriptorium.Tests
 		static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);
 
 		// An EPUB of one chapter, for importing through the host.
-		static string WriteEpub(HostRun run)
-		{
-			var epub = new MemoryStream();
-			using (var zip = new ZipArchive(epub, ZipArchiveMode.Create))
-			{
-				void Add(string name, string text)
-				{
-					using var writer = new StreamWriter(zip.CreateEntry(name, CompressionLevel.NoCompression).Open());
-					writer.Write(text);
-				}
-				Add("mimetype", "application/epub+zip");
-				Add("META-INF/container.xml", "<container version=\"1.0\" xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\" media-type=\"application/oebps-package+xml\"/></rootfiles></container>");
-				Add("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"2.0\" unique-identifier=\"id\"><metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>Needle Book</dc:title><dc:creator>Ann Author</dc:creator><dc:identifier id=\"id\">urn:x:1</dc:identifier></metadata>"
-					+ "<manifest><item id=\"c1\" href=\"c1.xhtml\" media-type=\"application/xhtml+xml\"/></manifest><spine><itemref idref=\"c1\"/></spine></package>");
-				Add("c1.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>One</title></head><body><h1>Chapter One</h1><p>Alpha beta</p><p>Gamma needle one</p></body></html>");
-			}
-			return run.Write("tiny.epub", epub.ToArray());
-		}
+		static string WriteEpub(HostRun run) =>
+			run.Write("tiny.epub", HostRun.Epub("Needle Book", "Ann Author", "<h1>Chapter One</h1><p>Alpha beta</p><p>Gamma needle one</p>"));
 
 		// Two A5 pages of text in Helvetica, the second with the word "needle".
 		static byte[] MakePdf()
