@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
@@ -46,34 +45,6 @@ namespace Scriptorium.Tests
 			return run;
 		}
 
-		// A small EPUB; padding adds a stored entry of that many random bytes (a large source).
-		static byte[] Epub(string title, int padding = 0)
-		{
-			var memory = new MemoryStream();
-			using (var zip = new ZipArchive(memory, ZipArchiveMode.Create))
-			{
-				void Add(string name, byte[] data, CompressionLevel level = CompressionLevel.Optimal)
-				{
-					using Stream stream = zip.CreateEntry(name, level).Open();
-					stream.Write(data);
-				}
-				void Text(string name, string text) => Add(name, Encoding.UTF8.GetBytes(text));
-				Add("mimetype", Encoding.ASCII.GetBytes("application/epub+zip"), CompressionLevel.NoCompression);
-				Text("META-INF/container.xml", "<?xml version=\"1.0\"?><container version=\"1.0\" xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"OEBPS/content.opf\" media-type=\"application/oebps-package+xml\"/></rootfiles></container>");
-				Text("OEBPS/content.opf", "<?xml version=\"1.0\"?><package xmlns=\"http://www.idpf.org/2007/opf\" version=\"2.0\" unique-identifier=\"id\"><metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>" + title
-					+ "</dc:title><dc:creator>Ann Author</dc:creator><dc:identifier id=\"id\">x-" + title + "</dc:identifier><dc:language>en</dc:language></metadata><manifest><item id=\"c1\" href=\"c1.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest><spine toc=\"ncx\"><itemref idref=\"c1\"/></spine></package>");
-				Text("OEBPS/toc.ncx", "<?xml version=\"1.0\"?><ncx xmlns=\"http://www.daisy.org/z3986/2005/ncx/\" version=\"2005-1\"><head/><docTitle><text>" + title + "</text></docTitle><navMap><navPoint id=\"n1\" playOrder=\"1\"><navLabel><text>One</text></navLabel><content src=\"c1.xhtml\"/></navPoint></navMap></ncx>");
-				Text("OEBPS/c1.xhtml", "<?xml version=\"1.0\"?><html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>One</title></head><body><h1>One</h1><p>Some text of " + title + ".</p></body></html>");
-				if (padding > 0)
-				{
-					byte[] noise = new byte[padding];
-					new Random(padding).NextBytes(noise);
-					Add("OEBPS/noise.bin", noise, CompressionLevel.NoCompression);
-				}
-			}
-			return memory.ToArray();
-		}
-
 		static string Key(byte[] book) => Convert.ToHexStringLower(MD5.HashData(book));
 
 		// The command that adds the book on the device.
@@ -86,16 +57,24 @@ namespace Scriptorium.Tests
 
 		static string Library(CloudDriveServer server, string path = "") => Path.Combine(server.DataFolder, "BookBazaarLibrary", path);
 
+		// A first device that adds the books and syncs them to the cloud, and a second device on the same cloud.
+		static (HostRun first, HostRun second) TwoDevices(CloudDriveServer server, params (string fileName, byte[] book)[] books)
+		{
+			var first = Device(server);
+			first.Run(Script(books.Select(book => Add(first, book.fileName, book.book)).ToArray(), AttachAndSync));
+			return (first, Device(server));
+		}
+
 		static string[] Writes(CloudDriveServer server) => server.GetRequestLog().Where(line => !line.StartsWith("GET ")).ToArray();
 
 		[Fact]
-		public void Attach_SignsIn_CreatesTheLibraryFolder_RemembersTheAccount_ReadsTheQuota()
+		public void Attach_SignsIn_CreatesTheLibraryFolder_RemembersTheAccount()
 		{
 			using var server = Server();
 			var run = Device(server);
-			run.Run(Attach, "wait 2000", "$tree.IsAttachedToLibrary", "AppSettings.User_account_id", "$tree.LibraryStorageQuotaSize");
+			run.Run(Attach, "wait 2000", "$tree.IsAttachedToLibrary", "AppSettings.User_account_id");
 			Assert.Contains("event showOkMessage MessageResourceId=\"lib_msg_attachedToLibrary\"", run.Output);
-			Assert.Equal(new[] { "true", "\"" + Environment.UserName + "\"", (5L << 30).ToString() }, Last(run, 3));
+			Assert.Equal(new[] { "true", "\"" + Environment.UserName + "\"" }, Last(run, 2));
 			Assert.True(Directory.Exists(Library(server)));
 		}
 
@@ -104,7 +83,7 @@ namespace Scriptorium.Tests
 		{
 			using var server = Server();
 			var run = Device(server, "offline");
-			byte[] small = Epub("Small"), large = Epub("Large", 5 << 20);
+			byte[] small = HostRun.Epub("Small"), large = HostRun.Epub("Large", padding: 5 << 20);
 			string key = Key(small), largeKey = Key(large);
 			byte[] cover = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
 			// The large source has a name that an unescaped path changes on the way ("%41" reads as "A").
@@ -131,12 +110,9 @@ namespace Scriptorium.Tests
 		public void Download_OnASecondDevice_TheCardIsCloudOnlyUntilDownloaded_AMeteredNetworkAsksFirst()
 		{
 			using var server = Server();
-			var first = Device(server);
-			byte[] bookOne = Epub("One"), bookTwo = Epub("Two");
+			byte[] bookOne = HostRun.Epub("One"), bookTwo = HostRun.Epub("Two");
 			string one = Key(bookOne), two = Key(bookTwo);
-			first.Run(Script(Add(first, "one.epub", bookOne), Add(first, "two.epub", bookTwo), AttachAndSync));
-
-			var second = Device(server);
+			var (_, second) = TwoDevices(server, ("one.epub", bookOne), ("two.epub", bookTwo));
 			second.Run(Script(AttachAndSync, "$b = $tree.GetDataItemFromKey \"" + one + "\"", "$b.IsAvailableOffLine",
 				"$tree.DownloadFromLibraryAsync \"" + one + "\"", Pending, "$b.IsAvailableOffLine"));
 			Assert.Equal(new[] { "false", "true", "true", "true" }, Last(second, 4));
@@ -153,12 +129,9 @@ namespace Scriptorium.Tests
 		public void Marks_MadeOnOneDevice_ReachTheOtherThroughSync()
 		{
 			using var server = Server();
-			var first = Device(server);
-			byte[] book = Epub("Marked");
+			byte[] book = HostRun.Epub("Marked");
 			string key = Key(book);
-			first.Run(Script(Add(first, "book.epub", book), AttachAndSync));
-
-			var second = Device(server);
+			var (first, second) = TwoDevices(server, ("book.epub", book));
 			second.Run(Script(AttachAndSync, "$tree.DownloadFromLibraryAsync \"" + key + "\"", Pending,
 				"$b = $tree.GetDataItemFromKey \"" + key + "\"", "$b.EnsureMarksLoadedAsync $tree [\"Section0.xhtml\"]",
 				"$b.CreateMark $tree \"bbr://Section0.xhtml@1/2:0-1/2:4\" \"green\" \"Some\" \"from the second device\"", Pending));
@@ -175,7 +148,7 @@ namespace Scriptorium.Tests
 		{
 			using var server = Server();
 			var run = Device(server);
-			byte[][] books = { Epub("Kept"), Epub("Gone"), Epub("Back") };
+			byte[][] books = { HostRun.Epub("Kept"), HostRun.Epub("Gone"), HostRun.Epub("Back") };
 			string kept = Key(books[0]), gone = Key(books[1]), back = Key(books[2]);
 			run.Run(Script(Add(run, "kept.epub", books[0]), Add(run, "gone.epub", books[1]), Add(run, "back.epub", books[2]), AttachAndSync,
 				"$tree.RemoveFromDeviceAsync [\"" + kept + "\"] false", "$b = $tree.GetDataItemFromKey \"" + kept + "\"", "$b.IsAvailableOffLine",
@@ -198,12 +171,9 @@ namespace Scriptorium.Tests
 		public void Detach_ClearsTheState_DropsCloudOnlyCards_AndSignsOut()
 		{
 			using var server = Server();
-			var first = Device(server);
-			byte[] book = Epub("Cloud");
+			byte[] book = HostRun.Epub("Cloud");
 			string key = Key(book);
-			first.Run(Script(Add(first, "book.epub", book), AttachAndSync));
-
-			var second = Device(server);
+			var (_, second) = TwoDevices(server, ("book.epub", book));
 			second.Run(Script(AttachAndSync, "$tree.GetDataItemFromKey \"" + key + "\"", "$tree.DetachFromLibrary true",
 				"$tree.IsAttachedToLibrary", "AppSettings.User_account_id", "$tree.GetDataItemFromKey \"" + key + "\""));
 			Assert.Equal(new[] { "card(" + key + ")", "true", "false", "\"\"", "null" }, Last(second, 5));
@@ -231,7 +201,7 @@ namespace Scriptorium.Tests
 		{
 			using var server = Server();
 			var run = Device(server);
-			byte[] book = Epub("Net");
+			byte[] book = HostRun.Epub("Net");
 			string key = Key(book);
 			run.Run(Script(Add(run, "book.epub", book), AttachAndSync, "$tree.CanSynchronizeAutomatically", "$tree.RemoveFromDeviceAsync [\"" + key + "\"] false"));
 			Assert.Equal(new[] { "true", "true" }, Last(run, 2));

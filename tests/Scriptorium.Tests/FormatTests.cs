@@ -182,26 +182,12 @@ namespace Scriptorium.Tests
 				new StbImageWriteSharp.ImageWriter().WriteJpg(pixels, 400, 300, StbImageWriteSharp.ColorComponents.RedGreenBlue, output, 90);
 				return output.ToArray();
 			}
-
-			// A one-page PDF, 300x400 points, with a title and an author in its document info.
-			internal static byte[] Pdf()
-			{
-				var output = new MemoryStream();
-				var document = new iTextSharp.text.Document(new iTextSharp.text.Rectangle(300, 400));
-				iTextSharp.text.pdf.PdfWriter.GetInstance(document, output);
-				document.AddTitle("Tiny PDF");
-				document.AddAuthor("Jane Doe");
-				document.Open();
-				document.Add(new iTextSharp.text.Paragraph("Hello PDF"));
-				document.Close();
-				return output.ToArray();
-			}
 		}
 
 		static string Import(string file) => "CardTree2.DownloadBookAsync null file:" + file + " null $tree $lib $cache";
 
-		// What each command answered, after the two answers of the host's start.
-		static List<string> Answers(HostRun run) => run.Results.Skip(2).Select(answer => answer.Trim('"')).ToList();
+		// What each command answered, a string without its quotes.
+		static List<string> Unquoted(HostRun run) => run.Answers.Select(answer => answer?.Trim('"')).ToList();
 
 		static JsonElement Json(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
 
@@ -228,7 +214,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			byte[] epub = Books.Epub(false);
 			run.Run("$k = " + Import(run.Write("tiny.epub", epub)), "NcxReader.LoadNcxAsync $lib $k \"TableOfContents.ncx\"", Import(run.Write("tiny3.epub", Books.Epub(true))));
-			var answers = Answers(run);
+			var answers = Unquoted(run);
 
 			Assert.Equal(Convert.ToHexString(MD5.HashData(epub)).ToLowerInvariant(), answers[0]);
 			string folder = Path.Combine(run.Library, answers[0]);
@@ -265,7 +251,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			run.Run("$k = " + Import(run.Write("tiny.fb2", Books.Fb2())), "NcxReader.LoadNcxAsync $lib $k \"TableOfContents.ncx\"",
 				Import(run.Write("tiny1251.fb2", Books.Fb2("windows-1251"))), Import(run.Write("tiny.fb2.zip", Books.Zip(("tiny.fb2", Books.Fb2())))));
-			var answers = Answers(run);
+			var answers = Unquoted(run);
 
 			foreach (string key in new[] { answers[0], answers[2], answers[3] })
 			{
@@ -299,7 +285,7 @@ namespace Scriptorium.Tests
 				Import(run.Write("cp1251.txt", Encoding.GetEncoding(1251).GetBytes(Books.TxtText))),
 				Import(run.Write("zipped.zip", Books.Zip(("tiny.txt", Encoding.UTF8.GetBytes(Books.TxtText))))));
 
-			foreach (string key in Answers(run).Take(3))
+			foreach (string key in Unquoted(run).Take(3))
 			{
 				string folder = Path.Combine(run.Library, key);
 				Assert.Equal("<section><p>\u00A0\u00A0Indented line</p><p>Привет, мир! Съешь же ещё этих мягких французских булок.</p><p>Last line</p></section>",
@@ -314,7 +300,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			run.Run("$k = " + Import(run.Write("tiny.mobi", Books.Mobi())), "NcxReader.LoadNcxAsync $lib $k \"TableOfContents.ncx\"",
 				Import(run.Write("western.prc", Books.Mobi(1252))), Import(run.Write("locked.azw", Books.Mobi(crypto: 2))));
-			var answers = Answers(run);
+			var answers = Unquoted(run);
 
 			string folder = Path.Combine(run.Library, answers[0]);
 			var manifest = Json(Path.Combine(folder, "BookManifest.json"));
@@ -341,9 +327,9 @@ namespace Scriptorium.Tests
 		public void Pdf_PlainAndZipped_GetTheFirstPageAsCover_AndTitleAndAuthorFromTheDocumentInfo()
 		{
 			var run = new HostRun();
-			run.Run(Import(run.Write("tiny.pdf", Books.Pdf())), Import(run.Write("inzip.zip", Books.Zip(("tiny.pdf", Books.Pdf())))),
-				Import(run.Write("named.pdf.zip", Books.Zip(("tiny.pdf", Books.Pdf())))));
-			var answers = Answers(run);
+			run.Run(Import(run.Write("tiny.pdf", HostRun.Pdf())), Import(run.Write("inzip.zip", Books.Zip(("tiny.pdf", HostRun.Pdf())))),
+				Import(run.Write("named.pdf.zip", Books.Zip(("tiny.pdf", HostRun.Pdf())))));
+			var answers = Unquoted(run);
 
 			foreach (string key in answers.Take(3))
 			{
@@ -353,7 +339,7 @@ namespace Scriptorium.Tests
 				Assert.Equal("Jane Doe", manifest.GetProperty("authors")[0].GetProperty("name").GetString());
 				Assert.Equal(new[] { "PDF" }, Strings(manifest.GetProperty("sections")));
 				var cover = StbImageSharp.ImageInfo.FromStream(File.OpenRead(Path.Combine(folder, "CoverImage.png"))).Value;
-				Assert.Equal((600, 800), (cover.Width, cover.Height));
+				Assert.Equal((564, 800), (cover.Width, cover.Height));
 			}
 			// The zip gives way to the PDF it held.
 			Assert.Equal(new[] { "inzip.pdf" }, Directory.GetFiles(Path.Combine(run.Library, answers[1]), "*.*z*").Concat(Directory.GetFiles(Path.Combine(run.Library, answers[1]), "*.pdf")).Select(Path.GetFileName));
@@ -364,10 +350,10 @@ namespace Scriptorium.Tests
 		public void ImportingTheSameFileAgain_KeepsTheBookWithItsMarks_AndLeavesNoWorkingFolder()
 		{
 			var run = new HostRun();
-			string pdf = run.Write("tiny.pdf", Books.Pdf());
+			string pdf = run.Write("tiny.pdf", HostRun.Pdf());
 			run.Run("$k = " + Import(pdf), "$c = $tree.GetDataItemFromKey $k", "$c.EnsureMarksLoadedAsync $tree [\"PDF\"]",
 				"$c.CreateMark $tree \"PDF#1\" \"mark-yellow\" \"Hello\" \"my note\"", "$tree.SaveStateAsync \"test\"", Import(pdf), "$tree.GetDataItemsCount");
-			var answers = Answers(run);
+			var answers = Unquoted(run);
 
 			Assert.Equal(answers[0], answers[5]);
 			Assert.Equal("2", answers[6]);
@@ -382,7 +368,7 @@ namespace Scriptorium.Tests
 			string big = run.Write("big.jpg", Books.BigJpeg()), small = run.Write("small.png", Convert.FromBase64String(Books.Png1x1));
 			run.Run("$k = " + Import(run.Write("tiny.epub", Books.Epub(false))), "$c = $tree.GetDataItemFromKey $k",
 				"$c.ReplaceCoverImageAsync $tree file:" + big, "$c.ReplaceCoverImageAsync $tree file:" + small, "$c.ReplaceCoverImageAsync $tree file:" + big);
-			var answers = Answers(run);
+			var answers = Unquoted(run);
 
 			Assert.Equal(new[] { "true", "true", "true" }, answers.Skip(2).Take(3));
 			string folder = Path.Combine(run.Library, answers[0]);
@@ -401,7 +387,7 @@ namespace Scriptorium.Tests
 			run.Run(Import(run.Write("junk.epub", Encoding.ASCII.GetBytes("this is not a book\n"))),
 				Import(run.Write("nobook.zip", Books.Zip(("readme.md", Encoding.ASCII.GetBytes("no book here"))))));
 
-			Assert.Equal(new[] { "library_unspecifiedError", "library_unknownFormat" }, Answers(run).Take(2));
+			Assert.Equal(new[] { "library_unspecifiedError", "library_unknownFormat" }, Unquoted(run).Take(2));
 			Assert.Equal(new[] { "a36c8f7e4e0cb78250d10c94ee6daf71" }, LeftInLibrary(run));
 		}
 

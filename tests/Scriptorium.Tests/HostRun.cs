@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 
 namespace Scriptorium.Tests
 {
@@ -40,24 +41,65 @@ namespace Scriptorium.Tests
 		// The lines the host printed for the result of each command, in order.
 		public List<string> Results => Output.Split('\n').Where(line => line.StartsWith("= ")).Select(line => line.Substring(2)).ToList();
 
-		// An EPUB of one chapter with the given title, author and body markup.
-		public static byte[] Epub(string title, string author, string body)
+		// What the host answered to each command, in order: the value after "= ", the "! error" line, or null for none.
+		public List<string> Answers
+		{
+			get
+			{
+				var answers = new List<string>();
+				foreach (string line in Output.Split('\n'))
+				{
+					if (line.StartsWith("> ")) answers.Add(null);
+					else if (answers.Count > 0 && answers[^1] == null && (line.StartsWith("= ") || line.StartsWith("! "))) answers[^1] = line.StartsWith("= ") ? line.Substring(2) : line;
+				}
+				return answers;
+			}
+		}
+
+		// An EPUB of one chapter with the given title, author and body markup; padding adds a stored entry of that many
+		// random bytes (a large source).
+		public static byte[] Epub(string title, string author = "Ann Author", string body = null, int padding = 0)
 		{
 			var epub = new MemoryStream();
 			using (var zip = new ZipArchive(epub, ZipArchiveMode.Create))
 			{
-				void Add(string name, string text)
+				void Add(string name, byte[] data)
 				{
-					using var writer = new StreamWriter(zip.CreateEntry(name, CompressionLevel.NoCompression).Open());
-					writer.Write(text);
+					using Stream stream = zip.CreateEntry(name, CompressionLevel.NoCompression).Open();
+					stream.Write(data);
 				}
-				Add("mimetype", "application/epub+zip");
-				Add("META-INF/container.xml", "<container version=\"1.0\" xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\" media-type=\"application/oebps-package+xml\"/></rootfiles></container>");
-				Add("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"2.0\" unique-identifier=\"id\"><metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>" + title + "</dc:title><dc:creator>" + author + "</dc:creator><dc:identifier id=\"id\">urn:x:" + title + "</dc:identifier></metadata>"
+				void Text(string name, string text) => Add(name, Encoding.UTF8.GetBytes(text));
+				Text("mimetype", "application/epub+zip");
+				Text("META-INF/container.xml", "<container version=\"1.0\" xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\" media-type=\"application/oebps-package+xml\"/></rootfiles></container>");
+				Text("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"2.0\" unique-identifier=\"id\"><metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:title>" + title + "</dc:title><dc:creator>" + author + "</dc:creator><dc:identifier id=\"id\">urn:x:" + title + "</dc:identifier></metadata>"
 					+ "<manifest><item id=\"c1\" href=\"c1.xhtml\" media-type=\"application/xhtml+xml\"/></manifest><spine><itemref idref=\"c1\"/></spine></package>");
-				Add("c1.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>One</title></head><body>" + body + "</body></html>");
+				Text("c1.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>One</title></head><body>" + (body ?? "<h1>One</h1><p>Some text of " + title + ".</p>") + "</body></html>");
+				if (padding > 0)
+				{
+					byte[] noise = new byte[padding];
+					new Random(padding).NextBytes(noise);
+					Add("noise.bin", noise);
+				}
 			}
 			return epub.ToArray();
+		}
+
+		// A PDF of two A5 pages of text in Helvetica, the second with the word "needle", with a title and an author in
+		// its document info.
+		public static byte[] Pdf()
+		{
+			var pdf = new MemoryStream();
+			var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A5);
+			iTextSharp.text.pdf.PdfWriter.GetInstance(document, pdf);
+			document.AddTitle("Tiny PDF");
+			document.AddAuthor("Jane Doe");
+			document.Open();
+			document.Add(new iTextSharp.text.Paragraph("Hello reading world.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 12)));
+			document.Add(new iTextSharp.text.Paragraph("Second line here.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 12)));
+			document.NewPage();
+			document.Add(new iTextSharp.text.Paragraph("Page two has the needle word.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 11)));
+			document.Close();
+			return pdf.ToArray();
 		}
 
 		public string Write(string name, byte[] content)

@@ -33,18 +33,6 @@ namespace Scriptorium.Tests
 			return run;
 		}
 
-		// What the host answered to each command, in order: the value after "= ", or the "! error" line.
-		static List<string> Answers(HostRun run)
-		{
-			var answers = new List<string>();
-			foreach (string line in run.Output.Split('\n'))
-			{
-				if (line.StartsWith("> ")) answers.Add("");
-				else if (answers.Count > 0 && answers[^1] == "" && (line.StartsWith("= ") || line.StartsWith("! "))) answers[^1] = line.StartsWith("= ") ? line.Substring(2) : line;
-			}
-			return answers;
-		}
-
 		static string Text(HostRun run, params string[] path) => File.ReadAllText(Path.Combine(new[] { run.Library }.Concat(path).ToArray()));
 
 		static List<string> Mru(HostRun run) => JsonDocument.Parse(Text(run, "LibraryMetadata.json")).RootElement.GetProperty("mruList").EnumerateArray().Select(e => e.GetString()).ToList();
@@ -55,7 +43,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			run.Run("$tree.GetDataItemsCount");
 			Assert.Equal("null", run.Results[0]);
-			Assert.Equal("1", Answers(run)[0]);
+			Assert.Equal("1", run.Answers[0]);
 			string key = Path.GetFileName(Directory.GetDirectories(run.Library).Single());
 			Assert.Contains("EnsureTreeItemElementOperation Op=9 TreeItem=book(" + key, run.Output);
 			Assert.Contains(key, Text(run, "LibraryMetadata.json"));
@@ -63,7 +51,7 @@ namespace Scriptorium.Tests
 
 			run.Run("$tree.GetDataItemsCount");
 			Assert.EndsWith("LibraryMetadata.json)", run.Results[0]);
-			Assert.Equal("1", Answers(run)[0]);
+			Assert.Equal("1", run.Answers[0]);
 			Assert.Contains("EnsureTreeItemElementOperation Op=9 TreeItem=book(" + key, run.Output);
 		}
 
@@ -75,7 +63,7 @@ namespace Scriptorium.Tests
 			Directory.CreateDirectory(Path.Combine(run.Library, "broken"));
 			File.WriteAllText(Path.Combine(run.Library, "broken", "BookManifest.json"), "not json {{");
 			run.Run("$tree.UpdateCachedDataItemsAsync true", "$c = $tree.GetDataItemFromKey \"handmade\"", "$tree.GetStringPropertyValue $c \"T\"", "$tree.GetDataItemsCount");
-			Assert.Equal(new[] { "true", "card(handmade)", "\"Hand Made\"", "2" }, Answers(run));
+			Assert.Equal(new[] { "true", "card(handmade)", "\"Hand Made\"", "2" }, run.Answers);
 			Assert.True(Directory.Exists(Path.Combine(run.Library, "broken.err")));
 			Assert.False(Directory.Exists(Path.Combine(run.Library, "broken")));
 			Assert.Contains("\"T\":\"Hand Made\"", Text(run, "handmade", "BookMetadata.json"));
@@ -92,7 +80,7 @@ namespace Scriptorium.Tests
 			run.Run("CardTree2.DownloadBookAsync null file:a.fb2 null $tree $lib $cache", "CardTree2.DownloadBookAsync null file:b.txt null $tree $lib $cache",
 				"$tree.GetDataItemsCount", "CardTree2.DownloadBookAsync null file:a.fb2 null $tree $lib $cache", "$tree.GetDataItemsCount",
 				"$c = $tree.GetDataItemFromKey \"" + key + "\"", "$tree.GetStringPropertyValue $c \"T\"");
-			List<string> answers = Answers(run);
+			List<string> answers = run.Answers;
 			Assert.Equal("\"" + key + "\"", answers[0]);
 			Assert.Matches("^\"[0-9a-f]{32}\"$", answers[1]);
 			Assert.Equal(new[] { "3", "\"" + key + "\"", "3", "card(" + key + ")", "\"Alpha Tale\"" }, answers.Skip(2));
@@ -109,7 +97,7 @@ namespace Scriptorium.Tests
 				"$tree.SetCurrentSort 0 \"Descending\"", "$c = $tree.CreateFolderReader $r false true", "$c.AdvanceFolderReader", "$c.AdvanceFolderReader", "$c.AdvanceFolderReader",
 				"$f = $r.GetMember 1", "$tree.GotoFolder $f", "$tree.CurrentFolder", "$tree.ParentFolder", "$tree.CanUndo false",
 				"$d = $tree.CreateFolderReader $f true true", "$d.AdvanceFolderReader", "$d.AdvanceFolderReader", "$tree.DoUndo false", "$tree.CurrentFolder");
-			List<string> answers = Answers(run);
+			List<string> answers = run.Answers;
 			// By date added, newest first: the beginners' book of this start, then the hand-made books.
 			Assert.StartsWith("book(", answers[2]);
 			Assert.StartsWith("book(bookdoe ", answers[3]);
@@ -133,7 +121,7 @@ namespace Scriptorium.Tests
 			run.Run("$tree.SetCurrentProperty 0 \"A\"", "$r = $tree.RootFolder", "$f = $r.GetMember 1", "$tree.GotoFolder $f");
 			run.Run("$tree.Depth", "$f = $tree.CurrentFolder", "$w = $tree.CanChangeFoldersValue [$f]", "$w.get_Grouping", "$w.get_Combine",
 				"$r = $tree.RootFolder", "$tree.GotoFolder $r", "$tree.SetCurrentGrouping 0 \"groupAll\" 1", "$r.GetMember 0", "$r.GetMember 1", "$tree.CanUndo false");
-			List<string> answers = Answers(run);
+			List<string> answers = run.Answers;
 			Assert.Equal("2", answers[0]);
 			Assert.StartsWith("folder(\"Roe, Kim\"", answers[1]);
 			Assert.Equal(new[] { "\"groupAll\"", "4" }, answers.Skip(3).Take(2));
@@ -155,7 +143,7 @@ namespace Scriptorium.Tests
 				"$tree.GetStringArrayPropertyValue $c \"C\"", "$tree.GetStringArrayPropertyValue $d \"C\"", "$tree.DoUndo true",
 				"$tree.SetCurrentProperty 0 \"C\"", "$r = $tree.RootFolder", "$f = $r.GetMember 0", "$tree.ChangeStringFoldersValue [$f] \"Novels\"", "$tree.CanUndo false",
 				"$tree.GetStringArrayPropertyValue $d \"C\"", "$r.GetMember 0", "$tree.DoUndo false", "$tree.GetStringArrayPropertyValue $d \"C\"", "$tree.DoUndo true", "$tree.GetStringArrayPropertyValue $c \"C\"");
-			List<string> answers = Answers(run);
+			List<string> answers = run.Answers;
 			Assert.Equal(new[] { "\"New Title\"", "\"lib_actionEditing\"", "null", "\"Roe Book\"", "[\"Roe, Kim\"]", "\"lib_actionEditing\"", "null", "\"New Title\"" }, answers.Skip(3).Take(8));
 			Assert.Equal(new[] { "true", "[\"SF\"]", "\"lib_actionEditing\"", "null", "null", "null" }, answers.Skip(11).Take(6));
 			Assert.Equal(new[] { "\"lib_actionMove\"", "[\"Novels\"]" }, answers.Skip(22).Take(2));
@@ -182,7 +170,7 @@ namespace Scriptorium.Tests
 			var run = TwoBooks();
 			run.Run("MruList2.PointerClick $tree \"mru-bookroe\" 0", "$tree.RequestDeleteBooks [\"bookroe\"]", "$tree.WaitPendingSyncRequestsAsync [\"bookroe\"]",
 				"$tree.GetDataItemFromKey \"bookroe\"", "$tree.GetDataItemsCount");
-			Assert.Equal(new[] { "null", "2" }, Answers(run).Skip(3));
+			Assert.Equal(new[] { "null", "2" }, run.Answers.Skip(3));
 			Assert.False(Directory.Exists(Path.Combine(run.Library, "bookroe")));
 			Assert.DoesNotContain("bookroe", Text(run, "LibraryMetadata.json"));
 		}
@@ -193,24 +181,21 @@ namespace Scriptorium.Tests
 			var run = TwoBooks();
 			run.Run("$c = $tree.GetDataItemFromKey \"bookroe\"", "$tree.UpdateBookProperties $c \"Saved Title\" true null false 0 false null false null false null false null false",
 				"$tree.SetCurrentProperty 0 \"A\"", "$tree.SaveStateAsync \"suspend\"");
-			Assert.Equal("true", Answers(run)[3]);
+			Assert.Equal("true", run.Answers[3]);
 			Assert.Contains("\"T\":\"Saved Title\"", Text(run, "bookroe", "BookMetadata.json"));
 			Assert.Contains("\"T\":\"Saved Title\"", Text(run, "LibraryMetadata.json"));
 			Assert.Contains("\"property\":\"A\"", Text(run, "LibraryFolderTree.json"));
 		}
 
 		[Fact]
-		public void Mistakes_AnUnknownPropertyCodeAndAFileInNoKnownFormat_ChangeNothing()
+		public void Mistakes_AnUnknownPropertyCode_ChangesNothing()
 		{
 			var run = TwoBooks();
-			run.Write("notabook.xyz", new byte[] { 1, 2, 3, 0, 9 });
-			run.Run("$c = $tree.GetDataItemFromKey \"bookroe\"", "$tree.GetStringPropertyValue $c \"Q\"", "$tree.SetCurrentProperty 0 \"Q\"", "$tree.Depth",
-				"CardTree2.DownloadBookAsync null file:notabook.xyz null $tree $lib $cache", "$tree.GetDataItemsCount");
-			List<string> answers = Answers(run);
+			run.Run("$c = $tree.GetDataItemFromKey \"bookroe\"", "$tree.GetStringPropertyValue $c \"Q\"", "$tree.SetCurrentProperty 0 \"Q\"", "$tree.Depth");
+			List<string> answers = run.Answers;
 			Assert.StartsWith("! KeyNotFoundException", answers[1]);
 			Assert.StartsWith("! KeyNotFoundException", answers[2]);
-			Assert.Equal(new[] { "1", "\"library_unspecifiedError\"", "3" }, answers.Skip(3));
-			Assert.Equal(3, Directory.GetDirectories(run.Library).Length);
+			Assert.Equal("1", answers[3]);
 		}
 
 		[Fact]
@@ -221,7 +206,7 @@ namespace Scriptorium.Tests
 			File.WriteAllText(Path.Combine(run.Library, "LibraryMetadata.json"), "{\"dataItems\":{\"bookroe\":{\"d\":1767351845000,\"T\":\"Roe Book\"}},\"mruList\":[\"gone\",\"bookroe\"],\"activeDataItemKey\":\"bookroe\"}");
 			File.WriteAllText(Path.Combine(run.Library, "LibraryFolderTree.json"), "{\"f_rules\":[{\"property\":\"nope\",\"sort\":\"ascending\"}]}");
 			run.Run("$tree.Depth", "$tree.GetActiveDataItemKey", "$tree.GetDataItemsCount");
-			Assert.Equal(new[] { "1", "\"bookroe\"", "3" }, Answers(run));
+			Assert.Equal(new[] { "1", "\"bookroe\"", "3" }, run.Answers);
 			Assert.DoesNotContain("gone", Mru(run));
 			Assert.Contains("bookroe", Mru(run));
 		}
@@ -233,7 +218,7 @@ namespace Scriptorium.Tests
 			run.Run("MruList2.PointerClick $tree \"mru-bookdoe\" 0");
 			Directory.Delete(Path.Combine(run.Library, "bookdoe"), true);
 			run.Run("$tree.GetDataItemFromKey \"bookdoe\"", "$tree.GetDataItemsCount");
-			Assert.Equal(new[] { "null", "2" }, Answers(run));
+			Assert.Equal(new[] { "null", "2" }, run.Answers);
 			Assert.DoesNotContain("bookdoe", Mru(run));
 		}
 

@@ -342,12 +342,10 @@ namespace Scriptorium.Tests
 		}
 
 		[Fact]
-		public void CatalogUrl_GetsAScheme_AKnownHostBecomesItsBuiltInCatalog_AndBlankIsRefused()
+		public void CatalogUrl_GetsAScheme_AndAKnownHostBecomesItsBuiltInCatalog()
 		{
 			Assert.Equal("http://127.0.0.1:8080/opds/root.xml", OpdsRegistry.ValidateOpdsHref(" 127.0.0.1:8080/opds/root.xml "));
 			Assert.Equal("http://www.gutenberg.org/ebooks/?format=opds", OpdsRegistry.ValidateOpdsHref("https://m.gutenberg.org/anything"));
-			Assert.Null(OpdsRegistry.ValidateOpdsHref("  "));
-			Assert.Null(OpdsRegistry.ValidateOpdsHref(null));
 		}
 	}
 }

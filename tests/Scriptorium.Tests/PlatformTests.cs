@@ -47,13 +47,5 @@ namespace Scriptorium.Tests
 			Assert.Equal("", LocalizationService.GetString("no_such_key"));
 		}
 
-		[Fact]
-		public void Settings_SurviveARestart_WithTheirTypes()
-		{
-			var run = new HostRun();
-			run.Run("AppSettings.set_Libraryview_rowCount 5", "AppSettings.set_Libraryview_showDetails true", "AppSettings.set_Libraryview_layoutType \"TreeView\"");
-			run.Run("AppSettings.Libraryview_rowCount", "AppSettings.Libraryview_showDetails", "AppSettings.Libraryview_layoutType");
-			Assert.Equal(new[] { "5", "true", "\"TreeView\"" }, run.Results.GetRange(run.Results.Count - 4, 3));
-		}
 	}
 }

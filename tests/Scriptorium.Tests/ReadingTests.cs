@@ -13,18 +13,6 @@ namespace Scriptorium.Tests
 		const string styledSection = "<html><head><style>p { color: red } /* needle */</style></head><body><p>Alpha beta</p><p>Gamma &amp; <b>needle</b> one</p></body></html>";
 		const string secondSection = "<html><body><div><p>Second Needle here</p></div></body></html>";
 
-		// The answer the host printed for each command of the script ("= value" or "! error"; null for none), in order.
-		static List<string> Answers(string output)
-		{
-			var answers = new List<string>();
-			foreach (string line in output.Split('\n'))
-			{
-				if (line.StartsWith("> ")) answers.Add(null);
-				else if (answers.Count > 0 && answers[^1] == null && (line.StartsWith("= ") || line.StartsWith("! "))) answers[^1] = line.Substring(2);
-			}
-			return answers;
-		}
-
 		// A converted book folder as the converters leave it: the manifest's section list and the files.
 		static void WriteBook(HostRun run, string key, string[] sections, params (string name, byte[] content)[] files)
 		{
@@ -46,21 +34,6 @@ namespace Scriptorium.Tests
 		static string WriteEpub(HostRun run) =>
 			run.Write("tiny.epub", HostRun.Epub("Needle Book", "Ann Author", "<h1>Chapter One</h1><p>Alpha beta</p><p>Gamma needle one</p>"));
 
-		// Two A5 pages of text in Helvetica, the second with the word "needle".
-		static byte[] MakePdf()
-		{
-			var pdf = new MemoryStream();
-			var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A5);
-			iTextSharp.text.pdf.PdfWriter.GetInstance(document, pdf);
-			document.Open();
-			document.Add(new iTextSharp.text.Paragraph("Hello reading world.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 12)));
-			document.Add(new iTextSharp.text.Paragraph("Second line here.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 12)));
-			document.NewPage();
-			document.Add(new iTextSharp.text.Paragraph("Page two has the needle word.", iTextSharp.text.FontFactory.GetFont(iTextSharp.text.FontFactory.HELVETICA, 11)));
-			document.Close();
-			return pdf.ToArray();
-		}
-
 		[Fact]
 		public void Search_FlowingBook_FindsAcrossSectionsInOrder_WrapsFromTheMiddle_HonoursCase_AndEnds()
 		{
@@ -74,7 +47,7 @@ namespace Scriptorium.Tests
 			Assert.Equal(new[] { "BookSearch", first, "\"Gamma & <bold>needle</bold> one\"", second, "\"\"", "true",
 				"BookSearch", second, first, "\"\"",
 				"BookSearch", second, "\"\"",
-				"BookSearch", "\"\"", "true" }, Answers(run.Output).Take(16));
+				"BookSearch", "\"\"", "true" }, run.Answers.Take(16));
 		}
 
 		[Fact]
@@ -83,18 +56,18 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			WriteBook(run, "hand", new[] { "Section0.xhtml" }, ("Section0.xhtml", Utf8(styledSection)));
 			run.Run("$s = new BookSearch null \" \" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 3");
-			Assert.Equal(new[] { "BookSearch", "\"bbr://Section0.xhtml@/0/1/0/1/0.5-/0/1/0/1/0.6\"", "\"<bold> </bold>be\"" }, Answers(run.Output).Take(3));
+			Assert.Equal(new[] { "BookSearch", "\"bbr://Section0.xhtml@/0/1/0/1/0.5-/0/1/0/1/0.6\"", "\"<bold> </bold>be\"" }, run.Answers.Take(3));
 		}
 
 		[Fact]
 		public void Search_PdfBook_FindsOnALaterPage_QuotesItsRun_AndWraps()
 		{
 			var run = new HostRun();
-			WriteBook(run, "pdfbook", new[] { "PDF" }, ("Tiny.pdf", MakePdf()));
+			WriteBook(run, "pdfbook", new[] { "PDF" }, ("Tiny.pdf", HostRun.Pdf()));
 			run.Run("$s = new BookSearch null \"NEEDLE\" \"pdfbook\" \"bbr://PDF@/0/0.0\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 20", "$s.MoveToNextEntryAsync",
 				"$s = new BookSearch null \"e\" \"pdfbook\" \"bbr://PDF@/1/0.20\" false false", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync");
 			Assert.Equal(new[] { "BookSearch", "\"bbr://PDF@/1/0.17-/1/0.23\"", "\"Page two has the needle word.\"", "\"\"",
-				"BookSearch", "\"bbr://PDF@/1/0.22-/1/0.23\"", "\"bbr://PDF@/0/0.1-/0/0.2\"" }, Answers(run.Output).Take(7));
+				"BookSearch", "\"bbr://PDF@/1/0.22-/1/0.23\"", "\"bbr://PDF@/0/0.1-/0/0.2\"" }, run.Answers.Take(7));
 		}
 
 		[Fact]
@@ -112,7 +85,7 @@ namespace Scriptorium.Tests
 				"$late.SetNote \"later note\" $book $tree", "$tree.WaitPendingSyncRequestsAsync null", "$early.SetStyle \"3\" $book $tree",
 				"$tree.WaitPendingSyncRequestsAsync null", "$book.DeleteMarkAsync $tree $mark", "$mark.Quote",
 				"$book.GetMarksPlainText", "$book.GetMarksHtml", "wait 1000");
-			List<string> answers = Answers(run.Output);
+			List<string> answers = run.Answers;
 			Assert.Equal("0", answers[3]);
 			Assert.Equal(new[] { "card(bbr://Section0.xhtml@/0/1/0/1/1.0)", "\"Chapter One\"", "card(bbr://Section0.xhtml@/0/1/0/3/2.6-/0/1/0/3/2.12)", "\"needle\"" }, answers.GetRange(7, 4));
 			Assert.Equal("\"?DELETED?\"", answers[16]);
@@ -136,7 +109,7 @@ namespace Scriptorium.Tests
 				"VoiceNoteService.StopVoiceRecording", "wait 500", "VoiceNoteService.IsVoiceRecording", "$mark.Note",
 				"VoiceNoteService.VoiceRecordExistsAsync $lib $key \"" + bookref + "\"", "VoiceNoteService.VoiceRecordExistsAsync $lib $key \"bbr://Section0.xhtml@/0/1/0/9.0\"",
 				"VoiceNoteService.PlayVoiceRecordAsync $lib $key \"" + bookref + "\"", "wait 1000");
-			List<string> answers = Answers(run.Output);
+			List<string> answers = run.Answers;
 			Assert.Equal(new[] { "true", "null", "true", null, "null", "false", "null", null, "false", "\"…\"", "true", "false" }, answers.GetRange(6, 12));
 			string key = answers[0].Trim('"');
 			string recording = Path.Combine(run.Library, key, "Section0.xhtml$_0_1_0_2_1.0-_0_1_0_2_1.5.mp3");
@@ -145,7 +118,7 @@ namespace Scriptorium.Tests
 			File.Copy(recording, Path.Combine(run.Library, key, "Section0.xhtml$_0_1_0_1_1.0.mp3"));
 			run.Run("$book = $tree.GetDataItemFromKey \"" + key + "\"", "$book.EnsureMarksLoadedAsync $tree [\"Section0.xhtml\"]", "$tree.UpdateVoiceNotesAsync $book",
 				"$book.MarkCount", "$recovered = $book.GetMarkByIndex 0", "$recovered.Bookref", "$recovered.Quote", "$recovered.Note");
-			Assert.Equal(new[] { "2", "card(bbr://Section0.xhtml@/0/1/0/1/1.0)", "\"bbr://Section0.xhtml@/0/1/0/1/1.0\"", "\"Voice Record Recovered\"", "\"…\"" }, Answers(run.Output).GetRange(3, 5));
+			Assert.Equal(new[] { "2", "card(bbr://Section0.xhtml@/0/1/0/1/1.0)", "\"bbr://Section0.xhtml@/0/1/0/1/1.0\"", "\"Voice Record Recovered\"", "\"…\"" }, run.Answers.GetRange(3, 5));
 		}
 
 		[Fact]
@@ -153,7 +126,7 @@ namespace Scriptorium.Tests
 		{
 			var run = new HostRun();
 			run.Run("$speech = new VoiceNoteService", "$speech.Speak \"Hello reader\"", "$player = $speech.media", "$player.CurrentState", "$speech.Speak null");
-			Assert.Equal("Stopped", Answers(run.Output)[3]);
+			Assert.Equal("Stopped", run.Answers[3]);
 			Assert.Single(run.Output.Split('\n'), line => line.StartsWith("play audio/wav "));
 		}
 
@@ -188,12 +161,12 @@ namespace Scriptorium.Tests
 		public void PdfBook_LoadsPages_DrawsAPageFittedToTheFrame_AndLaysOutItsTextRuns()
 		{
 			var run = new HostRun();
-			WriteBook(run, "pdfbook", new[] { "PDF" }, ("Tiny.pdf", MakePdf()));
+			WriteBook(run, "pdfbook", new[] { "PDF" }, ("Tiny.pdf", HostRun.Pdf()));
 			run.Run("$pdf = new PdfBook2", "$pdf.LoadPdfBookAsync $lib \"pdfbook\"", "$pdf.PageImageCount",
 				"$page = $pdf.GetPageImageAsync 0 300 400", "$page.PageImageWidth", "$page.PageImageHeight", "$page.PageImage",
 				"$runs = $pdf.GetTextLayoutAsync 0 1000 1000", "$first = $runs.get_Item 0", "$first.Text", "$first.X", "$first.Y",
 				"$second = $runs.get_Item 1", "$second.Text", "$second.Y");
-			List<string> answers = Answers(run.Output);
+			List<string> answers = run.Answers;
 			Assert.Equal(new[] { "true", "2" }, answers.GetRange(1, 2));
 			Assert.Equal(400 * 420 / 595, (int)Number(answers[4]));
 			Assert.Equal("400", answers[5]);
@@ -217,7 +190,7 @@ namespace Scriptorium.Tests
 			run.Run("NcxReader.LoadNcxAsync $lib \"hand\" \"sub/toc.ncx\"", "NcxReader.LoadNcxAsync $lib \"hand\" \"Missing.ncx\"");
 			Assert.Equal(new[] { "\"<div class='navpoint'><div class='navpoint-link' title='Section0.xhtml'>Chapter 1 &amp; 2</div><div class='navpoint-sublist'>"
 				+ "<div class='navpoint'><div class='navpoint-link' title='Section0.xhtml#a'>Part A</div></div></div></div><div class='navpoint'><div class='navpoint-link' title=''>End</div></div>\"", "\"\"" },
-				Answers(run.Output).Take(2));
+				run.Answers.Take(2));
 		}
 
 		[Fact]
@@ -226,7 +199,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			run.Run("$key = CardTree2.DownloadBookAsync null file:" + WriteEpub(run) + " null $tree $lib $cache", "$folder = $lib.GetFolderAsync $key",
 				"$layout = BookLayout.LoadAsync $folder", "$layout.characterCounts", "BookLayout.LoadAsync $cache");
-			List<string> answers = Answers(run.Output);
+			List<string> answers = run.Answers;
 			string written = File.ReadAllText(Path.Combine(run.Library, answers[0].Trim('"'), "BookLayout.json"));
 			Assert.Equal("[" + System.Text.RegularExpressions.Regex.Match(written, @"""characterCounts"": \[ *(\d+)\]").Groups[1].Value + "]", answers[3]);
 			Assert.Equal("null", answers[4]);

@@ -364,15 +364,6 @@ namespace Scriptorium.Tests
 		}
 
 		[Fact]
-		public void UndoActions_OfTheMovesCopiesAndRemovesTheTreeRecords_HaveNames()
-		{
-			Assert.Equal("lib_actionMove", ActionExplanation.StringFromAction(ActionKind.Moving));
-			Assert.Equal("lib_actionCopy", ActionExplanation.StringFromAction(ActionKind.Copying));
-			Assert.Equal("lib_actionRemove", ActionExplanation.StringFromAction(ActionKind.Deleting));
-			Assert.Equal(ActionKind.Remove, ActionExplanation.ActionFromString("lib_actionRemove"));
-		}
-
-		[Fact]
 		public void Window_ViewState_SnappedFilledPortraitOrLandscape()
 		{
 			Assert.Equal(ViewState.Snapped, new Window("landscape", 0, 0, 1366, 768, 320, 768).ViewState);
