@@ -295,7 +295,7 @@ namespace Scriptorium
                             // This is any optional thingie, and not recommended:
                             // <dc:meta name="index" content="2" /><dc:meta name="number" content="2" /><dc:meta name="series" content="The Night Circus" /><dc:meta name="volume" content="2" />";
                             var metaName = element.AttributeAnyNsValue("name").ToLower();
-                            var metaContent = element.AttributeAnyNsValue("content").ToLower();
+                            var metaContent = element.AttributeAnyNsValue("content");
                             if (metaName.IndexOf(dcSeriesVolume1) >= 0 || metaName.IndexOf(dcSeriesVolume2) >= 0 || metaName.IndexOf(dcSeriesVolume3) >= 0)
                             {
                                 var number = BookFileHelper.Sanitize(metaContent);

@@ -42,7 +42,7 @@ namespace Scriptorium.Tests
 				string opf = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<package xmlns=\"http://www.idpf.org/2007/opf\" version=\"" + (epub3 ? "3.0" : "2.0") + "\" unique-identifier=\"uid\">"
 					+ "<metadata xmlns:dc=\"http://purl.org/dc/elements/1.1/\" xmlns:opf=\"http://www.idpf.org/2007/opf\">"
 					+ "<dc:title>Tiny EPUB</dc:title><dc:creator opf:role=\"aut\">Jane Doe</dc:creator><dc:language>en</dc:language>"
-					+ "<dc:identifier id=\"uid\">tiny-1</dc:identifier><dc:subject>sf_space</dc:subject><dc:date>2001-02-03</dc:date>"
+					+ "<dc:identifier id=\"uid\">tiny-1</dc:identifier><dc:subject>sf_space</dc:subject><dc:date>2001-02-03</dc:date><meta name=\"calibre:series\" content=\"The Night Circus\"/>"
 					+ (epub3 ? "<meta property=\"dcterms:modified\">2020-01-01T00:00:00Z</meta>" : "<meta name=\"cover\" content=\"cover-img\"/>") + "</metadata><manifest>"
 					+ (epub3 ? "<item id=\"nav\" href=\"nav.xhtml\" media-type=\"application/xhtml+xml\" properties=\"nav\"/>" : "<item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/>")
 					+ "<item id=\"c1\" href=\"text/ch1.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"c2\" href=\"text/ch2.xhtml\" media-type=\"application/xhtml+xml\"/>"
@@ -223,7 +223,7 @@ namespace Scriptorium.Tests
 		static string[] LeftInLibrary(HostRun run) => Directory.GetDirectories(run.Library).Select(Path.GetFileName).OrderBy(name => name).ToArray();
 
 		[Fact]
-		public void Epub_ImportsIntoItsMd5Folder_WithManifestLayoutAndATableOfContentsThatFindsItsIds()
+		public void Epub_ImportsIntoItsMd5Folder_WithManifestLayoutSeriesAsWrittenAndATableOfContentsThatFindsItsIds()
 		{
 			var run = new HostRun();
 			byte[] epub = Books.Epub(false);
@@ -236,6 +236,8 @@ namespace Scriptorium.Tests
 			Assert.Equal("Tiny EPUB", manifest.GetProperty("title").GetString());
 			Assert.Equal("Jane Doe", manifest.GetProperty("authors")[0].GetProperty("name").GetString());
 			Assert.Equal(new[] { "sf_space" }, Strings(manifest.GetProperty("genres")));
+			Assert.Equal("The Night Circus", manifest.GetProperty("series").GetString());
+			Assert.Equal("The Night Circus", Json(Path.Combine(folder, "BookMetadata.json")).GetProperty("S").GetString());
 			Assert.Equal(new[] { "Section0.xhtml" }, Strings(manifest.GetProperty("sections")));
 			Assert.EndsWith("/OEBPS/images/cover.png", manifest.GetProperty("coverPageImage").GetString());
 			Assert.Equal(Convert.FromBase64String(Books.Png1x1), File.ReadAllBytes(Path.Combine(folder, "OEBPS", "images", "cover.png")));
