@@ -73,7 +73,11 @@ namespace Scriptorium
                 }
                 else
                 {
-                    this.book.CoverPageImage = await BookFileHelper.SaveExternalCoverImage(this.bookFolder, this.book, this.loadingFromCloud);
+                    string coverFileName = await BookFileHelper.SaveExternalCoverImage(this.bookFolder, this.book, this.loadingFromCloud);
+                    if (coverFileName != null)
+                    {
+                        this.book.CoverPageImage = BookFileHelper.GetCoverImageFileName(coverFileName);
+                    }
                 }
             }
             catch (Exception)

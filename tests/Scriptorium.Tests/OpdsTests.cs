@@ -42,13 +42,16 @@ namespace Scriptorium.Tests
 		// A 1×1 PNG for the covers.
 		static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
 
-		// The catalogs on 127.0.0.1: a navigation feed, an acquisition feed, a book, an HTML page, a missing feed and a
+		// The catalogs on 127.0.0.1: a navigation feed, an acquisition feed, an EPUB and a zipped FB2, an HTML page, a missing feed and a
 		// download that trickles until the client goes away.
 		sealed class Catalog : IDisposable
 		{
 			readonly HttpListener listener = new HttpListener();
 			public readonly string Url;
 			public readonly byte[] Epub = MakeEpub();
+			// A zipped FB2 with no coverpage of its own: the entry's image link gives its cover.
+			public readonly byte[] Fb2Zip = FormatTests.Books.Zip(("alice.fb2", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><FictionBook xmlns=\"http://www.gribuser.ru/xml/fictionbook/2.0\">"
+				+ "<description><title-info><book-title>Alice</book-title></title-info></description><body><section><p>Alice was beginning to get very tired.</p></section></body></FictionBook>")));
 			public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
 
 			public Catalog()
@@ -84,6 +87,7 @@ namespace Scriptorium.Tests
 						case "/root.xml": Send(response, "application/atom+xml", Encoding.UTF8.GetBytes(RootFeed)); break;
 						case "/acq.xml": Send(response, "application/atom+xml", Encoding.UTF8.GetBytes(AcquisitionFeed)); break;
 						case "/books/alice.epub": Send(response, "application/epub+zip", Epub); break;
+						case "/books/alice.fb2.zip": Send(response, "application/fb2+zip", Fb2Zip); break;
 						case "/books/page.html": Send(response, "text/html", Encoding.UTF8.GetBytes("<html><body>Not a book</body></html>")); break;
 						case "/covers/alice.png": Send(response, "image/png", Png); break;
 						case "/slow/alice.epub":
@@ -273,22 +277,27 @@ namespace Scriptorium.Tests
 		}
 
 		[Fact]
-		public void Download_AddsTheBookWithItsLinkAsSource_AndALinkThatAnswersHtmlOffersTheBrowser()
+		public void Download_AddsTheBookWithItsLinkAsSource_AnFb2TakesTheEntrysCover_AndALinkThatAnswersHtmlOffersTheBrowser()
 		{
 			using var catalog = new Catalog();
 			var run = new HostRun();
 			run.Run(OpenRegistry, NewWindow, "$acq = OpdsFeed2.LoadFeedAsync $lib \"" + catalog.Url + "acq.xml\"", "OpdsViewPresenter.InitializeView $win $acq $lib $cache $tree",
 				"OpdsViewPresenter.ClickOnEntry $acq \"opdsentry0\"", "OpdsViewPresenter.ClickOnDetail $acq \"loadepub\" \"0\" \"0\"", "wait 3000",
-				"OpdsViewPresenter.ClickOnEntry $acq \"opdsentry1\"", "OpdsViewPresenter.ClickOnDetail $acq \"loadepub\" \"1\" \"0\"", "wait 1000", "press 1", "$tree.GetDataItemsCount");
+				"OpdsViewPresenter.ClickOnDetail $acq \"loadfb2\" \"0\" \"2\"", "wait 3000", "OpdsViewPresenter.ClickOnEntry $acq \"opdsentry1\"", "OpdsViewPresenter.ClickOnDetail $acq \"loadepub\" \"1\" \"0\"", "wait 1000", "press 1", "$tree.GetDataItemsCount");
 			string key = Convert.ToHexString(MD5.HashData(catalog.Epub)).ToLowerInvariant();
-			Assert.Equal("2", run.Results[^2]);
+			Assert.Equal("3", run.Results[^2]);
 			Assert.Contains("\"U\":\"" + catalog.Url + "books/alice.epub\"", File.ReadAllText(Path.Combine(run.Library, key, "BookMetadata.json")));
 			Assert.Contains("\"sourceUrl\":\"" + catalog.Url + "books/alice.epub\"", File.ReadAllText(Path.Combine(run.Library, key, "BookManifest.json")));
-			Assert.Equal(new[] { "Loading…", "Read", "Loading…", "Failed" }, Events(run, "insertAdjacentHtml", "stateepub").Select(line => line.Split("Html=\"")[1].TrimEnd('"')));
+			// Each update of the entry's details shows the state of each of its formats.
+			Assert.Equal(new[] { "Loading…", "Read", "Read", "Read", "Loading…", "Failed" }, Events(run, "insertAdjacentHtml", "stateepub").Select(line => line.Split("Html=\"")[1].TrimEnd('"')));
+			Assert.Equal(new[] { "Loading…", "Read" }, Events(run, "insertAdjacentHtml", "statefb2").Select(line => line.Split("Html=\"")[1].TrimEnd('"')));
+			string fb2 = Path.Combine(run.Library, Convert.ToHexString(MD5.HashData(catalog.Fb2Zip)).ToLowerInvariant());
+			Assert.Contains("\"coverPageImage\":\"ms-appdata:///local/library/B000000000000000000/ExternalCover.png\"", File.ReadAllText(Path.Combine(fb2, "BookManifest.json")));
+			Assert.Equal(Png, File.ReadAllBytes(Path.Combine(fb2, "ExternalCover.png")));
 			string page = catalog.Url + "books/page.html";
 			Assert.Contains("event showDialog MessageResourceId=\"library_responseIsHtml\" MessageArgument=\"" + page + "\" AddCancel=false ButtonResourceId1=\"btn_yes\" ObjectName1=\"OpdsView\" MethodName1=\"loadBook_ResponseIsHtml_Yes\" Parameter1=\"" + page + "\"", run.Output);
 			Assert.Contains("\nlaunch " + page + "\n", run.Output);
-			Assert.Equal(2, Directory.GetDirectories(run.Library).Length);
+			Assert.Equal(3, Directory.GetDirectories(run.Library).Length);
 		}
 
 		[Fact]
