@@ -470,9 +470,7 @@ namespace Scriptorium
         internal static async Task UpdateVoiceNotesAsync(CardTree2 cardTree, ABookCard book)
         {
             List<MarkCard> marks = book.Marks;
-            // Returning early when the list is empty also skips recovery for a book whose mark
-            // list is empty.
-            if (marks == null || marks.Count <= 0)
+            if (marks == null)
             {
                 return;
             }

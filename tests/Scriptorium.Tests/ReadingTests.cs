@@ -135,13 +135,16 @@ namespace Scriptorium.Tests
 				"VoiceNoteService.PauseVoiceRecording", "VoiceNoteService.IsVoiceRecordingPaused", "wait 300", "VoiceNoteService.ResumeVoiceRecording", "VoiceNoteService.IsVoiceRecordingPaused",
 				"VoiceNoteService.StopVoiceRecording", "wait 500", "VoiceNoteService.IsVoiceRecording", "$mark.Note",
 				"VoiceNoteService.VoiceRecordExistsAsync $lib $key \"" + bookref + "\"", "VoiceNoteService.VoiceRecordExistsAsync $lib $key \"bbr://Section0.xhtml@/0/1/0/9.0\"",
-				"VoiceNoteService.PlayVoiceRecordAsync $lib $key \"" + bookref + "\"", "wait 1000");
+				"VoiceNoteService.PlayVoiceRecordAsync $lib $key \"" + bookref + "\"", "wait 1000", "$tree.UpdateVoiceNotesAsync $book", "$book.MarkCount");
 			List<string> answers = Answers(run.Output);
 			Assert.Equal(new[] { "true", "null", "true", null, "null", "false", "null", null, "false", "\"…\"", "true", "false" }, answers.GetRange(6, 12));
+			Assert.Equal("1", answers[^1]);
 			string key = answers[0].Trim('"');
 			string recording = Path.Combine(run.Library, key, "Section0.xhtml$_0_1_0_2_1.0-_0_1_0_2_1.5.mp3");
 			Assert.Contains("play .mp3 " + new FileInfo(recording).Length + " bytes", run.Output);
 
+			// Both recordings have lost their marks: the book has none left.
+			File.Delete(Path.Combine(run.Library, key, "Marks.json"));
 			File.Copy(recording, Path.Combine(run.Library, key, "Section0.xhtml$_0_1_0_1_1.0.mp3"));
 			run.Run("$book = $tree.GetDataItemFromKey \"" + key + "\"", "$book.EnsureMarksLoadedAsync $tree [\"Section0.xhtml\"]", "$tree.UpdateVoiceNotesAsync $book",
 				"$book.MarkCount", "$recovered = $book.GetMarkByIndex 0", "$recovered.Bookref", "$recovered.Quote", "$recovered.Note");
