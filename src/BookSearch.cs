@@ -76,9 +76,10 @@ namespace Scriptorium
 			elementCounters.Push(0);
 		}
 
-		public bool EndOfSearchReached
+		[SpecialName]
+		public bool get_EndOfSearchReached()
 		{
-			get { return endOfSearchReached; }
+			return endOfSearchReached;
 		}
 
 		public IAsyncOperation<string> MoveToNextEntryAsync()

@@ -349,8 +349,8 @@ namespace Scriptorium
                 HtmlBridge.AddClass(folder.HtmlElementId.ToString(), "cannot-accept-drops");
             }
             // When classes are being set, only opened folders are descended, since closed ones
-            // show no children. A pure check walks the whole tree. Children of folders that combine nothing
-            // are never considered.
+            // show no children. A pure check walks the whole tree. Children of folders that
+            // combine nothing are never considered.
             if (folder.Opened || !setCannotAcceptDropsClass)
             {
                 if (folder.Rule.Combine != CombineKind.None)

@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using HtmlAgilityPack;
@@ -21,9 +20,6 @@ namespace Scriptorium
         private const string xhtmlNamespace = "http://www.w3.org/1999/xhtml";
         private const string svgNamespace = "http://www.w3.org/2000/svg";
         private const string xlinkNamespace = "http://www.w3.org/1999/xlink";
-
-        // Named, decimal and hexadecimal references; a name not ended by ';' is left as text.
-        private static readonly Regex entityReference = new Regex("&(#[0-9]+|#[xX][0-9a-fA-F]+|[A-Za-z][A-Za-z0-9]*);");
 
         /// <summary>
         /// Returns null when even the repaired text does not parse as XML, as ReadXml does for a
@@ -268,9 +264,8 @@ namespace Scriptorium
         }
 
         /// <summary>
-        /// Replaces character references by their characters. Unknown names and numbers that do
-        /// not parse stay as they are; a code XML cannot hold (0, a lone surrogate, a control
-        /// character) becomes U+FFFD, as in a browser.
+        /// Replaces character references by their characters; unknown names stay as they are. A
+        /// code XML cannot hold (0, a control character) becomes U+FFFD, as in a browser.
         /// </summary>
         private static string DecodeEntities(string text)
         {
@@ -279,41 +274,9 @@ namespace Scriptorium
                 return text;
             }
 
-            return entityReference.Replace(text, match =>
-            {
-                string name = match.Groups[1].Value;
-                int code;
-                if (name[0] != '#')
-                {
-                    string decimalCode;
-                    if (!HtmlSchema.entities.TryGetValue(name, out decimalCode))
-                    {
-                        return match.Value;
-                    }
-                    code = int.Parse(decimalCode, CultureInfo.InvariantCulture);
-                }
-                else if (name[1] == 'x' || name[1] == 'X')
-                {
-                    if (!int.TryParse(name.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code))
-                    {
-                        return match.Value;
-                    }
-                }
-                else if (!int.TryParse(name.Substring(1), NumberStyles.None, CultureInfo.InvariantCulture, out code))
-                {
-                    return match.Value;
-                }
-
-                if (code > 0xFFFF && code <= 0x10FFFF)
-                {
-                    return char.ConvertFromUtf32(code);
-                }
-                if (code > 0 && code <= 0xFFFF && XmlConvert.IsXmlChar((char)code))
-                {
-                    return ((char)code).ToString();
-                }
-                return "\uFFFD";
-            });
+            // The text itself passed RemoveNonXmlCharacters, so only a decoded code can fail here;
+            // WebUtility decodes no lone surrogate, so a surrogate here is half of a pair.
+            return new string(WebUtility.HtmlDecode(text).Select(c => XmlConvert.IsXmlChar(c) || char.IsSurrogate(c) ? c : '\uFFFD').ToArray());
         }
 
         /// <summary>

@@ -89,15 +89,19 @@ namespace Scriptorium
         internal static string GetString(string key, params string[] arguments)
         {
             var t = ResourceLoader.GetString(key);
-            for (int i = 0; i < arguments.Length; ++i)
+            // Placeholder {n} takes arguments[n].
+            if (arguments.Length > 0)
             {
-                var toReplace = "{" + i + "}";
-                var index = t.IndexOf(toReplace);
-                if (index >= 0)
+                for (int i = 0; i < arguments.Length; ++i)
                 {
-                    // Only the first occurrence of each placeholder is replaced. For example,
-                    // "{0} of {1}" with arguments ("3", "9") becomes "3 of 9".
-                    t = t.Substring(0, index) + arguments[i] + t.Substring(index + toReplace.Length);
+                    var toReplace = "{" + i + "}";
+                    var index = t.IndexOf(toReplace);
+                    if (index >= 0)
+                    {
+                        // Only the first occurrence of each placeholder is replaced. For example,
+                        // "{0} of {1}" with arguments ("3", "9") becomes "3 of 9".
+                        t = t.Substring(0, index) + arguments[i] + t.Substring(index + toReplace.Length);
+                    }
                 }
             }
             return t;

@@ -21,7 +21,7 @@ sealed class OpdsSource
     private bool   notRecommended; // is the user recommended against visiting this catalog?
     private int    promotionVersion; // version of the OpdsSource
 
-    internal OpdsSource(string title, string href, string logo, string description, bool notRecommended = false, int promotionVersion = 0)
+    internal OpdsSource(string title, string href, string logo, string description, bool NotRecommended = false, int promotionVersion = 0)
     {
         // Title and description are normalized to "" so callers can compare them without null
         // checks. Href and logo may still be null.
@@ -29,7 +29,7 @@ sealed class OpdsSource
         this.href = href;
         this.logo = logo;
         this.description = description ?? "";
-        this.notRecommended = notRecommended;
+        this.notRecommended = NotRecommended;
         this.promotionVersion = promotionVersion;
     }
 

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using Windows.Storage;
 using Windows.Foundation;
 using Windows.System;
+using Windows.Web.Http;
+using Windows.Web.Http.Headers;
 
 namespace Scriptorium
 {

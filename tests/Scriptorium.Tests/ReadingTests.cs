@@ -66,10 +66,10 @@ namespace Scriptorium.Tests
 		{
 			var run = new HostRun();
 			WriteBook(run, "hand", new[] { "Section0.xhtml", "Section1.xhtml" }, ("Section0.xhtml", Utf8(styledSection)), ("Section1.xhtml", Utf8(secondSection)));
-			run.Run("$s = new BookSearch null \"needle\" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 20", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync", "$s.EndOfSearchReached",
+			run.Run("$s = new BookSearch null \"needle\" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 20", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync", "$s.get_EndOfSearchReached",
 				"$s = new BookSearch null \"needle\" \"hand\" \"bbr://Section1.xhtml@/0/1/0/0/0.0\" false false", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync",
 				"$s = new BookSearch null \"Needle\" \"hand\" \"\" true false", "$s.MoveToNextEntryAsync", "$s.MoveToNextEntryAsync",
-				"$s = new BookSearch null \"zebra\" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.EndOfSearchReached");
+				"$s = new BookSearch null \"zebra\" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.get_EndOfSearchReached");
 			const string first = "\"bbr://Section0.xhtml@/0/1/0/1/1/0.0-/0/1/0/1/1/0.6\"", second = "\"bbr://Section1.xhtml@/0/1/0/0/0/0.7-/0/1/0/0/0/0.13\"";
 			Assert.Equal(new[] { "BookSearch", first, "\"Gamma & <bold>needle</bold> one\"", second, "\"\"", "true",
 				"BookSearch", second, first, "\"\"",
