@@ -1,7 +1,7 @@
 // Stand-in for the Windows Runtime's Windows.ApplicationModel namespaces: the package version (from the Scriptorium
 // assembly), the resource loader over .resw files in <appx>/Strings/<lang>/, the store (unpaid: no licences,
 // purchases end NotPurchased, nothing throws but the listing, which the caller turns into null), and the clipboard
-// (keeps the last package and prints its formats to standard output; HtmlFormatHelper builds the real CF_HTML header).
+// (prints the formats of each package to standard output; HtmlFormatHelper builds the real CF_HTML header).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -123,7 +123,7 @@ namespace Windows.ApplicationModel.Resources
 
 namespace Windows.ApplicationModel.Store
 {
-	public enum ProductPurchaseStatus { Succeeded = 0, AlreadyPurchased = 1, NotFulfilled = 2, NotPurchased = 3 }
+	public enum ProductPurchaseStatus { Succeeded = 0, NotPurchased = 3 }
 
 	public sealed class ProductLicense
 	{
@@ -198,7 +198,7 @@ namespace Windows.ApplicationModel.Store
 namespace Windows.ApplicationModel.DataTransfer
 {
 	[Flags]
-	public enum DataPackageOperation { None = 0, Copy = 1, Move = 2, Link = 4 }
+	public enum DataPackageOperation { Copy = 1 }
 
 	public sealed class DataPackagePropertySet
 	{
@@ -224,15 +224,11 @@ namespace Windows.ApplicationModel.DataTransfer
 		public void SetHtmlFormat (string value) { HtmlFormat = value; }
 	}
 
-	// Keeps the last package set and prints "clipboard text ..." and "clipboard html ..." (line breaks as \r and \n);
-	// there is no system clipboard behind it.
+	// Prints each package given to SetContent as "clipboard text ..." and "clipboard html ..." (line breaks as \r and
+	// \n); there is no system clipboard behind it.
 	public static class Clipboard
 	{
-		static DataPackage content;
 		static Exception failure;
-
-		// For tests: the package last given to SetContent.
-		public static DataPackage StandInContent { get { return content; } }
 
 		// For tests only: SetContent throws this, as the system clipboard does while another program holds it. Nothing
 		// in src or host calls it.
@@ -244,7 +240,6 @@ namespace Windows.ApplicationModel.DataTransfer
 		public static void SetContent (DataPackage content)
 		{
 			if (failure != null) throw failure;
-			Clipboard.content = content;
 			if (content.Text != null) Console.WriteLine("clipboard text " + content.Text.Replace("\r", "\\r").Replace("\n", "\\n"));
 			if (content.HtmlFormat != null) Console.WriteLine("clipboard html " + content.HtmlFormat.Replace("\r", "\\r").Replace("\n", "\\n"));
 		}

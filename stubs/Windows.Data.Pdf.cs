@@ -35,7 +35,6 @@ namespace Windows.Data.Pdf
 		}
 
 		public uint PageCount { get { return (uint)pages.Length; } }
-		public bool IsPasswordProtected { get { return false; } }
 
 		public PdfPage GetPage (uint pageIndex)
 		{
@@ -46,21 +45,7 @@ namespace Windows.Data.Pdf
 		public static IAsyncOperation<PdfDocument> LoadFromFileAsync (IStorageFile file)
 		{
 			return AsyncInfo.Run(token => Task.Run(() => new PdfDocument(File.ReadAllBytes(file.Path)), token));
-		}
-
-		// Reads the whole stream, from its start.
-		public static IAsyncOperation<PdfDocument> LoadFromStreamAsync (IRandomAccessStream inputStream)
-		{
-			return AsyncInfo.Run(token => Task.Run(() =>
-			{
-				Stream source = inputStream.AsStream();
-				var data = new MemoryStream();
-				source.Position = 0;
-				source.CopyTo(data);
-				return new PdfDocument(data.ToArray());
-			}, token));
-		}
-	}
+		}	}
 
 	public sealed class PdfPage : IDisposable
 	{
@@ -78,11 +63,8 @@ namespace Windows.Data.Pdf
 			iTextSharp.text.Rectangle crop = reader.GetCropBox(number) ?? media;
 			Dimensions = new PdfPageDimensions
 			{
-				MediaBox = ToDips(media),
 				CropBox = ToDips(crop),
 				BleedBox = ToDips(reader.GetBoxSize(number, "bleed") ?? crop),
-				TrimBox = ToDips(reader.GetBoxSize(number, "trim") ?? crop),
-				ArtBox = ToDips(reader.GetBoxSize(number, "art") ?? crop),
 			};
 			// The size is the crop box as shown, turned by the page's rotation.
 			Rect shown = Dimensions.CropBox;
@@ -138,11 +120,8 @@ namespace Windows.Data.Pdf
 
 	public sealed class PdfPageDimensions
 	{
-		public Rect MediaBox { get; internal set; }
 		public Rect CropBox { get; internal set; }
 		public Rect BleedBox { get; internal set; }
-		public Rect TrimBox { get; internal set; }
-		public Rect ArtBox { get; internal set; }
 	}
 
 	public sealed class PdfPageRenderOptions

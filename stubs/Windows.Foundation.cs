@@ -11,29 +11,16 @@ using Windows.Storage.Streams;
 
 namespace Windows.Foundation
 {
-	public enum AsyncStatus { Started = 0, Completed = 1, Canceled = 2, Error = 3 }
-
 	public interface IAsyncInfo
 	{
-		AsyncStatus Status { get; }
 		void Cancel ();
-		void Close ();
 	}
 
-	public interface IAsyncAction : IAsyncInfo
-	{
-		void GetResults ();
-	}
+	public interface IAsyncAction : IAsyncInfo { }
 
-	public interface IAsyncOperation<TResult> : IAsyncInfo
-	{
-		TResult GetResults ();
-	}
+	public interface IAsyncOperation<TResult> : IAsyncInfo { }
 
-	public interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo
-	{
-		TResult GetResults ();
-	}
+	public interface IAsyncOperationWithProgress<TResult, TProgress> : IAsyncInfo { }
 
 	public delegate void TypedEventHandler<TSender, TResult> (TSender sender, TResult args);
 
@@ -62,20 +49,7 @@ namespace Windows.Foundation
 
 		global::System.Threading.Tasks.Task ITaskAsyncInfo.AnyTask { get { return Task; } }
 
-		public AsyncStatus Status
-		{
-			get
-			{
-				if (!Task.IsCompleted) return AsyncStatus.Started;
-				if (Task.IsCanceled) return AsyncStatus.Canceled;
-				return Task.IsFaulted ? AsyncStatus.Error : AsyncStatus.Completed;
-			}
-		}
-
 		public void Cancel () { cancellation.Cancel(); }
-		public void Close () { }
-		void IAsyncAction.GetResults () { Task.GetAwaiter().GetResult(); }
-		public TResult GetResults () { return Task.GetAwaiter().GetResult(); }
 	}
 
 	public struct Rect
@@ -86,12 +60,6 @@ namespace Windows.Foundation
 		{
 			X = x; Y = y; Width = width; Height = height;
 		}
-
-		public double Left { get { return X; } }
-		public double Top { get { return Y; } }
-		public double Right { get { return X + Width; } }
-		public double Bottom { get { return Y + Height; } }
-		public bool IsEmpty { get { return Width <= 0 || Height <= 0; } }
 	}
 
 	public struct Size
@@ -103,29 +71,17 @@ namespace Windows.Foundation
 			Width = width; Height = height;
 		}
 	}
-
-	public struct Point
-	{
-		public double X, Y;
-
-		public Point (double x, double y)
-		{
-			X = x; Y = y;
-		}
-	}
 }
 
 namespace Windows.Foundation.Collections
 {
 	public interface IPropertySet : IDictionary<string, object> { }
-
-	public class PropertySet : Dictionary<string, object>, IPropertySet { }
 }
 
 namespace Windows.Foundation.Metadata
 {
-	public enum ThreadingModel { STA = 1, MTA = 2, Both = 3, InvalidThreading = 0 }
-	public enum MarshalingType { None = 1, Agile = 2, Standard = 3, InvalidMarshaling = 0 }
+	public enum ThreadingModel { Both = 3 }
+	public enum MarshalingType { Agile = 2 }
 
 	[AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
 	public sealed class ActivatableAttribute : Attribute
@@ -186,9 +142,6 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 	[AttributeUsage(AttributeTargets.Parameter)]
 	public sealed class ReadOnlyArrayAttribute : Attribute { }
 
-	[AttributeUsage(AttributeTargets.Parameter)]
-	public sealed class WriteOnlyArrayAttribute : Attribute { }
-
 	public static class WindowsRuntimeBufferExtensions
 	{
 		public static byte[] ToArray (this IBuffer source)
@@ -199,13 +152,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 		public static IBuffer GetWindowsRuntimeBuffer (this MemoryStream underlyingStream)
 		{
 			return new global::Windows.Storage.Streams.Buffer(underlyingStream.ToArray());
-		}
-
-		public static IBuffer AsBuffer (this byte[] source)
-		{
-			return new global::Windows.Storage.Streams.Buffer(source);
-		}
-	}
+		}	}
 }
 
 namespace System

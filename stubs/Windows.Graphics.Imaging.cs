@@ -12,9 +12,9 @@ using Windows.Storage.Streams;
 
 namespace Windows.Graphics.Imaging
 {
-	public enum BitmapPixelFormat { Unknown = 0, Rgba16 = 12, Rgba8 = 30, Gray16 = 57, Gray8 = 62, Bgra8 = 87, Nv12 = 103, Yuy2 = 107 }
+	public enum BitmapPixelFormat { Rgba8 = 30, Bgra8 = 87 }
 	public enum BitmapAlphaMode { Premultiplied = 0, Straight = 1, Ignore = 2 }
-	public enum BitmapInterpolationMode { NearestNeighbor = 0, Linear = 1, Cubic = 2, Fant = 3 }
+	public enum BitmapInterpolationMode { Fant = 3 }
 	public enum ExifOrientationMode { IgnoreExifOrientation = 0, RespectExifOrientation = 1 }
 	public enum ColorManagementMode { DoNotColorManage = 0, ColorManageToSRgb = 1 }
 

@@ -65,10 +65,10 @@ namespace Windows.Media.SpeechSynthesis
 
 		internal SpeechSynthesisStream (byte[] wave)
 		{
-			view = new StreamView(new SharedStream(new MemoryStream(wave)), 0, "audio/wav");
+			view = new StreamView(new SharedStream(new MemoryStream(wave)), 0);
 		}
 
-		public string ContentType { get { return view.ContentType; } }
+		public string ContentType { get { return "audio/wav"; } }
 
 		public ulong Size
 		{
@@ -78,7 +78,6 @@ namespace Windows.Media.SpeechSynthesis
 
 		public ulong Position { get { return view.Position; } }
 		public void Seek (ulong position) { view.Seek(position); }
-		public IRandomAccessStream CloneStream () { return view.CloneStream(); }
 		public IInputStream GetInputStreamAt (ulong position) { return view.GetInputStreamAt(position); }
 		public IOutputStream GetOutputStreamAt (ulong position) { return view.GetOutputStreamAt(position); }
 		public IAsyncOperation<bool> FlushAsync () { return view.FlushAsync(); }
@@ -88,7 +87,7 @@ namespace Windows.Media.SpeechSynthesis
 
 namespace Windows.Media.MediaProperties
 {
-	public enum AudioEncodingQuality { Auto = 0, High = 1, Medium = 2, Low = 3 }
+	public enum AudioEncodingQuality { Auto = 0 }
 
 	public sealed class MediaEncodingProfile
 	{
@@ -105,12 +104,12 @@ namespace Windows.Media.MediaProperties
 
 namespace Windows.Media.Devices
 {
-	public enum MediaCapturePauseBehavior { RetainHardwareResources = 0, ReleaseHardwareResources = 1 }
+	public enum MediaCapturePauseBehavior { RetainHardwareResources = 0 }
 }
 
 namespace Windows.Media.Capture
 {
-	public enum StreamingCaptureMode { AudioAndVideo = 0, Audio = 1, Video = 2 }
+	public enum StreamingCaptureMode { Audio = 1 }
 
 	public sealed class MediaCaptureInitializationSettings
 	{
@@ -249,15 +248,12 @@ namespace Windows.UI.Xaml
 {
 	public delegate void RoutedEventHandler (object sender, RoutedEventArgs e);
 
-	public class RoutedEventArgs
-	{
-		public object OriginalSource { get; internal set; }
-	}
+	public class RoutedEventArgs { }
 }
 
 namespace Windows.UI.Xaml.Media
 {
-	public enum MediaElementState { Closed = 0, Opening = 1, Buffering = 2, Playing = 3, Paused = 4, Stopped = 5 }
+	public enum MediaElementState { Closed = 0, Playing = 3, Paused = 4, Stopped = 5 }
 }
 
 namespace Windows.UI.Xaml.Controls
@@ -288,20 +284,10 @@ namespace Windows.UI.Xaml.Controls
 			ChangeState(MediaElementState.Stopped, true);
 		}
 
-		public void Pause ()
-		{
-			if (CurrentState == MediaElementState.Playing) ChangeState(MediaElementState.Paused, true);
-		}
-
-		public void Stop ()
-		{
-			if (CurrentState == MediaElementState.Playing || CurrentState == MediaElementState.Paused) ChangeState(MediaElementState.Stopped, true);
-		}
-
 		void ChangeState (MediaElementState state, bool raise)
 		{
 			CurrentState = state;
-			if (raise) CurrentStateChanged?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+			if (raise) CurrentStateChanged?.Invoke(this, new RoutedEventArgs());
 		}
 	}
 }

@@ -6,7 +6,7 @@ using System;
 
 namespace Windows.Networking.Connectivity
 {
-	public enum NetworkConnectivityLevel { None = 0, LocalAccess = 1, ConstrainedInternetAccess = 2, InternetAccess = 3 }
+	public enum NetworkConnectivityLevel { LocalAccess = 1, ConstrainedInternetAccess = 2, InternetAccess = 3 }
 
 	public enum NetworkCostType { Unknown = 0, Unrestricted = 1, Fixed = 2, Variable = 3 }
 
@@ -26,19 +26,6 @@ namespace Windows.Networking.Connectivity
 				case "metered": return new ConnectionProfile("Stand-in metered network", 71, NetworkCostType.Fixed);
 				default: return null;
 			}
-		}
-
-		// For tests: switches what the stand-in reports ("offline", "free" or "metered") and raises
-		// NetworkStatusChanged, as a change of network does on Windows.
-		public static void SetStandInStatus (string value)
-		{
-			string normalized = Normalize(value);
-			if (normalized == null)
-				throw new ArgumentException("Expected offline, free or metered: " + value, "value");
-			status = normalized;
-			NetworkStatusChangedEventHandler handler = NetworkStatusChanged;
-			if (handler != null)
-				handler(null);
 		}
 
 		static string Normalize (string value)

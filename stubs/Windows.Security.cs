@@ -98,14 +98,12 @@ namespace Windows.Security.Credentials
 {
 	public sealed class WebAccountProvider
 	{
-		internal WebAccountProvider (string id, string authority)
+		internal WebAccountProvider (string id)
 		{
 			Id = id;
-			Authority = authority;
 		}
 
 		public string Id { get; private set; }
-		public string Authority { get; private set; }
 	}
 
 	public sealed class WebAccount
@@ -114,11 +112,9 @@ namespace Windows.Security.Credentials
 		{
 			WebAccountProvider = webAccountProvider;
 			Id = userName;
-			UserName = userName;
 		}
 
 		public string Id { get; private set; }
-		public string UserName { get; private set; }
 		public WebAccountProvider WebAccountProvider { get; private set; }
 
 		// Signs the account out of this process: it is not found again until the next interactive sign-in. The
@@ -134,18 +130,16 @@ namespace Windows.Security.Credentials
 
 namespace Windows.Security.Authentication.Web.Core
 {
-	public enum WebTokenRequestStatus { Success = 0, UserCancel = 1, AccountSwitch = 2, UserInteractionRequired = 3, AccountProviderNotAvailable = 4, ProviderError = 5 }
+	public enum WebTokenRequestStatus { Success = 0, UserInteractionRequired = 3, ProviderError = 5 }
 
 	public sealed class WebTokenRequest
 	{
 		public WebTokenRequest (WebAccountProvider provider, string scope)
 		{
 			WebAccountProvider = provider;
-			Scope = scope;
 		}
 
 		public WebAccountProvider WebAccountProvider { get; private set; }
-		public string Scope { get; private set; }
 	}
 
 	public sealed class WebTokenResponse
@@ -201,7 +195,7 @@ namespace Windows.Security.Authentication.Web.Core
 
 		public static IAsyncOperation<WebAccountProvider> FindAccountProviderAsync (string webAccountProviderId, string authority)
 		{
-			return Done(string.IsNullOrEmpty(webAccountProviderId) ? null : new WebAccountProvider(webAccountProviderId, authority));
+			return Done(string.IsNullOrEmpty(webAccountProviderId) ? null : new WebAccountProvider(webAccountProviderId));
 		}
 
 		// Null for an id other than the local user's, as for an account that is gone from the system.

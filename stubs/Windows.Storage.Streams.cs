@@ -10,11 +10,7 @@ using Windows.Storage.Streams;
 
 namespace Windows.Storage.Streams
 {
-	public interface IBuffer
-	{
-		uint Capacity { get; }
-		uint Length { get; }
-	}
+	public interface IBuffer { }
 
 	public sealed class Buffer : IBuffer
 	{
@@ -25,9 +21,6 @@ namespace Windows.Storage.Streams
 
 		// The bytes, exactly Length long.
 		internal byte[] Data { get; }
-
-		public uint Capacity { get { return (uint)Data.Length; } }
-		public uint Length { get { return (uint)Data.Length; } }
 	}
 
 	public interface IInputStream : IDisposable
@@ -44,15 +37,11 @@ namespace Windows.Storage.Streams
 		ulong Size { get; set; }
 		ulong Position { get; }
 		void Seek (ulong position);
-		IRandomAccessStream CloneStream ();
 		IInputStream GetInputStreamAt (ulong position);
 		IOutputStream GetOutputStreamAt (ulong position);
 	}
 
-	public interface IRandomAccessStreamWithContentType : IRandomAccessStream
-	{
-		string ContentType { get; }
-	}
+	public interface IRandomAccessStreamWithContentType : IRandomAccessStream { }
 
 	// The .NET stream behind one or more views; it closes when the last view is disposed.
 	internal sealed class SharedStream
@@ -84,14 +73,12 @@ namespace Windows.Storage.Streams
 		readonly SharedStream shared;
 		bool disposed;
 
-		internal StreamView (SharedStream shared, ulong position, string contentType)
+		internal StreamView (SharedStream shared, ulong position)
 		{
 			this.shared = shared;
 			Position = position;
-			ContentType = contentType;
 		}
 
-		public string ContentType { get; }
 		public ulong Position { get; private set; }
 		internal bool CanRead { get { return shared.Stream.CanRead; } }
 		internal bool CanWrite { get { return shared.Stream.CanWrite; } }
@@ -104,9 +91,9 @@ namespace Windows.Storage.Streams
 
 		public void Seek (ulong position) { Position = position; }
 
-		public IRandomAccessStream CloneStream () { return new StreamView(shared.AddReference(), 0, ContentType); }
-		public IInputStream GetInputStreamAt (ulong position) { return new StreamView(shared.AddReference(), position, ContentType); }
-		public IOutputStream GetOutputStreamAt (ulong position) { return new StreamView(shared.AddReference(), position, ContentType); }
+		public IRandomAccessStream CloneStream () { return new StreamView(shared.AddReference(), 0); }
+		public IInputStream GetInputStreamAt (ulong position) { return new StreamView(shared.AddReference(), position); }
+		public IOutputStream GetOutputStreamAt (ulong position) { return new StreamView(shared.AddReference(), position); }
 
 		public IAsyncOperation<bool> FlushAsync ()
 		{
@@ -184,7 +171,7 @@ namespace Windows.Storage.Streams
 
 	public sealed class InMemoryRandomAccessStream : IRandomAccessStream
 	{
-		internal readonly StreamView View = new StreamView(new SharedStream(new MemoryStream()), 0, null);
+		internal readonly StreamView View = new StreamView(new SharedStream(new MemoryStream()), 0);
 
 		public ulong Size
 		{
@@ -270,11 +257,6 @@ namespace System.IO
 		}
 
 		public static Stream AsStreamForRead (this IInputStream windowsRuntimeStream, int bufferSize)
-		{
-			return new ViewStream(ViewOf(windowsRuntimeStream));
-		}
-
-		public static Stream AsStreamForWrite (this IOutputStream windowsRuntimeStream)
 		{
 			return new ViewStream(ViewOf(windowsRuntimeStream));
 		}

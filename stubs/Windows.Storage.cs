@@ -242,10 +242,7 @@ namespace Windows.Storage
 		IAsyncOperation<BasicProperties> GetBasicPropertiesAsync ();
 	}
 
-	public interface IStorageFile : IStorageItem
-	{
-		string FileType { get; }
-	}
+	public interface IStorageFile : IStorageItem { }
 
 	public interface IStorageFolder : IStorageItem
 	{
@@ -327,30 +324,6 @@ namespace Windows.Storage
 			if (Directory.Exists(path)) return new BasicProperties(0, new DateTimeOffset(Directory.GetLastWriteTime(path)));
 			throw NotFound(path);
 		}
-
-		internal static string ContentType (string extension)
-		{
-			switch (extension.ToLowerInvariant())
-			{
-				case ".epub": return "application/epub+zip";
-				case ".pdf": return "application/pdf";
-				case ".zip": return "application/x-zip-compressed";
-				case ".fb2": return "text/xml";
-				case ".xml": return "text/xml";
-				case ".txt": return "text/plain";
-				case ".htm": case ".html": return "text/html";
-				case ".json": return "application/json";
-				case ".mobi": case ".prc": return "application/x-mobipocket-ebook";
-				case ".jpg": case ".jpeg": return "image/jpeg";
-				case ".png": return "image/png";
-				case ".gif": return "image/gif";
-				case ".bmp": return "image/bmp";
-				case ".mp3": return "audio/mpeg";
-				case ".wma": return "audio/x-ms-wma";
-				case ".m4a": return "audio/mp4";
-				default: return "application/octet-stream";
-			}
-		}
 	}
 
 	public sealed class StorageFile : IStorageFile
@@ -409,12 +382,12 @@ namespace Windows.Storage
 
 		public IAsyncOperation<IRandomAccessStream> OpenAsync (FileAccessMode accessMode)
 		{
-			return StorageTask.Run<IRandomAccessStream>(() => new StreamView(new SharedStream(Open(Path, accessMode)), 0, StorageName.ContentType(FileType)));
+			return StorageTask.Run<IRandomAccessStream>(() => new StreamView(new SharedStream(Open(Path, accessMode)), 0));
 		}
 
 		public IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync ()
 		{
-			return StorageTask.Run<IRandomAccessStreamWithContentType>(() => new StreamView(new SharedStream(Open(Path, FileAccessMode.Read)), 0, StorageName.ContentType(FileType)));
+			return StorageTask.Run<IRandomAccessStreamWithContentType>(() => new StreamView(new SharedStream(Open(Path, FileAccessMode.Read)), 0));
 		}
 
 		internal static FileStream Open (string path, FileAccessMode accessMode)
@@ -710,8 +683,8 @@ namespace Windows.Storage.AccessCache
 
 namespace Windows.Storage.Pickers
 {
-	public enum PickerViewMode { List = 0, Thumbnail = 1 }
-	public enum PickerLocationId { DocumentsLibrary = 0, ComputerFolder = 1, Desktop = 2, Downloads = 3 }
+	public enum PickerViewMode { List = 0 }
+	public enum PickerLocationId { Desktop = 2 }
 
 	// No one to ask: the pick is the folder named by SCRIPTORIUM_PICK_FOLDER (read at each pick, made if missing),
 	// and without it the pick is cancelled (null).
