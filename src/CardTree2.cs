@@ -1594,7 +1594,7 @@ namespace Scriptorium
 			{
 				ACard card = ((CardEntry)cardTreeNode).Card;
 				List<PropertyChangeRecord> propertyChanges = new List<PropertyChangeRecord>(1);
-				propertyChanges.Add(new PropertyChangeRecord(property, oldStoredValue, newStoredValue));
+				PreparePropertyChange(card, property, oldStoredValue, newStoredValue, false, propertyChanges);
 				undoManager.AddUndoUnit(new UndoUnitForPropertyChange(newStoredValue.IsEmpty ? ActionKind.Deleting : ActionKind.Moving, card, currentGroup.GetCardGroupPath(), propertyChanges));
 				PlayChangeLog(card, propertyChanges, forward: true);
 			}

@@ -154,13 +154,17 @@ namespace Scriptorium.Tests
 				"$tree.SetCategories [\"bookroe\", \"bookdoe\"] [\"SF\"]", "$tree.GetStringArrayPropertyValue $d \"C\"", "$tree.CanUndo false", "$tree.DoUndo false",
 				"$tree.GetStringArrayPropertyValue $c \"C\"", "$tree.GetStringArrayPropertyValue $d \"C\"", "$tree.DoUndo true",
 				"$tree.SetCurrentProperty 0 \"C\"", "$r = $tree.RootFolder", "$f = $r.GetMember 0", "$tree.ChangeStringFoldersValue [$f] \"Novels\"", "$tree.CanUndo false",
-				"$tree.GetStringArrayPropertyValue $d \"C\"", "$r.GetMember 0", "$tree.DoUndo false", "$tree.GetStringArrayPropertyValue $d \"C\"", "$tree.DoUndo true", "$tree.GetStringArrayPropertyValue $c \"C\"");
+				"$tree.GetStringArrayPropertyValue $d \"C\"", "$r.GetMember 0", "$tree.DoUndo false", "$tree.GetStringArrayPropertyValue $d \"C\"", "$tree.DoUndo true", "$tree.GetStringArrayPropertyValue $c \"C\"",
+				// A folder renamed onto a value the cards already hold: the undo gives back both values.
+				"$tree.SetCategories [\"bookroe\", \"bookdoe\"] [\"Poetry\", \"Travel\"]", "$f = $r.GetMember 0", "$tree.ChangeStringFoldersValue [$f] \"Travel\"",
+				"$tree.GetStringArrayPropertyValue $c \"C\"", "$tree.DoUndo false", "$tree.GetStringArrayPropertyValue $c \"C\"");
 			List<string> answers = Answers(run);
 			Assert.Equal(new[] { "\"New Title\"", "\"lib_actionEditing\"", "null", "\"Roe Book\"", "[\"Roe, Kim\"]", "\"lib_actionEditing\"", "null", "\"New Title\"" }, answers.Skip(3).Take(8));
 			Assert.Equal(new[] { "true", "[\"SF\"]", "\"lib_actionEditing\"", "null", "null", "null" }, answers.Skip(11).Take(6));
 			Assert.Equal(new[] { "\"lib_actionMove\"", "[\"Novels\"]" }, answers.Skip(22).Take(2));
 			Assert.StartsWith("folder(\"Novels\"", answers[24]);
 			Assert.Equal(new[] { "[\"SF\"]", "null", "[\"Novels\"]" }, answers.Skip(26).Take(3));
+			Assert.Equal(new[] { "[\"Travel\"]", "[\"Travel\", \"Poetry\"]" }, new[] { answers[32], answers[34] });
 			Assert.Contains("tree afterUndoRedo Type=\"afterUndoRedo\"", run.Output);
 		}
 
