@@ -287,7 +287,9 @@ namespace Scriptorium
 			subgroup.DealCardRecursive(card, query, depth + 1);
 		}
 
-		internal void ValidateCardInViewRecursive(ACard card)
+		// The entries of the card's latest deal carry its highest version; older entries left in folders the card
+		// has left stay stale, for the next folder read to drop.
+		internal void ValidateCardInViewRecursive(ACard card, long latestVersion)
 		{
 			for (int mi = 0; mi < Members.Count; ++mi)
 			{
@@ -295,14 +297,34 @@ namespace Scriptorium
 
 				if (cardEntry != null)
 				{
-					if (cardEntry.Card == card)
+					if (cardEntry.Card == card && cardEntry.Version == latestVersion)
 						cardEntry.Validate();
 				}
 				else
 				{
-					((CardGroup)Members[mi]).ValidateCardInViewRecursive(card);
+					((CardGroup)Members[mi]).ValidateCardInViewRecursive(card, latestVersion);
 				}
 			}
+		}
+
+		internal long GetLatestCardVersionRecursive(ACard card)
+		{
+			long latestVersion = 0;
+			for (int mi = 0; mi < Members.Count; ++mi)
+			{
+				CardEntry cardEntry = Members[mi] as CardEntry;
+
+				if (cardEntry != null)
+				{
+					if (cardEntry.Card == card)
+						latestVersion = Math.Max(latestVersion, cardEntry.Version);
+				}
+				else
+				{
+					latestVersion = Math.Max(latestVersion, ((CardGroup)Members[mi]).GetLatestCardVersionRecursive(card));
+				}
+			}
+			return latestVersion;
 		}
 
 		internal void InvalidateCardInViewRecursive(ACard card)

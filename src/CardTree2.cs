@@ -1685,7 +1685,7 @@ namespace Scriptorium
 		{
 			lock (cardDeck) // prevent a save operation in the middle of rearangement.
 			{
-				rootGroup.ValidateCardInViewRecursive(card);
+				rootGroup.ValidateCardInViewRecursive(card, rootGroup.GetLatestCardVersionRecursive(card));
 			}
 			if (((ABookCard)card).IsAvailableOffLine)
 			{

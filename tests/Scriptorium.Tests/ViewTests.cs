@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using Scriptorium.CloudServer;
 using Xunit;
 
 namespace Scriptorium.Tests
@@ -192,14 +193,20 @@ namespace Scriptorium.Tests
 			Assert.Equal("[\"" + Key(output, "$b2 = $root.GetMember 2") + "\"]", Result(output, "$view.GetSelectedDataItemKeys", 2));
 		}
 
+		// Attached to the cloud (the replacement server): the cloud save of the moved card ends before the view's update.
 		[Fact]
 		public void Drag_OntoAnotherFolder_MovesTheBook_AndUndoSelectsItAgain()
 		{
+			using var server = new CloudDriveServer();
 			var run = new HostRun();
-			var script = Library(run).Concat(ByAuthor).Concat(new[] { "$b = $adams.GetMember 0", "$card = $b.DataItem" })
-				.Concat(Drag("$b", "treefolder", "$brown", 400, 140))
-				.Concat(new[] { "menu onMove", "$tree.GetStringArrayPropertyValue $card \"A\"", "$tree.CanUndo false", "$tree.DoUndo false", "$view.GetSelectedDataItemKeys", "$tree.GetStringArrayPropertyValue $card \"A\"" });
+			run.Environment["SCRIPTORIUM_GRAPH_URL"] = run.Environment["SCRIPTORIUM_ANALYTICS_URL"] = server.Start(Directory.CreateTempSubdirectory("scriptorium-cloud-").FullName);
+			run.Environment["SCRIPTORIUM_NETWORK"] = "free";
+			var script = Library(run).Concat(new[] { "$tree.AttachToLibraryAsync", "wait 2000", "$tree.SynchronizeNowAsync", "$tree.WaitPendingSyncRequestsAsync null" }).Concat(ByAuthor)
+				.Concat(new[] { "$b = $adams.GetMember 0", "$card = $b.DataItem" }).Concat(Drag("$b", "treefolder", "$brown", 400, 140))
+				.Concat(new[] { "menu onMove", "$tree.WaitPendingSyncRequestsAsync null", "$adams.GetMember 0", "$tree.GetStringArrayPropertyValue $card \"A\"", "$tree.CanUndo false", "$tree.DoUndo false", "$view.GetSelectedDataItemKeys", "$tree.GetStringArrayPropertyValue $card \"A\"" });
 			string output = Run(run, script);
+			Assert.Equal("true", Result(output, "$tree.SynchronizeNowAsync"));
+			Assert.NotEqual(Key(output, "$b = $adams.GetMember 0"), Key(output, "$adams.GetMember 0"));
 			string menu = After(output, Pointer("Up", "treefolder", "$brown", 400, 140));
 			Assert.Contains("event addClass ElementId=\"" + Id(output, "$brown = $root.GetMember 1") + "\" ClassName=\"drop-target\"", output);
 			Assert.Contains("MenuItemId=\"onMove\" Text=\"Change author: Adams ➜ Brown\"", menu);
