@@ -15,34 +15,44 @@ namespace Scriptorium
 	abstract class ALibrary
 	{
 		/// <summary>
-		/// Crash sentinel for cloud work. The constructor sets a persisted flag and Dispose clears
-		/// it, so the flag still being set at the next construction means the previous process died
-		/// inside a cloud operation.
+		/// Crash sentinel for cloud work. The first open transaction sets a persisted flag and the
+		/// last one to end clears it, so the flag being set while no transaction of this process is
+		/// open means the previous process died inside a cloud operation.
 		/// </summary>
 		private class CloudTransaction : IDisposable
 		{
+			private static int openCount;
+
 			internal CloudTransaction(ALibrary library)
 			{
-				// A leftover flag is cleared before throwing, so only one recovery pass happens.
-				// Automatic sync is turned off and the user is notified instead of the same
-				// crashing operation being retried.
-				if (AppSettings.Application_cloudCrash)
+				lock (typeof(CloudTransaction))
 				{
-					AppSettings.Application_cloudCrash = false;
-					library.IsAutomaticSynchronizationEnabled = false;
-					library.CardTree.FireLibraryCrashNotification();
-					AnalyticsTracker.CountError(37);
-					throw new LibraryException("Recovering from previous crash");
+					// A leftover flag is cleared before throwing, so only one recovery pass happens.
+					// Automatic sync is turned off and the user is notified instead of the same
+					// crashing operation being retried.
+					if (openCount == 0 && AppSettings.Application_cloudCrash)
+					{
+						AppSettings.Application_cloudCrash = false;
+						library.IsAutomaticSynchronizationEnabled = false;
+						library.CardTree.FireLibraryCrashNotification();
+						AnalyticsTracker.CountError(37);
+						throw new LibraryException("Recovering from previous crash");
+					}
+					// Setting the flag must happen before any cloud work starts. Callers have to wrap
+					// the work in a using block so that the last Dispose clears it on both success and
+					// exception.
+					openCount++;
+					AppSettings.Application_cloudCrash = true;
 				}
-				// Setting the flag must happen before any cloud work starts. Callers have to wrap
-				// the work in a using block so that Dispose clears it on both success and
-				// exception.
-				AppSettings.Application_cloudCrash = true;
 			}
 
 			public void Dispose()
 			{
-				AppSettings.Application_cloudCrash = false;
+				lock (typeof(CloudTransaction))
+				{
+					if (--openCount == 0)
+						AppSettings.Application_cloudCrash = false;
+				}
 			}
 		}
 

@@ -68,6 +68,8 @@ namespace Scriptorium.CloudServer
 		public long QuotaTotal { get; set; } = 5L * 1024 * 1024 * 1024;
 		/// <summary>A token (or whole Authorization value) answered with 401, like a missing one; null: none.</summary>
 		public string RefusedToken { get; set; }
+		/// <summary>Milliseconds each reply waits before it goes (a slow drive).</summary>
+		public int ReplyDelay { get; set; }
 		/// <summary>Print each request line to the console.</summary>
 		public bool Echo { get; set; }
 
@@ -150,6 +152,7 @@ namespace Scriptorium.CloudServer
 			{
 				reply = Error(500, "generalException", ex.GetType().Name + ": " + ex.Message);
 			}
+			await Task.Delay(ReplyDelay);
 			string line = request.HttpMethod + " " + request.RawUrl + " " + reply.Status;
 			requestLog.Enqueue(line);
 			if (Echo)

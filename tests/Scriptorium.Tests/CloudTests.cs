@@ -237,12 +237,15 @@ namespace Scriptorium.Tests
 			Assert.Equal(new[] { "true", "true" }, Last(run, 2));
 
 			// Metered: automatic sync waits for the metered switch (the start on a metered network has switched
-			// automatic sync off, and said so).
+			// automatic sync off, and said so). The second switch connects while the first one's connect is open (on a slow
+			// drive): no crash.
 			run.Environment["SCRIPTORIUM_NETWORK"] = "metered";
 			server.ClearRequestLog();
-			run.Run("NetworkConnectionStatus.IsMetered", "$tree.CanSynchronizeAutomatically", "$tree.IsSynchronizationMeteredEnabled = true",
-				"$tree.IsAutomaticSynchronizationEnabled = true", "$tree.CanSynchronizeAutomatically", "wait 1000", Pending);
-			Assert.Equal(new[] { "true", "false", "true" }, Last(run, 4).Take(3));
+			server.ReplyDelay = 300;
+			run.Run("NetworkConnectionStatus.IsMetered", "$tree.CanSynchronizeAutomatically", "$tree.IsSynchronizationMeteredEnabled = true", "wait 100",
+				"$tree.IsAutomaticSynchronizationEnabled = true", "wait 1000", Pending, "$tree.CanSynchronizeAutomatically");
+			Assert.Equal(new[] { "true", "false", "true", "true" }, Last(run, 4));
+			Assert.DoesNotContain("libraryCrashNotification", run.Output);
 			Assert.Contains(server.GetRequestLog(), line => line.Contains("/children?"));
 
 			run.Environment["SCRIPTORIUM_NETWORK"] = "offline";
