@@ -401,6 +401,8 @@ namespace Scriptorium
 
 				if (!httpResponseMessage.IsSuccessStatusCode)
 				{
+					if (httpResponseMessage.StatusCode == HttpStatusCode.InsufficientStorage)
+						throw new LibraryException("resource_quota_exceeded", httpResponseMessage.StatusCode.ToString());
 					throw new LibraryException("HTTP error (PutTextAsync): " + httpResponseMessage.StatusCode + " reason=" + httpResponseMessage.ReasonPhrase + " request=" + httpResponseMessage.RequestMessage);
 				}
 
@@ -436,6 +438,8 @@ namespace Scriptorium
 						{
 							if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized)
 								throw new LibraryException("UnauthorizedBookUpload", httpResponseMessage.StatusCode.ToString());
+							else if (httpResponseMessage.StatusCode == HttpStatusCode.InsufficientStorage)
+								throw new LibraryException("resource_quota_exceeded", httpResponseMessage.StatusCode.ToString());
 							else
 								throw new LibraryException("HTTP error (PutFileAsync): " + httpResponseMessage.StatusCode + " reason=" + httpResponseMessage.ReasonPhrase + " request=" + httpResponseMessage.RequestMessage);
 						}
@@ -466,6 +470,8 @@ namespace Scriptorium
 					{
 						if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized)
 							throw new LibraryException("UnauthorizedBookUpload", httpResponseMessage.StatusCode.ToString());
+						else if (httpResponseMessage.StatusCode == HttpStatusCode.InsufficientStorage)
+							throw new LibraryException("resource_quota_exceeded", httpResponseMessage.StatusCode.ToString());
 						else
 							throw new LibraryException("HTTP error (PutFileAsync-BIG): " + httpResponseMessage.StatusCode + " reason=" + httpResponseMessage.ReasonPhrase + " request=" + httpResponseMessage.RequestMessage);
 					}
@@ -519,6 +525,8 @@ namespace Scriptorium
 							HttpResponseMessage httpResponseMessage = await httpClient.PutAsync(chunkedUploadUrl, httpContent);
 							if (!httpResponseMessage.IsSuccessStatusCode)
 							{
+								if (httpResponseMessage.StatusCode == HttpStatusCode.InsufficientStorage)
+									throw new LibraryException("resource_quota_exceeded", httpResponseMessage.StatusCode.ToString());
 								throw new LibraryException("HTTP error (PutFileAsync-PART): " + httpResponseMessage.StatusCode + " reason=" + httpResponseMessage.ReasonPhrase + " request=" + httpResponseMessage.RequestMessage);
 							}
 

@@ -216,7 +216,7 @@ namespace Scriptorium.Tests
 		}
 
 		[Fact]
-		public void Quota_SizesAreReadFromTheServer()
+		public void Quota_SizesAreReadFromTheServer_ABookPastItTellsOfTheOverflow()
 		{
 			using var server = Server(1L << 30);
 			var run = Device(server);
@@ -224,6 +224,11 @@ namespace Scriptorium.Tests
 			long stored = Directory.GetFiles(server.DataFolder, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
 			Assert.True(stored > 0);
 			Assert.Equal(new[] { (1L << 30).ToString(), ((1L << 30) - stored).ToString(), stored.ToString() }, Last(run, 3));
+
+			// A book past the quota: the server answers 507 and the library tells of the overflow.
+			server.QuotaTotal = stored;
+			run.Run(Add(run, "over.epub", Epub("Over")), "$tree.SynchronizeNowAsync", Pending);
+			Assert.Contains("tree libraryOverflowNotification Type=\"libraryOverflowNotification\" ErrorCode=\"resource_quota_exceeded\"", run.Output);
 		}
 
 		[Fact]
