@@ -84,9 +84,9 @@ namespace Scriptorium
                 if (productLicense.IsActive != (DateTime.Now < productLicense.ExpirationDate))
                     AnalyticsTracker.CountPurchaseErrorMsExpirationDifferent();
 
-                if (productLicense.ExpirationDate > licenseExpirationLocal)
+                if (productLicense.ExpirationDate.LocalDateTime > licenseExpirationLocal)
                     AppSettings.Application_setLicenseExpiration(productId, productLicense.ExpirationDate.LocalDateTime);
-                else if (productLicense.ExpirationDate == licenseExpirationLocal)
+                else if (productLicense.ExpirationDate.LocalDateTime == licenseExpirationLocal)
                     {
                     if (DateTime.Now > licenseExpirationLocal
                         && AppSettings.Application_getLicenseWarning(productId) == false

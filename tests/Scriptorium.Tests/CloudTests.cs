@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Scriptorium.CloudServer;
-using Windows.ApplicationModel.Store;
 using Xunit;
 
 namespace Scriptorium.Tests
@@ -318,23 +317,21 @@ namespace Scriptorium.Tests
 			Assert.DoesNotContain("setAdViewer", run.Output);
 		}
 
-		// The store gives the expiry with its own offset; the app keeps it as local time and compares the two.
+		// The store gives the expiry with its own offset; the app keeps it as local time and compares the two, east of
+		// UTC as well. The script gives the store stand-in its licences (expired a day ago, at the local offset and at
+		// UTC) through reflection, as the host names only the component's classes.
 		[Fact]
 		public void Licence_AnExpiredLicenceWarnsAndIsNotAdFree_WhateverTheStoreOffset()
 		{
-			foreach (string product in new[] { AdFreeLicense.AdFreeExperience365days, AdFreeLicense.AdFreeExperienceForever })
-			{
-				AppSettings.Application_setLicenseWarning(product, false);
-				AppSettings.Application_setLicenseExpiration(product, DateTime.MinValue);
-			}
-			TimeSpan local = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-			CurrentApp.SetStandInLicense(AdFreeLicense.AdFreeExperience365days, DateTimeOffset.Now.AddDays(-1).ToOffset(local + TimeSpan.FromHours(5)));
-			CurrentApp.SetStandInLicense(AdFreeLicense.AdFreeExperienceForever, DateTimeOffset.Now.AddDays(-1).ToOffset(local - TimeSpan.FromHours(5)));
-			AdFreeLicense.GetLicenseInformation(true);
-			AdFreeLicense.GetLicenseInformation(true);
-			Assert.False(AdFreeLicense.IsAdFree);
-			Assert.True(AppSettings.Application_getLicenseWarning(AdFreeLicense.AdFreeExperience365days));
-			Assert.True(AppSettings.Application_getLicenseWarning(AdFreeLicense.AdFreeExperienceForever));
+			var run = new HostRun();
+			run.Environment["TZ"] = "Asia/Tokyo";
+			string p365 = "\"" + AdFreeLicense.AdFreeExperience365days + "\"", forever = "\"" + AdFreeLicense.AdFreeExperienceForever + "\"";
+			run.Run("$t = $tree.GetType", "$store = $t.GetType \"Windows.ApplicationModel.Store.CurrentApp, Scriptorium.Stubs\"", "$set = $store.GetMethod \"SetStandInLicense\"",
+				"$now = $t.GetType \"System.DateTimeOffset\"", "$now = $now.GetProperty \"Now\"", "$now = $now.GetValue null", "$expired = $now.AddDays -1",
+				"$set.Invoke null [" + p365 + ", $expired]", "$expired = $expired.ToUniversalTime", "$set.Invoke null [" + forever + ", $expired]",
+				"AdFreeLicense.GetLicenseInformation true", "AdFreeLicense.GetLicenseInformation true", "AdFreeLicense.IsAdFree",
+				"AppSettings.Application_getLicenseWarning " + p365, "AppSettings.Application_getLicenseWarning " + forever);
+			Assert.Equal(new[] { "false", "true", "true" }, Last(run, 3));
 		}
 
 		[Fact]
