@@ -42,6 +42,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			run.Environment["SCRIPTORIUM_GRAPH_URL"] = server.BaseUrl;
 			run.Environment["SCRIPTORIUM_NETWORK"] = network;
+			run.Environment["SCRIPTORIUM_ANALYTICS_URL"] = server.BaseUrl;
 			return run;
 		}
 
@@ -96,6 +97,8 @@ namespace Scriptorium.Tests
 			Assert.Contains("event showOkMessage MessageResourceId=\"lib_msg_attachedToLibrary\"", run.Output);
 			Assert.Equal(new[] { "true", "\"" + Environment.UserName + "\"", (5L << 30).ToString() }, Last(run, 3));
 			Assert.True(Directory.Exists(Library(server)));
+			// The start's analytics went to this machine (the server), not out.
+			Assert.Contains(server.GetRequestLog(), line => line.StartsWith("GET /v1.0/?v="));
 		}
 
 		[Fact]
@@ -211,7 +214,7 @@ namespace Scriptorium.Tests
 			server.ClearRequestLog();
 			second.Run("$tree.SynchronizeNowAsync", "$tree.IsAttachedToLibrary");
 			Assert.Equal(new[] { "false", "false" }, Last(second, 2));
-			Assert.Empty(server.GetRequestLog());
+			Assert.DoesNotContain(server.GetRequestLog(), line => line.Contains("/me/"));
 		}
 
 		[Fact]
@@ -357,7 +360,7 @@ namespace Scriptorium.Tests
 			run.Run(Attach, "wait 2000", "$tree.IsAttachedToLibrary", "$tree.SynchronizeNowAsync");
 			Assert.Contains("event showOkMessage MessageResourceId=\"lib_msg_errorNotAttached\"", run.Output);
 			Assert.Equal(new[] { "false", "false" }, Last(run, 2));
-			Assert.All(server.GetRequestLog(), line => Assert.EndsWith(" 401", line));
+			Assert.All(server.GetRequestLog().Where(line => line.Contains("/me/")), line => Assert.EndsWith(" 401", line));
 			Assert.False(Directory.Exists(Library(server)));
 		}
 
