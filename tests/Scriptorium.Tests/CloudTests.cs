@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Scriptorium.CloudServer;
-using Windows.ApplicationModel.Store;
 using Xunit;
 
 namespace Scriptorium.Tests
@@ -42,6 +41,7 @@ namespace Scriptorium.Tests
 			var run = new HostRun();
 			run.Environment["SCRIPTORIUM_GRAPH_URL"] = server.BaseUrl;
 			run.Environment["SCRIPTORIUM_NETWORK"] = network;
+			run.Environment["SCRIPTORIUM_ANALYTICS_URL"] = server.BaseUrl;
 			return run;
 		}
 
@@ -76,6 +76,8 @@ namespace Scriptorium.Tests
 			Assert.Contains("event showOkMessage MessageResourceId=\"lib_msg_attachedToLibrary\"", run.Output);
 			Assert.Equal(new[] { "true", "\"" + Environment.UserName + "\"" }, Last(run, 2));
 			Assert.True(Directory.Exists(Library(server)));
+			// The start's analytics went to this machine (the server), not out.
+			Assert.Contains(server.GetRequestLog(), line => line.StartsWith("GET /v1.0/?v="));
 		}
 
 		[Fact]
@@ -182,11 +184,11 @@ namespace Scriptorium.Tests
 			server.ClearRequestLog();
 			second.Run("$tree.SynchronizeNowAsync", "$tree.IsAttachedToLibrary");
 			Assert.Equal(new[] { "false", "false" }, Last(second, 2));
-			Assert.Empty(server.GetRequestLog());
+			Assert.DoesNotContain(server.GetRequestLog(), line => line.Contains("/me/"));
 		}
 
 		[Fact]
-		public void Quota_SizesAreReadFromTheServer()
+		public void Quota_SizesAreReadFromTheServer_ABookPastItTellsOfTheOverflow()
 		{
 			using var server = Server(1L << 30);
 			var run = Device(server);
@@ -194,6 +196,11 @@ namespace Scriptorium.Tests
 			long stored = Directory.GetFiles(server.DataFolder, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
 			Assert.True(stored > 0);
 			Assert.Equal(new[] { (1L << 30).ToString(), ((1L << 30) - stored).ToString(), stored.ToString() }, Last(run, 3));
+
+			// A book past the quota: the server answers 507 and the library tells of the overflow.
+			server.QuotaTotal = stored;
+			run.Run(Add(run, "over.epub", HostRun.Epub("Over")), "$tree.SynchronizeNowAsync", Pending);
+			Assert.Contains("tree libraryOverflowNotification Type=\"libraryOverflowNotification\" ErrorCode=\"resource_quota_exceeded\"", run.Output);
 		}
 
 		[Fact]
@@ -207,12 +214,15 @@ namespace Scriptorium.Tests
 			Assert.Equal(new[] { "true", "true" }, Last(run, 2));
 
 			// Metered: automatic sync waits for the metered switch (the start on a metered network has switched
-			// automatic sync off, and said so).
+			// automatic sync off, and said so). The second switch connects while the first one's connect is open (on a slow
+			// drive): no crash.
 			run.Environment["SCRIPTORIUM_NETWORK"] = "metered";
 			server.ClearRequestLog();
-			run.Run("NetworkConnectionStatus.IsMetered", "$tree.CanSynchronizeAutomatically", "$tree.IsSynchronizationMeteredEnabled = true",
-				"$tree.IsAutomaticSynchronizationEnabled = true", "$tree.CanSynchronizeAutomatically", "wait 1000", Pending);
-			Assert.Equal(new[] { "true", "false", "true" }, Last(run, 4).Take(3));
+			server.ReplyDelay = 300;
+			run.Run("NetworkConnectionStatus.IsMetered", "$tree.CanSynchronizeAutomatically", "$tree.IsSynchronizationMeteredEnabled = true", "wait 100",
+				"$tree.IsAutomaticSynchronizationEnabled = true", "wait 1000", Pending, "$tree.CanSynchronizeAutomatically");
+			Assert.Equal(new[] { "true", "false", "true", "true" }, Last(run, 4));
+			Assert.DoesNotContain("libraryCrashNotification", run.Output);
 			Assert.Contains(server.GetRequestLog(), line => line.Contains("/children?"));
 
 			run.Environment["SCRIPTORIUM_NETWORK"] = "offline";
@@ -280,23 +290,21 @@ namespace Scriptorium.Tests
 			Assert.DoesNotContain("setAdViewer", run.Output);
 		}
 
-		// The store gives the expiry with its own offset; the app keeps it as local time and compares the two.
+		// The store gives the expiry with its own offset; the app keeps it as local time and compares the two, east of
+		// UTC as well. The script gives the store stand-in its licences (expired a day ago, at the local offset and at
+		// UTC) through reflection, as the host names only the component's classes.
 		[Fact]
 		public void Licence_AnExpiredLicenceWarnsAndIsNotAdFree_WhateverTheStoreOffset()
 		{
-			foreach (string product in new[] { AdFreeLicense.AdFreeExperience365days, AdFreeLicense.AdFreeExperienceForever })
-			{
-				AppSettings.Application_setLicenseWarning(product, false);
-				AppSettings.Application_setLicenseExpiration(product, DateTime.MinValue);
-			}
-			TimeSpan local = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-			CurrentApp.SetStandInLicense(AdFreeLicense.AdFreeExperience365days, DateTimeOffset.Now.AddDays(-1).ToOffset(local + TimeSpan.FromHours(5)));
-			CurrentApp.SetStandInLicense(AdFreeLicense.AdFreeExperienceForever, DateTimeOffset.Now.AddDays(-1).ToOffset(local - TimeSpan.FromHours(5)));
-			AdFreeLicense.GetLicenseInformation(true);
-			AdFreeLicense.GetLicenseInformation(true);
-			Assert.False(AdFreeLicense.IsAdFree);
-			Assert.True(AppSettings.Application_getLicenseWarning(AdFreeLicense.AdFreeExperience365days));
-			Assert.True(AppSettings.Application_getLicenseWarning(AdFreeLicense.AdFreeExperienceForever));
+			var run = new HostRun();
+			run.Environment["TZ"] = "Asia/Tokyo";
+			string p365 = "\"" + AdFreeLicense.AdFreeExperience365days + "\"", forever = "\"" + AdFreeLicense.AdFreeExperienceForever + "\"";
+			run.Run("$t = $tree.GetType", "$store = $t.GetType \"Windows.ApplicationModel.Store.CurrentApp, Scriptorium.Stubs\"", "$set = $store.GetMethod \"SetStandInLicense\"",
+				"$now = $t.GetType \"System.DateTimeOffset\"", "$now = $now.GetProperty \"Now\"", "$now = $now.GetValue null", "$expired = $now.AddDays -1",
+				"$set.Invoke null [" + p365 + ", $expired]", "$expired = $expired.ToUniversalTime", "$set.Invoke null [" + forever + ", $expired]",
+				"AdFreeLicense.GetLicenseInformation true", "AdFreeLicense.GetLicenseInformation true", "AdFreeLicense.IsAdFree",
+				"AppSettings.Application_getLicenseWarning " + p365, "AppSettings.Application_getLicenseWarning " + forever);
+			Assert.Equal(new[] { "false", "true", "true" }, Last(run, 3));
 		}
 
 		[Fact]
@@ -322,7 +330,7 @@ namespace Scriptorium.Tests
 			run.Run(Attach, "wait 2000", "$tree.IsAttachedToLibrary", "$tree.SynchronizeNowAsync");
 			Assert.Contains("event showOkMessage MessageResourceId=\"lib_msg_errorNotAttached\"", run.Output);
 			Assert.Equal(new[] { "false", "false" }, Last(run, 2));
-			Assert.All(server.GetRequestLog(), line => Assert.EndsWith(" 401", line));
+			Assert.All(server.GetRequestLog().Where(line => line.Contains("/me/")), line => Assert.EndsWith(" 401", line));
 			Assert.False(Directory.Exists(Library(server)));
 		}
 
