@@ -100,20 +100,20 @@ namespace Scriptorium
             // in the book before any fragment link can be resolved.
             await this._createSectionFiles();
             await this.book.StoreBookManifest(this.bookFolder);
-            await this.StoreBookLayout(this.bookFolder);
+            await StoreBookLayout(this.bookFolder, this._characterCounts);
         }
 
-        private async Task StoreBookLayout(StorageFolder bookFolder)
+        internal static async Task StoreBookLayout(StorageFolder bookFolder, List<int> characterCounts)
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("{ \"layoutFormatVersion\": \"1.0\",");
             sb.AppendLine("    \"sectionMeasures\": {");
             sb.Append("        \"characterCounts\": [");
-            for (int i = 0; i < _characterCounts.Count; ++i) {
+            for (int i = 0; i < characterCounts.Count; ++i) {
                 if (i > 0) {
                     sb.Append(",");
                 }
-                sb.AppendFormat(" {0}", _characterCounts[i]);
+                sb.AppendFormat(" {0}", characterCounts[i]);
             }	
             sb.AppendLine("]");
             sb.AppendLine("    }");

@@ -9,7 +9,6 @@ using Windows.UI.Xaml.Media.Imaging;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 
 using System.Xml.Linq;
 
@@ -56,7 +55,7 @@ namespace Scriptorium
 				await BookFileHelper.CreateFileByPathAsync(bookFolder, fileName, content);
 				// Book size counts text characters, not the bytes of the written XHTML.
 				book.Size += sectionLength;
-				characterCounts.Add(sectionLength);
+				characterCounts.Add((int)sectionLength);
 			}
 		}
 
@@ -147,26 +146,9 @@ namespace Scriptorium
 			}
 		}
 
-		/// <summary>
-		/// Writes BookLayout.json with the character count of each section, as the other
-		/// converters do.
-		/// </summary>
 		private async Task StoreBookLayout()
 		{
-			StringBuilder sb = new StringBuilder();
-			sb.AppendLine("{ \"layoutFormatVersion\": \"1.0\",");
-			sb.AppendLine("    \"sectionMeasures\": {");
-			sb.Append("        \"characterCounts\": [");
-			for (int i = 0; i < characterCounts.Count; ++i)
-			{
-				if (i > 0)
-					sb.Append(",");
-				sb.AppendFormat(" {0}", characterCounts[i]);
-			}
-			sb.AppendLine("]");
-			sb.AppendLine("    }");
-			sb.AppendLine("}");
-			await BookFileHelper.CreateFileByPathAsync(bookFolder, "BookLayout.json", sb.ToString());
+			await FB2Converter.StoreBookLayout(bookFolder, characterCounts);
 		}
 
 		private BookManifestBuilder book;
@@ -175,6 +157,6 @@ namespace Scriptorium
 		private bool loadingFromCloud;
 		private System.IO.TextReader inputText;
 		private STextLine line;
-		private List<long> characterCounts = new List<long>();
+		private List<int> characterCounts = new List<int>();
 	}
 }
