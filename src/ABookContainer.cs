@@ -271,7 +271,7 @@ namespace Scriptorium
 						break;
 					if (isXml && CurrentChar == '&')
 					{
-						if (count - index < "&amp;".Length + MaxEntityNameLength)
+						if (initialIndex + count - index < "&amp;".Length + MaxEntityNameLength)
 							break;
 						ReadChar();
 						// Numeric references pass through unchanged.
