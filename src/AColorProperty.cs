@@ -65,9 +65,9 @@ namespace Scriptorium
 				case CombineKind.Level1:
 					return new GValue(storedValue.IsEmpty ? "?" : storedValue.AsString.Substring(0, 1).ToUpper());
 				case CombineKind.Level2:
-					return new GValue(storedValue.IsEmpty ? "??" : storedValue.AsString.Substring(0, 2).ToUpper());
+					return new GValue(storedValue.IsEmpty ? "??" : storedValue.AsString.Substring(0, Math.Min(2, storedValue.AsString.Length)).ToUpper());
 				case CombineKind.Level3:
-					return new GValue(storedValue.IsEmpty ? "???" : storedValue.AsString.Substring(0, 3).ToUpper());
+					return new GValue(storedValue.IsEmpty ? "???" : storedValue.AsString.Substring(0, Math.Min(3, storedValue.AsString.Length)).ToUpper());
 			}
 		}
 	}
