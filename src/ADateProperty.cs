@@ -74,7 +74,22 @@ namespace Scriptorium
 			if (combine == CombineKind.Unique || combine == CombineKind.None)
 				return groupingValue1.AsDate.CompareTo(groupingValue2.AsDate);
 			else
-				return groupingValue1.AsString.CompareTo(groupingValue2.AsString);
+				return CompareLevelStrings(groupingValue1.AsString, groupingValue2.AsString);
+		}
+		internal static int CompareLevelStrings(string value1, string value2)
+		{
+			var parts1 = value1.Split('/');
+			var parts2 = value2.Split('/');
+			for (int i = 0; i < parts1.Length && i < parts2.Length; i++)
+			{
+				int number1, number2;
+				int result = int.TryParse(parts1[i], out number1) && int.TryParse(parts2[i], out number2)
+					? number1.CompareTo(number2)
+					: parts1[i].CompareTo(parts2[i]);
+				if (result != 0)
+					return result;
+			}
+			return parts1.Length.CompareTo(parts2.Length);
 		}
 		internal override GValue GetGroupingValue(SValue storedValue, CombineKind combine)
 		{
@@ -84,8 +99,8 @@ namespace Scriptorium
 				case CombineKind.None:
 				default:
 					return storedValue.AsGValue;
-				// Level strings are not zero-padded, e.g. "2021/3", so sorting them as strings
-				// puts "2021/10" before "2021/3".
+				// Level strings are not zero-padded, e.g. "2021/3", so CompareGroupingValues
+				// compares their parts as numbers.
 				case CombineKind.Level1: // year
 					return new GValue(modifiedTime.Year.ToString());
 				case CombineKind.Level2: // month
