@@ -60,7 +60,7 @@ namespace Scriptorium {
 			return false;
 		}
 		internal void Duplicate() {
-			if (!IsCancelled && !IsExecutionStarted)
+			if (!IsCancelled && IsExecutionStarted)
 				needsRepetition = true;
 		}
 		internal void StartExecution() {
@@ -88,7 +88,7 @@ namespace Scriptorium {
 		}
 		/// <summary>
 		/// The list is the shared queue and is also the lock. A requested repetition re-queues a
-		/// clone instead of starting the next request.
+		/// clone before the next request is started.
 		/// </summary>
 		protected bool CompleteRequest(List<ALibraryRequest> requests) {
 			lock (requests) {
@@ -97,8 +97,7 @@ namespace Scriptorium {
 					if (!IsCancelled)
 						requests.Add(Clone());
 				}
-				else
-					StartNextDelayedRequest(requests);
+				StartNextDelayedRequest(requests);
 			}
 			return isCancelled || succeeded;
 		}
