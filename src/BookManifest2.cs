@@ -592,7 +592,7 @@ namespace Scriptorium
                     }
                 }
 
-                if (authors.Count > 0)
+                if (authors.Count > 0 && bookCard.Authors == null)
                 {
                     bookCard.Authors = new SValue[authors.Count];
 
