@@ -87,14 +87,16 @@ namespace Scriptorium
             int fullLeft = 0;
             int fullTop = 0;
             bool found = false;
+            bool wrapped = false;
             while (!found)
             {
                 // Past the last slot, a multi-shelf layout appends another copy of the same design
                 // to the right. A single shelf instead reports that it is full.
                 if (currentPosition.SlotIndex >= bookshelf.Slots.Length)
                 {
-                    if (!isMultiBookshelf)
+                    if (!isMultiBookshelf || wrapped)
                         return false;
+                    wrapped = true;
                     totalCanvasWidth += canvasWidth;
                     currentPosition.SlotIndex = 0;
                     currentPosition.BookshelfCount++;
@@ -113,7 +115,7 @@ namespace Scriptorium
                 // 90-high slot gives a width of 60.
                 fullWidth = (int)(fullWidth * actualToDesiredHeightRatio);
                 // A book wider than every slot never fits. In a multi-shelf layout this loop then
-                // keeps appending copies without end.
+                // gives up after one fresh copy has been tried.
                 if (currentPosition.PositionInSlot + fullWidth <= slotWidthAdjusted)
                     found = true;
                 else
