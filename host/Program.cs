@@ -54,6 +54,9 @@ namespace Scriptorium.Host
 		public static int Main(string[] args)
 		{
 			TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+			// The interface called the component from its own thread, which had a synchronization context for the
+			// continuations that ask for it; the plain one here runs them on the thread pool.
+			System.Threading.SynchronizationContext.SetSynchronizationContext(new System.Threading.SynchronizationContext());
 			var program = new Program();
 			program.StartAsync().GetAwaiter().GetResult();
 			string line;

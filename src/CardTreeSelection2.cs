@@ -620,7 +620,7 @@ namespace Scriptorium
                         AnalyticsTracker.CountFolderTapAndHold();
                         this.ToggleClickedElementSelection(clickedMember);
                     }
-                });
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
         }
 
