@@ -46,7 +46,8 @@ namespace Scriptorium
 		internal static bool IsAbsoluteHref(string href)
 		{
 			// Null or empty counts as absolute.
-			return string.IsNullOrEmpty(href) || new HrefResolver(href).uri.IsAbsoluteUri;
+			Uri absolute;
+			return string.IsNullOrEmpty(href) || Uri.TryCreate(href, UriKind.Absolute, out absolute);
 		}
 
 		internal static string EnsureAbsoluteHref(string href, bool storeAsCurrentAbsolutePath)
