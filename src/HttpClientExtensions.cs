@@ -11,8 +11,7 @@ namespace Scriptorium
     {
         public static async Task<HttpResponseMessage> PatchAsync(this HttpClient client, Uri requestUri, HttpContent content)
         {
-            // A cancelled or timed-out send returns this blank response instead of throwing, so
-            // callers must check the status and content.
+            // A cancelled or timed-out send returns a RequestTimeout response instead of throwing.
             HttpResponseMessage response = new HttpResponseMessage();
             try
             {
@@ -24,6 +23,7 @@ namespace Scriptorium
             }
             catch (TaskCanceledException)
             {
+                response.StatusCode = System.Net.HttpStatusCode.RequestTimeout;
             }
             return response;
         }
