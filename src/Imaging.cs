@@ -100,10 +100,22 @@ namespace Scriptorium
 
                 encoder.IsThumbnailGenerated = true;
 
-                await encoder.FlushAsync();
+                try
+                {
+                    await encoder.FlushAsync();
+                }
+                catch (Exception flushErr)
+                {
+                    const int WINCODEC_ERR_UNSUPPORTEDOPERATION = unchecked((int)0x88982F81);
+                    if (flushErr.HResult != WINCODEC_ERR_UNSUPPORTEDOPERATION)
+                    {
+                        throw;
+                    }
+                    encoder.IsThumbnailGenerated = false;
+                }
 
-                // If the encoder turned thumbnail generation off during the first flush, a second
-                // flush writes the image without one.
+                // If the first flush failed because the format has no thumbnail support,
+                // thumbnail generation is off and a second flush writes the image without one.
                 if (!encoder.IsThumbnailGenerated)
                 {
                     await encoder.FlushAsync();
