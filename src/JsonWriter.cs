@@ -45,7 +45,7 @@ internal sealed class JsonWriter
 				jsonString =    jsonString.Substring(0, index) +
 								arguments[i] +
 								jsonString.Substring(index + subs.Length);
-				index = jsonString.IndexOf(subs);
+				index = jsonString.IndexOf(subs, index + (arguments[i] ?? string.Empty).Length);
 				}
 			}
 		return jsonString;
