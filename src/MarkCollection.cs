@@ -300,11 +300,11 @@ namespace Scriptorium
                     {
                         if (!marks[i].IsDeleted)
                         {
-                            markClosest = marks[i];
-                            if (MarkCard.CompareBookrefsFuzzy(rangeBookref, markClosest.Bookref, book.Sections) <= 0)
+                            if (MarkCard.CompareBookrefsFuzzy(rangeBookref, marks[i].Bookref, book.Sections) <= 0)
                             {
                                 break;
                             }
+                            markClosest = marks[i];
                         }
                     }
                 }
