@@ -105,9 +105,9 @@ namespace Scriptorium
 				if (!this.charOffsetIsFromBegin & that.charOffsetIsFromBegin) // this corresponds "bbr://A2003/root:0"
 					return 1;
 				if (this.charOffset < that.charOffset)
-					return -1;
+					return this.charOffsetIsFromBegin ? -1 : 1;
 				if (this.charOffset > that.charOffset)
-					return 1;
+					return this.charOffsetIsFromBegin ? 1 : -1;
 
 				return 0;
 			}
