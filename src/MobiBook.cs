@@ -204,7 +204,15 @@ namespace Scriptorium
                         }
 
                         var content = fontData.AsStream();
-                        Stream output = ((flags & 0x1) == 0) ? content : new DeflateStream(content, CompressionMode.Decompress);
+                        Stream output = content;
+                        if ((flags & 0x1) != 0)
+                        {
+                            output = new MemoryStream();
+                            using (var inflater = new DeflateStream(fontData.Tail(2).AsStream(), CompressionMode.Decompress))
+                            {
+                                inflater.CopyTo(output);
+                            }
+                        }
                         mobiItems[resourceIndex] = new MobiItem { SectionIndex = i, Name = fontName, Data = output };
                     }
                     catch
