@@ -64,9 +64,9 @@ namespace Scriptorium
         Dictionary<int, ByteSpan> text = parts.Item1;
         List<SOutTableRecord> outVec = parts.Item2;
         int mobiCharEncoding = parts.Item3;
-        // Code pages 65000 and 1252 are decoded as ASCII and anything else as UTF-8, so non-ASCII
-        // bytes under those codes are not kept.
-        Encoding encoding = (mobiCharEncoding == 65000) || (mobiCharEncoding == 1252) ? Encoding.GetEncoding("ascii") : Encoding.UTF8;
+        // Code page 1252 is decoded as Windows-1252, 65000 as ASCII and anything else as UTF-8, so
+        // non-ASCII bytes under 65000 are not kept.
+        Encoding encoding = (mobiCharEncoding == 1252) ? Encoding.GetEncoding(1252) : (mobiCharEncoding == 65000) ? Encoding.GetEncoding("ascii") : Encoding.UTF8;
         int num = 0;
         foreach (SOutTableRecord entry in outVec)
         {
