@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace Scriptorium
@@ -221,7 +222,7 @@ namespace Scriptorium
             {
                 // Price elements whose text does not parse as a number are dropped.
                 double priceValue;
-                if (element.Name.LocalName == "price" && double.TryParse(element.Value, out priceValue))
+                if (element.Name.LocalName == "price" && double.TryParse(element.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out priceValue))
                 {
                     link.Prices.Add(new OpdsPrice(XmlHelpers.AttributeValue(element, "currencycode", ""), priceValue));
                 }
