@@ -468,10 +468,10 @@ namespace Scriptorium
                     {
                         // match the host itself as well as any of its subdomains
                         String catalogHostName = new Uri(catalog.Href).Host;
-                        int idx = catalogHostName.ToLower().IndexOf(hrefKey);
+                        int idx = catalogHostName.ToLower().LastIndexOf(hrefKey);
                         // Because this is the first match in list order, when two built-in entries
                         // share a host, the earlier one's Href is returned.
-                        if (idx == 0 || (idx > 0 && catalogHostName[idx-1] == '.'))
+                        if ((idx == 0 || (idx > 0 && catalogHostName[idx-1] == '.')) && idx + hrefKey.Length == catalogHostName.Length)
                         {
                             return catalog.Href;
                         }
