@@ -156,8 +156,12 @@ public sealed class OpdsSourceViewController : IOpdsSourceViewClass
 
         // The continuation runs after the asynchronous request and sets controller state from
         // there. opdsHref is only replaced once the feed has loaded.
+        string checkedHref = opdsHref;
         OpdsFeed2.RequestOpdsUrlAsync(opdsUrl).ContinueWith((Task<OpdsFeed2> opdsFeedTask) =>
         {
+            // An href edited while the request was pending needs its own check.
+            if (opdsHref != checkedHref)
+                return;
             OpdsFeed2 opdsFeed = opdsFeedTask.Result;
             if (opdsFeed == null)
             {
@@ -188,7 +192,7 @@ public sealed class OpdsSourceViewController : IOpdsSourceViewClass
             HtmlBridge.ShowDialog("cataloginfoview_validopdshref", "", false,
                        "cataloginfoview_saveandreturn_btn", "opdsSourceView", "checkOpdsUrl_SaveSource", "",
                        "cataloginfoview_continueediting_btn", "opdsSourceView", "checkOpdsUrl_ContinueEditing", "");
-        });
+        }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     public void CheckOpdsUrl_SaveSource()
