@@ -44,7 +44,7 @@ namespace Scriptorium
                 AppBar2.Current.HideCommands(true, "cmdAddNewOpdsSource", "cmdEditOpdsSourceList");
             }
 
-            HtmlBridge.InsertAdjacentHtml(idPageTitle, "innerHtml", opdsFeed.Title);
+            HtmlBridge.InsertAdjacentHtml(idPageTitle, "innerHtml", System.Net.WebUtility.HtmlEncode(opdsFeed.Title));
             if (opdsFeed.HasAcquisitionItems) {
                 HtmlBridge.SetStyleProperty(idOpdsEntryDetail, "display", "block");
                 HtmlBridge.RemoveClass(idOpdsEntryList, cssHorizontalGrid);
@@ -79,7 +79,7 @@ namespace Scriptorium
                     "        <h4 class=\"feedentry-description win-h4\">{contentHtml}</h4>" +
                     "    </div>" +
                     "</div>",
-                    "id", $"{idPrefixOpdsEntry}{i}", "opdsEntryIndex", i.ToString(), "src", entry.ThumbnailUrl, "title", entry.Title, "authorName", entry.AuthorName, "contentHtml", entry.ContentHtml);
+                    "id", $"{idPrefixOpdsEntry}{i}", "opdsEntryIndex", i.ToString(), "src", entry.ThumbnailUrl, "title", System.Net.WebUtility.HtmlEncode(entry.Title), "authorName", System.Net.WebUtility.HtmlEncode(entry.AuthorName), "contentHtml", entry.ContentHtml);
             }
             return html.ToString();
         }
@@ -95,7 +95,7 @@ namespace Scriptorium
                 "<img class=\"feedentrydetail-image\" src=\"{imageUrl}\" alt=\"{title}\" />" +
                 "</header>" +
                 "<div class=\"feedentrydetail-commands\">",
-                "title", opdsEntry.Title, "authorName", opdsEntry.AuthorName, "imageUrl", opdsEntry.ImageUrl);
+                "title", System.Net.WebUtility.HtmlEncode(opdsEntry.Title), "authorName", System.Net.WebUtility.HtmlEncode(opdsEntry.AuthorName), "imageUrl", opdsEntry.ImageUrl);
 
             AppendLoadingButtonsAsHtml(html, opdsEntry, opdsEntryIndex);
 
@@ -284,7 +284,7 @@ namespace Scriptorium
                     HtmlBridge.ShowOkMessage(msg, opdsLink.Href);
                 }
                 UpdateCurrentOpdsEntryDetails();
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         static void ClickOnState(OpdsFeed2 opdsFeed, int opdsEntryIndex, int opdsLinkIndex) {
@@ -340,7 +340,7 @@ namespace Scriptorium
                         loadingFailures.Add(bookHref);
                     loadFromLibraryInProgress.Remove(bookHref);
                     UpdateCurrentOpdsEntryDetails();
-                });
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
         }
 
