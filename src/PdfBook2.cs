@@ -433,7 +433,7 @@ namespace Scriptorium
             for (int i = 0; i < text.Length; i++)
             {
                 // Unicode C# recognition of breakable character
-                if (char.IsWhiteSpace(text[i]) || char.IsPunctuation(text[i]))
+                if (char.IsWhiteSpace(text[i]))
                 {
                     breakableByteCount++;
                 }
