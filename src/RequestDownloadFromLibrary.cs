@@ -186,10 +186,9 @@ namespace Scriptorium
                                 }
                                 else
                                 {
-                                    // FailIfExists throws if a ".tmp" folder from an earlier
-                                    // attempt still exists, and the attempt is recorded as an
-                                    // error.
-                                    storageLibraryBookFolder = await library.LibraryFolder.CreateFolderAsync(Key + ".tmp", CreationCollisionOption.FailIfExists);
+                                    // ReplaceExisting discards a ".tmp" folder left by an earlier
+                                    // attempt, so the copy starts from an empty folder.
+                                    storageLibraryBookFolder = await library.LibraryFolder.CreateFolderAsync(Key + ".tmp", CreationCollisionOption.ReplaceExisting);
                                     completeSize = completeSize + await card.CopyFolderItemsFromLibraryAsync(card.libraryBookFolder, storageLibraryBookFolder);
                                 }
                                 // Whether it was unpacked or copied, drop the temporary suffix from the folder name.
