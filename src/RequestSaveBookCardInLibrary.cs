@@ -47,11 +47,11 @@ namespace Scriptorium {
         ABookCard bookCard = (ABookCard)library.CardTree.CardDeck.Get(Key);
         if (bookCard != null) {
           bookCard.SyncError_SaveBookCard = false;
+          // Copy the library book cover page when we save the card.
+          bool needToUploadCoverPageImage = bookCard.CoverPageImageNotUploaded;
           try {
-            // Copy the library book cover page when we save the card.
-            bool needToUploadCoverPageImage = bookCard.CoverPageImageNotUploaded;
             // The flag is cleared before the upload so that a cover change during the upload sets
-            // it again and is not lost; if the upload throws, the flag stays cleared.
+            // it again and is not lost; if the upload throws, the flag is set again.
             bookCard.CoverPageImageNotUploaded = false;
             ulong size = await bookCard.SaveInLibraryAsync(library);
             if (needToUploadCoverPageImage) {
@@ -64,7 +64,9 @@ namespace Scriptorium {
             }
             succeeded = true;
           } catch (RequestCancellationException) {  /* normal if fast sections */
+            if (needToUploadCoverPageImage) bookCard.CoverPageImageNotUploaded = true;
           } catch (Exception ex) {
+            if (needToUploadCoverPageImage) bookCard.CoverPageImageNotUploaded = true;
             AnalyticsTracker.CountError(52);
             bookCard.SyncError_SaveBookCard = true;
             library.CheckLibraryException(ex);
