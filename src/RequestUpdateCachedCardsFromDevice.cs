@@ -63,7 +63,7 @@ namespace Scriptorium
                     DateTimeOffset syncDate = default;
                     if (ignoreCardDeckChangeTime)
                     {
-                        syncDate = DateTime.MinValue;
+                        syncDate = DateTimeOffset.MinValue;
                     }
                     else
                     {
@@ -128,7 +128,7 @@ namespace Scriptorium
                                 }
                             }
                         }
-                        catch (RequestCancellationException) { }
+                        catch (RequestCancellationException) { throw; }
                         catch (Exception) { AnalyticsTracker.CountError(70); }
                     }
 
