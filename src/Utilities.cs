@@ -212,7 +212,7 @@ namespace Scriptorium
             {
                 int result = 0;
                 int ix = str_num.Length - 1;
-                int scale = 1;
+                long scale = 1;
 
                 while (0 <= ix)
                 {
@@ -220,7 +220,7 @@ namespace Scriptorium
                     int v = ch - '0';
                     // Anything that is not '0'..'9' is treated as a letter digit counted from 'A'.
                     if (9 < (uint)v) v = 10 + ch - 'A';
-                    result += v * scale;
+                    result += (int)(v * scale);
                     --ix;
                     scale *= 32;
                 }
@@ -317,7 +317,7 @@ namespace Scriptorium
 
         public static string UnpackUTF16(ByteSpan bs)
         {
-            return UnpackString(Encoding.UTF8, bs.Bytes, bs.Start, bs.Length);
+            return UnpackString(Encoding.BigEndianUnicode, bs.Bytes, bs.Start, bs.Length);
         }
 
         /// <summary>
