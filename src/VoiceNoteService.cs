@@ -124,13 +124,17 @@ namespace Scriptorium {
 					storageFolder = null;
 					recordFilename = null;
 					isRecordingPaused = false;
-					throw new Exception("Record\u00A0Limitation\u00A0Exceeded\u00A0");
+					voiceMark = null;
+					sender.Dispose();
+					buffer.Dispose();
 				};
 				capture.Failed += delegate (Windows.Media.Capture.MediaCapture sender, Windows.Media.Capture.MediaCaptureFailedEventArgs errorEventArgs) {
 					storageFolder = null;
 					recordFilename = null;
 					isRecordingPaused = false;
-					throw new Exception(String.Format("Code:\u00A0{0}.\u00A0{1}", errorEventArgs.Code, errorEventArgs.Message));
+					voiceMark = null;
+					sender.Dispose();
+					buffer.Dispose();
 				};
 				try {
 					await capture.StartRecordToStreamAsync(MediaEncodingProfile.CreateMp3(AudioEncodingQuality.Auto), buffer);
