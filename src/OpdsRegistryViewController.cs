@@ -60,7 +60,7 @@ public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
                    "id", idCatalogPrefix + i.ToString(),
                    "logo", source.Logo,
                    "href", source.Href,
-                   "title", source.Title,
+                   "title", System.Net.WebUtility.HtmlEncode(source.Title),
                    "description", source.Description,
                    cssSelected, (int)selectedCatalog == i ? cssSelected : "");
         }
