@@ -849,13 +849,12 @@ namespace Scriptorium
         case CombineKind.None:
           return storedValue.AsGValue;
         case CombineKind.Level1:
-          // These cases take the first 1, 2 or 3 characters. A non-empty value shorter than the
-          // requested length makes Substring throw, for example a one-letter title at Level2.
+          // These cases take the first 1, 2 or 3 characters, or all of a shorter value.
           return new GValue(storedValue.IsEmpty ? "?" : storedValue.AsString.Substring(0, 1).ToUpper());
         case CombineKind.Level2:
-          return new GValue(storedValue.IsEmpty ? "??" : storedValue.AsString.Substring(0, 2).ToUpper());
+          return new GValue(storedValue.IsEmpty ? "??" : storedValue.AsString.Substring(0, Math.Min(2, storedValue.AsString.Length)).ToUpper());
         case CombineKind.Level3:
-          return new GValue(storedValue.IsEmpty ? "???" : storedValue.AsString.Substring(0, 3).ToUpper());
+          return new GValue(storedValue.IsEmpty ? "???" : storedValue.AsString.Substring(0, Math.Min(3, storedValue.AsString.Length)).ToUpper());
       }
     }
   #endregion
