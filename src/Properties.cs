@@ -1034,7 +1034,7 @@ namespace Scriptorium
       if (combine == CombineKind.Unique || combine == CombineKind.None)
         return groupingValue1.AsTime.CompareTo(groupingValue2.AsTime);
       else
-        return groupingValue1.AsString.CompareTo(groupingValue2.AsString);
+        return ADateProperty.CompareLevelStrings(groupingValue1.AsString, groupingValue2.AsString);
     }
 
     internal override GValue GetGroupingValue(SValue storedValue, CombineKind combine)
