@@ -114,11 +114,16 @@ namespace Scriptorium.Tests
 			using var server = Server();
 			byte[] bookOne = HostRun.Epub("One"), bookTwo = HostRun.Epub("Two");
 			string one = Key(bookOne), two = Key(bookTwo);
-			var (_, second) = TwoDevices(server, ("one.epub", bookOne), ("two.epub", bookTwo));
+			var (first, second) = TwoDevices(server, ("one.epub", bookOne), ("two.epub", bookTwo));
+			// A book without an MD5 key is copied folder for folder, over what an earlier attempt left.
+			LibraryTests.Book(first, "handmade", "Hand Made", "Roe, Kim", "2026/01/02:03:04:05");
+			first.Run("$tree.UpdateCachedDataItemsAsync true", "$tree.SynchronizeNowAsync", Pending);
+			Directory.CreateDirectory(Path.Combine(second.Library, "handmade.tmp"));
 			second.Run(Script(AttachAndSync, "$b = $tree.GetDataItemFromKey \"" + one + "\"", "$b.IsAvailableOffLine",
-				"$tree.DownloadFromLibraryAsync \"" + one + "\"", Pending, "$b.IsAvailableOffLine"));
-			Assert.Equal(new[] { "false", "true", "true", "true" }, Last(second, 4));
+				"$tree.DownloadFromLibraryAsync \"" + one + "\"", Pending, "$b.IsAvailableOffLine", "$tree.DownloadFromLibraryAsync \"handmade\"", Pending));
+			Assert.Equal(new[] { "false", "true", "true", "true", "true", "true" }, Last(second, 6));
 			Assert.True(File.Exists(Path.Combine(second.Library, one, "one.epub")));
+			Assert.True(File.Exists(Path.Combine(second.Library, "handmade", "BookManifest.json")));
 
 			second.Environment["SCRIPTORIUM_NETWORK"] = "metered";
 			second.Run("$tree.DownloadFromLibraryAsync \"" + two + "\"", "press 1", "wait 2000", Pending);

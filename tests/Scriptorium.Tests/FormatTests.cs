@@ -136,17 +136,17 @@ namespace Scriptorium.Tests
 
 				// NCX: the index header with its tag table, one record of entries, and the labels (CTOC).
 				var indexHeader = new byte[0xC0 + 32];
-				Ascii("INDX").CopyTo(indexHeader, 0); Put(indexHeader, 4, 0xC0); Put(indexHeader, 0x18, 1); Put(indexHeader, 0x1C, 65001); Put(indexHeader, 0x34, 1);
+				Ascii("INDX").CopyTo(indexHeader, 0); Put(indexHeader, 4, 0xC0); Put(indexHeader, 0x18, 1); Put(indexHeader, 0x1C, codepage); Put(indexHeader, 0x34, 1);
 				Ascii("TAGX").CopyTo(indexHeader, 0xC0); Put(indexHeader, 0xC4, 32); Put(indexHeader, 0xC8, 1);
 				new byte[] { 1, 1, 1, 0, 2, 1, 2, 0, 3, 1, 4, 0, 4, 1, 8, 0, 0, 0, 0, 1 }.CopyTo(indexHeader, 0xCC);
 				var ctoc = new MemoryStream();
 				var entries = new MemoryStream();
 				var offsets = new List<int>();
-				string[] labels = { "Chapter One", "Chapter Two" };
+				string[] labels = { "Chapter One", codepage == 65001 ? "Chapter Two" : "Chapter Two, café" };
 				for (int i = 0; i < 2; i++)
 				{
 					int labelOffset = (int)ctoc.Length;
-					ctoc.Write(Vwi(labels[i].Length)); ctoc.Write(Ascii(labels[i]));
+					ctoc.Write(Vwi(encoding.GetByteCount(labels[i]))); ctoc.Write(encoding.GetBytes(labels[i]));
 					offsets.Add(0xC0 + (int)entries.Length);
 					entries.Write(new byte[] { 1, (byte)('0' + i), 0x0F });
 					entries.Write(Vwi(positions[i])); entries.Write(Vwi(10)); entries.Write(Vwi(labelOffset)); entries.Write(Vwi(0));
@@ -301,7 +301,8 @@ namespace Scriptorium.Tests
 		{
 			var run = new HostRun();
 			run.Run("$k = " + Import(run.Write("tiny.mobi", Books.Mobi())), "NcxReader.LoadNcxAsync $lib $k \"TableOfContents.ncx\"",
-				Import(run.Write("western.prc", Books.Mobi(1252))), Import(run.Write("locked.azw", Books.Mobi(crypto: 2))));
+				"$w = " + Import(run.Write("western.prc", Books.Mobi(1252))), "NcxReader.LoadNcxAsync $lib $w \"TableOfContents.ncx\"",
+				Import(run.Write("locked.azw", Books.Mobi(crypto: 2))));
 			var answers = Unquoted(run);
 
 			string folder = Path.Combine(run.Library, answers[0]);
@@ -320,8 +321,9 @@ namespace Scriptorium.Tests
 			string western = Path.Combine(run.Library, answers[2]);
 			Assert.Equal("Tiny café", Json(Path.Combine(western, "BookManifest.json")).GetProperty("title").GetString());
 			Assert.Contains("at the café", File.ReadAllText(Path.Combine(western, "Section0.xhtml")));
+			Assert.Equal("Chapter Two, café", System.Net.WebUtility.HtmlDecode(TocEntries(answers[3])[1].label));
 
-			Assert.Equal("library_bookIsEncrypted", answers[3]);
+			Assert.Equal("library_bookIsEncrypted", answers[4]);
 			Assert.Equal(3, LeftInLibrary(run).Length);
 		}
 

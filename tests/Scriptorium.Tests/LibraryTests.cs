@@ -17,7 +17,7 @@ namespace Scriptorium.Tests
 			+ "<body><section><p>Hello, first book.</p></section></body></FictionBook>";
 
 		// A book folder as the import leaves it, made by hand: only its manifest.
-		static void Book(HostRun run, string key, string title, string author, string timeLoaded)
+		internal static void Book(HostRun run, string key, string title, string author, string timeLoaded)
 		{
 			Directory.CreateDirectory(Path.Combine(run.Library, key));
 			File.WriteAllText(Path.Combine(run.Library, key, "BookManifest.json"),
@@ -59,6 +59,7 @@ namespace Scriptorium.Tests
 		public void Rescan_MakesACardOfAHandMadeBookFolder_AndRenamesABrokenOne()
 		{
 			var run = new HostRun();
+			run.Environment["TZ"] = "Asia/Tokyo";
 			Book(run, "handmade", "Hand Made", "Roe, Kim", "2026/01/02:03:04:05");
 			Directory.CreateDirectory(Path.Combine(run.Library, "broken"));
 			File.WriteAllText(Path.Combine(run.Library, "broken", "BookManifest.json"), "not json {{");

@@ -355,6 +355,7 @@ namespace Scriptorium.Tests
 		{
 			Assert.Equal("http://127.0.0.1:8080/opds/root.xml", OpdsRegistry.ValidateOpdsHref(" 127.0.0.1:8080/opds/root.xml "));
 			Assert.Equal("http://www.gutenberg.org/ebooks/?format=opds", OpdsRegistry.ValidateOpdsHref("https://m.gutenberg.org/anything"));
+			Assert.Equal("http://plough.co/opds", OpdsRegistry.ValidateOpdsHref("plough.co/opds"));
 		}
 	}
 }

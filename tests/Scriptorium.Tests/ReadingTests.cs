@@ -80,18 +80,16 @@ namespace Scriptorium.Tests
 				"$early = $book.CreateMark $tree \"bbr://Section0.xhtml@/0/1/0/2/1.0-/0/1/0/2/1.5\" \"2\" \"Alpha\" \"first note\"",
 				"$mark = $book.CreateMark $tree \"bbr://Section0.xhtml@/0/1/0/1/1.0\" null \"Chapter One\" null",
 				"$first = $book.GetMarkByIndex 0", "$first.Quote", "$last = $book.GetMarkByIndex 2", "$last.Quote",
-				// Each change waits for the save of the one before, as a reader's pace does: a save that has
-				// started writes what it read.
-				"$late.SetNote \"later note\" $book $tree", "$tree.WaitPendingSyncRequestsAsync null", "$early.SetStyle \"3\" $book $tree",
-				"$tree.WaitPendingSyncRequestsAsync null", "$book.DeleteMarkAsync $tree $mark", "$mark.Quote",
-				"$book.GetMarksPlainText", "$book.GetMarksHtml", "wait 1000");
+				"$late.SetNote \"later note\" $book $tree", "$early.SetStyle \"3\" $book $tree", "$book.DeleteMarkAsync $tree $mark", "$mark.Quote",
+				"$book.GetMarksPlainText", "$book.GetMarksHtml", "$book.GetMarkClosestToRange \"bbr://Section0.xhtml@/0/1/0/3/1.0\" false", "wait 1000");
 			List<string> answers = run.Answers;
 			Assert.Equal("0", answers[3]);
 			Assert.Equal(new[] { "card(bbr://Section0.xhtml@/0/1/0/1/1.0)", "\"Chapter One\"", "card(bbr://Section0.xhtml@/0/1/0/3/2.6-/0/1/0/3/2.12)", "\"needle\"" }, answers.GetRange(7, 4));
-			Assert.Equal("\"?DELETED?\"", answers[16]);
-			Assert.Matches(@"^""Book: Needle Book\\n.*\\nAlpha\\n>>> Note:\\nfirst note\\n.*\\nneedle\\n>>> Note:\\nlater note\\n.*""$", answers[17]);
-			Assert.DoesNotContain("Chapter One", answers[17]);
-			Assert.Contains("<blockquote><div class=\\\"p\\\">Alpha</div></blockquote>", answers[18]);
+			Assert.Equal("\"?DELETED?\"", answers[14]);
+			Assert.Matches(@"^""Book: Needle Book\\n.*\\nAlpha\\n>>> Note:\\nfirst note\\n.*\\nneedle\\n>>> Note:\\nlater note\\n.*""$", answers[15]);
+			Assert.DoesNotContain("Chapter One", answers[15]);
+			Assert.Contains("<blockquote><div class=\\\"p\\\">Alpha</div></blockquote>", answers[16]);
+			Assert.Equal("card(bbr://Section0.xhtml@/0/1/0/2/1.0-/0/1/0/2/1.5)", answers[17]);
 			string saved = File.ReadAllText(Path.Combine(run.Library, answers[0].Trim('"'), "Marks.json"));
 			Assert.Matches("^\\{\"marksFormatVersion\":\"1.0\",\"marks\":\\[\\{[^}]*\"bookref\":\"bbr://Section0.xhtml@/0/1/0/1/1.0\",\"quote\":\"\\?DELETED\\?\"\\},"
 				+ "\\{[^}]*\"quote\":\"Alpha\",\"style\":\"3\",\"note\":\"first note\"\\},\\{[^}]*\"quote\":\"needle\",\"style\":\"1\",\"note\":\"later note\"\\}\\]\\}$", saved);
@@ -217,6 +215,7 @@ namespace Scriptorium.Tests
 			Assert.Equal(-1, Compare("bbr://Section0.xhtml@/0/1/2.7", "bbr://Section0.xhtml@/0/1/2:0"));
 			Assert.Equal(-1, Compare("bbr://Section0.xhtml@/0/1/2.3", "bbr://Section0.xhtml@/0/1/2/4.0"));
 			Assert.Equal(1, Compare("bbr://Section0.xhtml@/0/1/2:0", "bbr://Section0.xhtml@/0/1/2/4.0"));
+			Assert.Equal(-1, Compare("bbr://Section0.xhtml@/0/1/2:5", "bbr://Section0.xhtml@/0/1/2:0"));
 			Assert.Equal(-1, Compare("bbr://Section0.xhtml@/0/1/2/4.9", "bbr://Section0.xhtml@/0/1/3.0"));
 		}
 
