@@ -1,6 +1,6 @@
 namespace Scriptorium
 {
-    // The data halves of the operation and event classes in dg.cs: what their constructors store,
+    // The data halves of the operation and event classes in HtmlBridgeEvents.cs: what their constructors store,
     // read by the interface when it handles an event.
 
     internal sealed partial class RemoveElementOperation
