@@ -180,7 +180,7 @@ namespace Scriptorium
                 Stream sourceStream = await this.library.GetStreamAsync(file);
                 using (sourceStream)
                 {
-                    StorageFile targetFile = (StorageFile) await targetFolder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
+                    StorageFile targetFile = await targetFolder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
                     using (Stream targetStream = await targetFile.OpenStreamForWriteAsync())
                     {
                         int fileBytesRead;
@@ -210,7 +210,7 @@ namespace Scriptorium
                 string itemName = oneDriveItemInLibrary.Name;
                 if (oneDriveItemInLibrary.IsFolder)
                 {
-                    StorageFolder subfolder = (StorageFolder) await targetFolder.CreateFolderAsync(itemName, CreationCollisionOption.ReplaceExisting);
+                    StorageFolder subfolder = await targetFolder.CreateFolderAsync(itemName, CreationCollisionOption.ReplaceExisting);
 
                     // Subfolders are recreated on the device with ReplaceExisting before
                     // recursion, so earlier local contents of that subfolder are discarded.

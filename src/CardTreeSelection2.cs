@@ -158,7 +158,7 @@ namespace Scriptorium
                 // selectedMembers.
                 for (int i = selectedMembers.Count - 1; i >= 0; i--)
                 {
-                    UnselectElement((CardTreeNodeWrap2)selectedMembers[i]);
+                    UnselectElement(selectedMembers[i]);
                 }
                 HtmlBridge.SelectionChanged();
             }
@@ -173,7 +173,7 @@ namespace Scriptorium
 
         internal CardTreeNodeWrap2 GetAt(int index)
         {
-            return (CardTreeNodeWrap2)selectedMembers[index];
+            return selectedMembers[index];
         }
 
 
@@ -266,7 +266,7 @@ namespace Scriptorium
             List<string> keys = new List<string>();
             for (int i = 0; i < selectedMembers.Count; ++i)
             {
-                ((CardTreeNodeWrap2)selectedMembers[i]).CardTreeNode.AddDescendantDataItemKeys(keys);
+                selectedMembers[i].CardTreeNode.AddDescendantDataItemKeys(keys);
             }
             return keys.ToArray();
         }
@@ -277,7 +277,7 @@ namespace Scriptorium
             List<CardTreeNodeWrap2> members = new List<CardTreeNodeWrap2>();
             for (int i = 0; i < selectedMembers.Count; ++i)
             {
-                ((CardTreeNodeWrap2)selectedMembers[i]).CardTreeNode.AddDescendantDataItems(members);
+                selectedMembers[i].CardTreeNode.AddDescendantDataItems(members);
             }
             return members;
         }
@@ -358,9 +358,9 @@ namespace Scriptorium
                     List<ACardTreeNode> children = folder.Members;
                     for (int k = 0; k < children.Count; k++)
                     {
-                        if ((object)children[k] is CardGroup)
+                        if (children[k] is CardGroup)
                         {
-                            this.IdentifyDropTargetsRecursively((CardGroup)(object)children[k], setCannotAcceptDropsClass, ref canMoveOrCopy);
+                            this.IdentifyDropTargetsRecursively((CardGroup)children[k], setCannotAcceptDropsClass, ref canMoveOrCopy);
                         }
                     }
                 }
@@ -495,7 +495,7 @@ namespace Scriptorium
                 // Backwards for the same reason: unselecting removes from the list.
                 for (int i = selectedMembers.Count - 1; i >= 0; i--)
                 {
-                    CardTreeNodeWrap2 member = (CardTreeNodeWrap2)selectedMembers[i];
+                    CardTreeNodeWrap2 member = selectedMembers[i];
                     if (member.IsItem && (!member.CardEntry.IsValid))
                     {
                         UnselectElement(member);
@@ -591,7 +591,7 @@ namespace Scriptorium
                 {
                     for (int i = 0; i < selectedMembers.Count; i++)
                     {
-                        draggedMembers.Add((CardTreeNodeWrap2)selectedMembers[i]);
+                        draggedMembers.Add(selectedMembers[i]);
                     }
                 }
                 draggingState = new DraggingState
@@ -723,7 +723,7 @@ namespace Scriptorium
                         HtmlBridge.DragElement(draggingState.DraggedMembers[index].HtmlElementId, currentX, currentY, currentZIndex);
                         currentZIndex -= 2;
                         currentX += cardOffset;
-                        currentY += (int)(cardOffset / 3);
+                        currentY += cardOffset / 3;
                     }
 
                     // show FolderView throw-away area, if the pointer is there
@@ -985,10 +985,10 @@ namespace Scriptorium
             {
                 for (int i = 0; i < cards.Count; ++i)
                 {
-                    CardTreeNodeWrap2 folderMember = (CardTreeNodeWrap2)cards[i];
+                    CardTreeNodeWrap2 folderMember = cards[i];
                     // Every entry in cards is cast to a book card, so only data items may be
                     // passed here.
-                    ABookCard book = (ABookCard)(object)folderMember.CardEntry.Card;
+                    ABookCard book = (ABookCard)folderMember.CardEntry.Card;
                     supported = supported | this.cardTree.EvaluateLibraryCommandsForOneBook(book.Wrap);
                 }
             }

@@ -22,7 +22,7 @@ namespace Scriptorium
             // preferences are ignored until the app restarts.
             if (systemLanguage == null) {
                 if (Windows.System.UserProfile.GlobalizationPreferences.Languages.Count > 0) {
-                    systemLanguage = (string)Windows.System.UserProfile.GlobalizationPreferences.Languages[0];
+                    systemLanguage = Windows.System.UserProfile.GlobalizationPreferences.Languages[0];
                 }
 
                 // This covers an empty language list, so the value returned is never null.

@@ -62,7 +62,7 @@ public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
                    "href", source.Href,
                    "title", System.Net.WebUtility.HtmlEncode(source.Title),
                    "description", source.Description,
-                   cssSelected, (int)selectedCatalog == i ? cssSelected : "");
+                   cssSelected, selectedCatalog == i ? cssSelected : "");
         }
 
         // Replaces the whole list, so every catalog element is rebuilt with ids "catalog0",
@@ -115,7 +115,7 @@ public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
     public static void InsertNewOpdsSource()
     {
         // With no selection the new source is inserted at index 0, the top of the list.
-        int currentIndex = selectedCatalog >= 0 ? (int)selectedCatalog : 0;
+        int currentIndex = selectedCatalog >= 0 ? selectedCatalog : 0;
 
         HtmlBridge.Navigate(OpdsFeed2.OpdsSourceViewPage, @"{""createNewSource"": true, ""currentIndex"": " + currentIndex + "}", true);
     }
@@ -164,9 +164,9 @@ public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
         {
             AnalyticsTracker.CountOpdsSourceMoved();
 
-            OpdsSource opds = reg.OpdsSources[(int)selectedCatalog - 1];
-            reg.OpdsSources[(int)selectedCatalog - 1] = reg.OpdsSources[(int)selectedCatalog];
-            reg.OpdsSources[(int)selectedCatalog] = opds;
+            OpdsSource opds = reg.OpdsSources[selectedCatalog - 1];
+            reg.OpdsSources[selectedCatalog - 1] = reg.OpdsSources[selectedCatalog];
+            reg.OpdsSources[selectedCatalog] = opds;
 
             // Keep the selection on the moved catalog, which now sits one slot higher.
             selectedCatalog--;
@@ -184,9 +184,9 @@ public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
         {
             AnalyticsTracker.CountOpdsSourceMoved();
 
-            OpdsSource opds = reg.OpdsSources[(int)selectedCatalog + 1];
-            reg.OpdsSources[(int)selectedCatalog + 1] = reg.OpdsSources[(int)selectedCatalog];
-            reg.OpdsSources[(int)selectedCatalog] = opds;
+            OpdsSource opds = reg.OpdsSources[selectedCatalog + 1];
+            reg.OpdsSources[selectedCatalog + 1] = reg.OpdsSources[selectedCatalog];
+            reg.OpdsSources[selectedCatalog] = opds;
 
             selectedCatalog++;
             TaskExtensions.Forget(OpdsRegistry.SaveCurrentRegistryAsync());
@@ -202,8 +202,8 @@ public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
         {
             AnalyticsTracker.CountOpdsSourceMoved();
 
-            OpdsSource opds = reg.OpdsSources[(int)selectedCatalog];
-            reg.OpdsSources.RemoveAt((int)selectedCatalog);
+            OpdsSource opds = reg.OpdsSources[selectedCatalog];
+            reg.OpdsSources.RemoveAt(selectedCatalog);
             reg.OpdsSources.Insert(0, opds);
 
             selectedCatalog = 0;
@@ -220,8 +220,8 @@ public sealed class OpdsRegistryViewController : IOpdsRegistryViewClass
         {
             AnalyticsTracker.CountOpdsSourceMoved();
 
-            OpdsSource opds = reg.OpdsSources[(int)selectedCatalog];
-            reg.OpdsSources.RemoveAt((int)selectedCatalog);
+            OpdsSource opds = reg.OpdsSources[selectedCatalog];
+            reg.OpdsSources.RemoveAt(selectedCatalog);
             // Inserting at Count appends to the end of the list.
             reg.OpdsSources.Insert(reg.OpdsSources.Count, opds);
 

@@ -73,7 +73,7 @@ sealed class OpdsSource
                     case "promotionVersion":
                         // ReadInt's result is cast to int, so an out-of-range number does not
                         // survive unchanged.
-                        promotionVersion = (int)json.ReadInt();
+                        promotionVersion = json.ReadInt();
                         break;
                     case "notrecommended":
                         notRecommended = json.ReadBool();

@@ -189,7 +189,7 @@ namespace Scriptorium
             // Passes the point (bounding box width, 0) through the device matrix. The translated
             // coordinates give the canvas origin offset for this page.
             iTextSharp.text.pdf.parser.Matrix cropTransformation = new iTextSharp.text.pdf.parser.Matrix(pageReader.BoundingBox.Width, 0).Multiply(pageReader.deviceMatrix);
-            PageBuildingState pageBuildingState = new PageBuildingState(new CanvasPageBuilder(pageNumber, (float)cropTransformation[iTextSharp.text.pdf.parser.Matrix.I31], (float)cropTransformation[iTextSharp.text.pdf.parser.Matrix.I32]));
+            PageBuildingState pageBuildingState = new PageBuildingState(new CanvasPageBuilder(pageNumber, cropTransformation[iTextSharp.text.pdf.parser.Matrix.I31], cropTransformation[iTextSharp.text.pdf.parser.Matrix.I32]));
             pageBuildingState.canvasPageBuilder.SetTransformationMatrix(pageReader.deviceMatrix);
             // This is the graphics state in effect; q pushes it and continues with a copy, and Q
             // puts back the saved one.
@@ -398,7 +398,7 @@ namespace Scriptorium
             // this is the actual drawing matrix for the text being printed (and the one that is modified with text drawing movement)
             // retrieve the scale for the width and height of the fonts (acording to last transformation matrix), useful to set the font size
             // and to transform text width and height in units in the pdf text coordinate space to units in canvas space
-            float scale = (float)state.textLineMatrix.Multiply(graphicsState.CurrentTransformationMatrix)[iTextSharp.text.pdf.parser.Matrix.I11];
+            float scale = state.textLineMatrix.Multiply(graphicsState.CurrentTransformationMatrix)[iTextSharp.text.pdf.parser.Matrix.I11];
             float scaledFontSize = graphicsState.TextFont.FontSize * scale;
             // calculating ajust in text showing command (array)
             float textShowingAjust = 0;

@@ -287,7 +287,7 @@ namespace Scriptorium
         public static int UnpackShort(ByteSpan bs, int offset)
         {
             offset += bs.Start;
-            return (int)(bs.Bytes[offset] << 8 | bs.Bytes[offset + 1]);
+            return bs.Bytes[offset] << 8 | bs.Bytes[offset + 1];
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ namespace Scriptorium
         public static int UnpackInt(ByteSpan bs, int offset)
         {
             offset += bs.Start;
-            return (int)(bs.Bytes[offset] << 24 | bs.Bytes[offset + 1] << 16 | bs.Bytes[offset + 2] << 8 | bs.Bytes[offset + 3]);
+            return bs.Bytes[offset] << 24 | bs.Bytes[offset + 1] << 16 | bs.Bytes[offset + 2] << 8 | bs.Bytes[offset + 3];
         }
 
         private static string UnpackString(Encoding enc, byte[] bytes, int index, int count)
@@ -326,14 +326,14 @@ namespace Scriptorium
         /// </summary>
         public static string UnpackHex(ByteSpan bs)
         {
-            StringBuilder sb = new StringBuilder((int)bs.Length * 2);
+            StringBuilder sb = new StringBuilder(bs.Length * 2);
 
             for (int x = bs.Start; x < bs.End; ++x)
             {
                 sb.AppendFormat("{0:x2}", bs.Bytes[x]);
             }
 
-            return ((object)sb).ToString();
+            return sb.ToString();
         }
 
 

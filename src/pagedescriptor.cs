@@ -1,9 +1,9 @@
 namespace Scriptorium
 {
 
-    [global::Windows.Foundation.Metadata.Version((uint)16777216U)]
-    [global::Windows.Foundation.Metadata.Activatable((uint)16777216U)]
-    [global::Windows.Foundation.Metadata.Activatable(typeof(global::Scriptorium.IPageDescriptorFactory), (uint)16777216U)]
+    [global::Windows.Foundation.Metadata.Version(16777216U)]
+    [global::Windows.Foundation.Metadata.Activatable(16777216U)]
+    [global::Windows.Foundation.Metadata.Activatable(typeof(global::Scriptorium.IPageDescriptorFactory), 16777216U)]
     [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     [global::Windows.Foundation.Metadata.MarshalingBehavior(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
     public sealed partial class PageDescriptor : global::Scriptorium.IPageDescriptor
