@@ -81,14 +81,11 @@ namespace Scriptorium.Host
 
 		async Task StartAsync()
 		{
-			foreach (string code in eventCodes)
-			{
-				string eventCode = code;
+			foreach (string eventCode in eventCodes)
 				HtmlBridge.Declare(eventCode, (sender, payload) => OnBridgeEvent(eventCode, payload));
-			}
 			LocalizationService.SetPreferredUiLanguage();
 			AdFreeLicense.GetLicenseInformation(true);
-			AnalyticsTracker.InitializeAppModes(AdFreeLicense.IsAdFree, 0);
+			AnalyticsTracker.InitializeAppModes(AdFreeLicense.IsAdFree, AppSettings.VIEWSTATE_LANDSCAPE);
 			AnalyticsTracker.CountAppActivated();
 			await AnalyticsTracker.InitializeAsync(1200, 800);
 
@@ -109,11 +106,8 @@ namespace Scriptorium.Host
 
 			var tree = new CardTree2((StorageFolder)variables["lib"]);
 			variables["tree"] = tree;
-			foreach (string type in treeEvents)
-			{
-				string eventType = type;
+			foreach (string eventType in treeEvents)
 				tree.AddEventListener(eventType, (sender, payload) => OnTreeEvent(eventType, payload));
-			}
 			Write("= " + Describe(await tree.LoadCachedDataItemsAndFolderTreeAsync()));
 			var appBar = new AppBar2();
 			appBar.SetupCommandsForView(AppBar2.strLibraryView);

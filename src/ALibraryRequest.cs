@@ -33,7 +33,7 @@ namespace Scriptorium {
 		internal bool IsExecutionStarted => delayCancellationTokenSource == null;
 		protected bool IsCancelled => isCancelled;
 		internal virtual bool DuplicationsExpected => true;
-		internal virtual int MaxConcurrentExecutions => 10;
+		internal virtual int MaxConcurrentExecutions => ALibrary.MaxConcurrentMiscSyncs;
 		internal virtual int ExecutionDelay => int.MaxValue;
 		internal void StartNextDelayedRequest(List<ALibraryRequest> requests) {
 			if (ExecutionDelay == int.MaxValue) {

@@ -57,7 +57,7 @@ namespace Scriptorium
             get
             {
                 // Up to three downloads may run at once.
-                return 3;
+                return ALibrary.MaxConcurrentDownloads;
             }
         }
 

@@ -42,7 +42,7 @@ namespace Scriptorium {
     /// <summary>
     /// 15000 ms delay, so changes made within about 15 seconds are written together in one save.
     /// </summary>
-    internal override int ExecutionDelay { get { return 15000; } }
+    internal override int ExecutionDelay { get { return ALibrary.CardDeckSavingDelay; } }
 
     // For the request as basically an enqueued method call.
     // The return value indicates whether the request succeeded. If it throws, that indicates

@@ -43,7 +43,7 @@ namespace Scriptorium
 		/// <summary>
 		/// Waits 15000 ms (15 s) before writing, so rapid tree changes collapse into one save.
 		/// </summary>
-		internal override int ExecutionDelay => 15000;
+		internal override int ExecutionDelay => ALibrary.CardTreeSavingDelay;
 
 		protected override async Task<bool> Execute()
 		{

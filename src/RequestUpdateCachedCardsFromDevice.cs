@@ -102,7 +102,7 @@ namespace Scriptorium
                             // Leftover ".tmp" and ".deleted" folders older than five days are
                             // removed for good. Newer ones are kept, because an upload or delete
                             // may still be using them.
-                            if ((folderName.EndsWith(".tmp") && (folderProperties.DateModified < (DateTime.Now - new TimeSpan(5, 0, 0, 0)))) || (folderName.EndsWith(".deleted") && (folderProperties.DateModified < (DateTime.Now - new TimeSpan(5, 0, 0, 0)))))
+                            if ((folderName.EndsWith(".tmp") && (folderProperties.DateModified < (DateTime.Now - new TimeSpan(ALibrary.FolderTmpDelayDays, 0, 0, 0)))) || (folderName.EndsWith(".deleted") && (folderProperties.DateModified < (DateTime.Now - new TimeSpan(ALibrary.FolderDeletedDelayDays, 0, 0, 0)))))
                             {
                                 await folder.DeleteAsync(StorageDeleteOption.PermanentDelete);
                             }

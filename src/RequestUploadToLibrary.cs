@@ -40,7 +40,7 @@ namespace Scriptorium
 
         internal override bool DuplicationsExpected => false;
 
-        internal override int MaxConcurrentExecutions => 3;
+        internal override int MaxConcurrentExecutions => ALibrary.MaxConcurrentUploads;
 
         protected override string TypeName => "Upload Book";
 
