@@ -644,13 +644,11 @@ namespace Scriptorium
             while (i-- > 0)
             {
                 j--;
-                // The wrap target 99 is ActionLogLimit - 1 and must change along with that
-                // constant.
                 if (j < 0)
-                    j = 99;
+                    j = ActionLogLimit - 1;
                 // This is the entry's age in whole seconds, found by converting ticks to
-                // milliseconds and then dividing by 1000.
-                s.Append((now - actionLog[j].ActionTime).Ticks / 10000 / 1000);
+                // milliseconds and then dividing by SECONDS.
+                s.Append((now - actionLog[j].ActionTime).Ticks / 10000 / SECONDS);
                 s.Append(':');
                 s.Append(actionLog[j].ActionCode);
 
