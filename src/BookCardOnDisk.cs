@@ -200,8 +200,7 @@ namespace Scriptorium
 
         internal override async Task<SFolder> CreateFolderAsync(SFolder parentFolder, string folderName, CreationCollisionOption creationOption)
         {
-            SFolder result = new SFolder(Library, await parentFolder.StorageFolder.CreateFolderAsync(folderName, creationOption));
-            return result;
+            return new SFolder(Library, await parentFolder.StorageFolder.CreateFolderAsync(folderName, creationOption));
         }
 
         /// <summary>

@@ -390,8 +390,7 @@ namespace Scriptorium
             }
             string fileName = fileNameParts[fileNameParts.Length - 1];
 
-            var stream = await folder.OpenStreamForWriteAsync(fileName, CreationCollisionOption.ReplaceExisting);
-            return stream;
+            return await folder.OpenStreamForWriteAsync(fileName, CreationCollisionOption.ReplaceExisting);
         }
 
         internal static async Task CreateFileByPathAsync(StorageFolder folder, string fileNameWithFolders, string text)
@@ -439,8 +438,7 @@ namespace Scriptorium
 
             }
 
-            var outputFile = await folder.GetFileAsync(fileName);
-            return outputFile;
+            return await folder.GetFileAsync(fileName);
         }
 
         internal static async Task<ulong> CopyFileByPathAsync(StorageFile sourceFile, StorageFolder folder, string fileNameWithFolders)
@@ -464,8 +462,7 @@ namespace Scriptorium
             var sourceFile = await OpenFileByPathAsync(sourceFolder, fileNameWithFolders);
             if (sourceFile != null)
             {
-                var size = await CopyFileByPathAsync(sourceFile, targetFolder, fileNameWithFolders);
-                return size;
+                return await CopyFileByPathAsync(sourceFile, targetFolder, fileNameWithFolders);
             }
             else
             {
@@ -484,8 +481,7 @@ namespace Scriptorium
                 else
                     return null;
             }
-            var outputFile = await folder.TryGetItemAsync(fileNameParts[fileNameParts.Length - 1]) as StorageFile;
-            return outputFile;
+            return await folder.TryGetItemAsync(fileNameParts[fileNameParts.Length - 1]) as StorageFile;
         }
 
         internal static async Task<long> GetFolderSize(StorageFolder folder)
@@ -558,8 +554,7 @@ namespace Scriptorium
                 // Sending a very old If-Modified-Since together with no-cache makes servers and
                 // proxies return the full body instead of a cached copy or a 304.
                 request.Headers.Add("If-Modified-Since", "Mon, 27 Mar 1972 00:00:00 GMT");
-                var response = await client.SendAsync(request, ct);
-                return response;
+                return await client.SendAsync(request, ct);
             }
         }
 
@@ -586,8 +581,7 @@ namespace Scriptorium
 
                     file = await CreateFileByPathAsync(targetFolder, fileName, stream);
                 }
-                var localSource = new LocalSource(sourceUrl, file, mimetype);
-                return localSource;
+                return new LocalSource(sourceUrl, file, mimetype);
             }
         }
 

@@ -1499,8 +1499,7 @@ namespace Scriptorium
             {
                 sb.Append(this._htmlText.ToString(tx, this._htmlText.Length - tx));
             }
-            string ann = BookFileHelper.Sanitize(sb.ToString());
-            return ann;
+            return BookFileHelper.Sanitize(sb.ToString());
         }
     }
 }

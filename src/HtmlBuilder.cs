@@ -14,8 +14,7 @@ namespace Scriptorium
             var builder = new HtmlBuilder(metadata, mobiHeader.encoding, mobiItems);
             var rawText = mobiHeader.GetRawML();
             var processedText = builder.ProcessAnchors(rawText, indexData, entryCollection);
-            var processedText3 = builder.ProcessReferences(processedText);
-            return processedText3;
+            return builder.ProcessReferences(processedText);
         }
 
         private HtmlBuilder(Dictionary<MobiTag, List<string>> metadata, Encoding encoding, Dictionary<int, MobiItem> mobiItems)

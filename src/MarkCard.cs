@@ -265,8 +265,7 @@ namespace Scriptorium
 		{
 			// Positive when bookref1 starts later in the book, in the section order given by
 			// sections.
-			int direction = MarkEdge.GetStartEdge(bookref1).Compare(MarkEdge.GetStartEdge(bookref2), sections);
-			return direction;
+			return MarkEdge.GetStartEdge(bookref1).Compare(MarkEdge.GetStartEdge(bookref2), sections);
 		}
 
 		/// <summary>
@@ -276,8 +275,7 @@ namespace Scriptorium
 		{
 			MarkEdge startEdge1 = MarkEdge.GetStartEdge(bookref1);
 			MarkEdge endEdge2 = MarkEdge.GetEndEdge(bookref2);
-			int direction = startEdge1.Compare(endEdge2, sections);
-			return direction;
+			return startEdge1.Compare(endEdge2, sections);
 		}
 
 		/// <summary>
@@ -287,8 +285,7 @@ namespace Scriptorium
 		{
 			MarkEdge endEdge1 = MarkEdge.GetEndEdge(bookref1);
 			MarkEdge startEdge2 = MarkEdge.GetStartEdge(bookref2);
-			int direction = endEdge1.Compare(startEdge2, sections);
-			return direction;
+			return endEdge1.Compare(startEdge2, sections);
 		}
 
 		/// <summary>
@@ -298,8 +295,7 @@ namespace Scriptorium
 		{
 			MarkEdge endEdge1 = MarkEdge.GetEndEdge(bookref1);
 			MarkEdge endEdge2 = MarkEdge.GetEndEdge(bookref2);
-			int direction = endEdge1.Compare(endEdge2, sections);
-			return direction;
+			return endEdge1.Compare(endEdge2, sections);
 		}
 
 		/// <summary>

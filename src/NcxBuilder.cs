@@ -144,8 +144,7 @@ namespace Scriptorium
       // The walk starts at level 0 over the whole list. Only entries whose hlvl is 0 become
       // top-level navPoints.
       String body = BuildIndexRecursively(ref maxLevel, ref count, 0, 0, this.indexData.Count);
-      String ncx = String.Format(ncx_header, WebUtility.HtmlEncode(ident), (maxLevel + 1), Utilities.Escape(title)) + body + ncx_footer;
-      return ncx;
+      return String.Format(ncx_header, WebUtility.HtmlEncode(ident), (maxLevel + 1), Utilities.Escape(title)) + body + ncx_footer;
     }
 
     /// <summary>

@@ -51,8 +51,7 @@ namespace Scriptorium
       {
         return null;
       }
-      SectionCollection result = new SectionCollection(span, ident);
-      return result;
+      return new SectionCollection(span, ident);
     }
 
     static string DateTimeFromPalmTime(int palmtime)
