@@ -38,15 +38,15 @@ namespace Scriptorium
 
         /// <summary>
         /// Creating and deleting a throwaway file changes the folder's modified time so other
-        /// devices see the book as changed. The recorded time is the one read before the touch.
+        /// devices see the book as changed. The recorded time is the one read after the touch.
         /// </summary>
         internal override async Task TouchBookFolderAsync()
         {
-            Windows.Storage.FileProperties.BasicProperties properties = await libraryBookFolder.StorageFolder.GetBasicPropertiesAsync();
             // ReplaceExisting keeps a leftover temp file from an earlier run from making the
             // create fail.
             var bookFolderDummyFile = await libraryBookFolder.StorageFolder.CreateFileAsync("Dummy.Dummy.tmp", CreationCollisionOption.ReplaceExisting);
             await bookFolderDummyFile.DeleteAsync(StorageDeleteOption.PermanentDelete);
+            Windows.Storage.FileProperties.BasicProperties properties = await libraryBookFolder.StorageFolder.GetBasicPropertiesAsync();
             var dateModified = properties.DateModified.DateTime;
             SetTimeModified(dateModified, false);
         }
