@@ -86,7 +86,7 @@ namespace Scriptorium
         
         
         /// <summary>
-        /// Lower-cases the name, then drops every character outside a-z and а-я. This means digits,
+        /// Lower-cases the name, then drops every character outside a-z, а-я and 0-9. This means
         /// spaces, punctuation and "ё" are all removed. For example, "Книги о Путешествиях" becomes
         /// "книгиопутешествиях".
         /// </summary>
@@ -97,10 +97,8 @@ namespace Scriptorium
             name = name.ToLower();
             // The ranges are lower-case only. That is why the lower-casing has to come first:
             // otherwise every capital letter would be stripped.
-            Regex regex = new Regex("[^a-zа-я]+");
-            // Because digits are removed, "Литература 18 века", "Литература 19 века" and
-            // "Литература 20 века" all become "литературавека". That key ends up holding the last
-            // token registered for it, "literature_20".
+            // Digits are kept, so "Литература 18 века" and "Литература 19 века" stay two keys.
+            Regex regex = new Regex("[^a-zа-я0-9]+");
             name = regex.Replace(name, "");
             return name;
         }
@@ -739,8 +737,6 @@ AddGenreMapping("Эротическая литература","love_erotica",396
 AddGenreMapping("Современные любовные романы","love_contemporary",316);
 AddGenreMapping("Любовно-фантастические романы","love_sf",441);
 
-// Because digits are dropped, these three names share one key, and only the last one,
-// "literature_20", is kept.
 AddGenreMapping("Литература 18 века","literature_18",6289);
 AddGenreMapping("Литература 19 века","literature_19",6288);
 AddGenreMapping("Литература 20 века","literature_20",6287);

@@ -410,6 +410,7 @@ namespace Scriptorium.Tests
 		{
 			Assert.Equal("Фантастика/Космическая", GenreLookup.GetUnifiedGenre("sf_space"));
 			Assert.Equal("Фантастика/Зарубежная", GenreLookup.GetUnifiedGenre("Зарубежная фантастика"));
+			Assert.Equal("Классика/18 век", GenreLookup.GetUnifiedGenre("Литература 18 века"));
 			Assert.Equal("Зарубежные боевики", GenreLookup.GetUnifiedGenre("Зарубежные боевики"));
 			Assert.Equal("Зарубежное: Прочее", GenreLookup.GetUnifiedGenre("Зарубежное: Прочее"));
 		}
