@@ -350,7 +350,8 @@ namespace Scriptorium
 				else if (c == '&')
 				{
 					// Look up character for the entity
-					characterCount++;
+					if (maintainElementStack)
+						characterCount++;
 					int i = currentSectionText.IndexOf(';', currentCharIndex);
 					// An entity is only decoded when a ';' appears within 30 characters; otherwise
 					// the '&' is returned as a blank and the rest is read as text.
