@@ -66,16 +66,16 @@ namespace Scriptorium
 			// Initialize the mark's creation time.
 			// Marks may be entered faster than the minimum spacing allows.
 			// Detect such situations and move the time on which the mark
-			// is based back by the amount accrued.
+			// is based forward by the amount accrued.
 			long fullTimeTicks = DateTime.Now.Ticks;
 			// The reserved slot is the later of now and the previous slot plus 2 s. With three
 			// marks made at the same instant T, the slots are T, T+2s and T+4s.
 			MarkCard.lastMarkCreationTimeTicks = Math.Max(
 				fullTimeTicks, MarkCard.lastMarkCreationTimeTicks + minMarkCreationTimeIncrementTicks);
-			// The slot's lead over now is mirrored into the past, so the stored times are T, T-2s
-			// and T-4s. They stay 2 s apart and never lie in the future.
+			// The slot itself is stored, so the creation times stay 2 s apart; a crowded mark's may
+			// lie a few seconds in the future.
 			this.SetTimeLoaded(
-				new DateTime(fullTimeTicks - (MarkCard.lastMarkCreationTimeTicks - fullTimeTicks)));
+				new DateTime(MarkCard.lastMarkCreationTimeTicks));
 
 			// A null quote is left null. The plain-text and view builders skip it.
 			if (quote != null)
@@ -107,9 +107,8 @@ namespace Scriptorium
 			if (note != null)
 				this.note = note.Trim();
 
-			// Modified time is taken after the creation time. For a shifted mark the creation time
-			// lies in the past, so modified is never earlier.
-			this.SetTimeModified(DateTime.Now, false);
+			// Modified time is the creation time, so it is never earlier, even for a shifted mark.
+			this.SetTimeModified(this.TimeLoaded, false);
 		}
 
 		/// <summary>
@@ -601,9 +600,8 @@ namespace Scriptorium
 			string markName = isBookmark ? LocalizationService.GetString("library_bookmark") : LocalizationService.GetString("library_highlight");
 			string timeText = this.TimeLoaded.Year + "/" + this.TimeLoaded.Month + "/" + this.TimeLoaded.Day;
 
-			// A bookmark is clipped to three paragraphs. A null quote throws here, unlike in
-			// AppendMarkView.
-			string quoteHtml = MarkCard.GetHtmlFromPlainText(this.quote, isBookmark ? 3 : 0);
+			// A bookmark is clipped to three paragraphs. A null quote is skipped, as in AppendMarkView.
+			string quoteHtml = this.quote == null ? null : MarkCard.GetHtmlFromPlainText(this.quote, isBookmark ? 3 : 0);
 			string noteHtml = !isNote ? null : MarkCard.GetHtmlFromPlainText(this.note, 0);
 
 			// Build the display: the begin tag, the quote and the note if any.

@@ -55,8 +55,11 @@ namespace Scriptorium.Tests
 		{
 			var run = new HostRun();
 			WriteBook(run, "hand", new[] { "Section0.xhtml" }, ("Section0.xhtml", Utf8(styledSection)));
-			run.Run("$s = new BookSearch null \" \" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 3");
+			run.Run("$s = new BookSearch null \" \" \"hand\" \"\" false false", "$s.MoveToNextEntryAsync", "$s.GetQuote 3",
+				"$s.MoveToNextEntryAsync", "$s.GetQuote 3", "$s.MoveToNextEntryAsync");
 			Assert.Equal(new[] { "BookSearch", "\"bbr://Section0.xhtml@/0/1/0/1/0.5-/0/1/0/1/0.6\"", "\"<bold> </bold>be\"" }, run.Answers.Take(3));
+			// A quote that reads past "&amp;" leaves the next blank of that paragraph where it is.
+			Assert.Equal("\"bbr://Section0.xhtml@/0/1/0/1/1.7-/0/1/0/1/1.8\"", run.Answers[5]);
 		}
 
 		[Fact]
@@ -93,6 +96,13 @@ namespace Scriptorium.Tests
 			string saved = File.ReadAllText(Path.Combine(run.Library, answers[0].Trim('"'), "Marks.json"));
 			Assert.Matches("^\\{\"marksFormatVersion\":\"1.0\",\"marks\":\\[\\{[^}]*\"bookref\":\"bbr://Section0.xhtml@/0/1/0/1/1.0\",\"quote\":\"\\?DELETED\\?\"\\},"
 				+ "\\{[^}]*\"quote\":\"Alpha\",\"style\":\"3\",\"note\":\"first note\"\\},\\{[^}]*\"quote\":\"needle\",\"style\":\"1\",\"note\":\"later note\"\\}\\]\\}$", saved);
+
+			// Marks made a second apart keep ids 2 s apart, and a bookmark without a quote is listed.
+			run.Run("$book = $tree.GetDataItemFromKey " + answers[0], "$book.EnsureMarksLoadedAsync $tree [\"Section0.xhtml\"]",
+				"$one = $book.CreateMark $tree \"bbr://Section0.xhtml@/0/1/0/2/1.6\" null null null", "wait 1000", "$two = $book.CreateMark $tree \"bbr://Section0.xhtml@/0/1/0/3/1.0\" \"1\" \"Gamma\" null",
+				"$one.MarkId", "$two.MarkId", "$book.GetMarksHtml");
+			Assert.True(long.Parse(run.Answers[6]) - long.Parse(run.Answers[5]) >= 2000);
+			Assert.Contains("<li><div><b>Bookmark</b>", run.Answers[7]);
 		}
 
 		[Fact]
